@@ -10,9 +10,8 @@ using System.IO;
 using System.Diagnostics;
 
 using TELNOVO.PaymentTransactionEngine;
-using TELNOVO.PaymentTransactionEngine.PTxCore;
-using TELNOVO.PaymentTransactionEngine.EventLogArgs;
-using TELNOVO.PaymentTransactionEngine.TCP;
+using static TELNOVO.PaymentTransactionEngine.PTxCore;
+using static TELNOVO.PaymentTransactionEngine.EventLogArgs;
 
 namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
 {
@@ -442,7 +441,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
             return index;
         }
 
-        private static List<PINPadBase.TLV> ParseTLVBuffer(byte[] tlvBuffer, int startIndex, int bufferLength)
+        private List<PINPadBase.TLV> ParseTLVBuffer(byte[] tlvBuffer, int startIndex, int bufferLength)
         {
             List<TLV> TLVs = new List<TLV>();
 

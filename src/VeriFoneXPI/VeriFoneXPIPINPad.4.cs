@@ -8,10 +8,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Xml.Serialization;
 using TELNOVO.PaymentTransactionEngine;
-using TELNOVO.PaymentTransactionEngine.B2XmlData;
-using TELNOVO.PaymentTransactionEngine.PTxCore;
-using TELNOVO.PaymentTransactionEngine.Scheme;
-using PTxCore;
+using static TELNOVO.PaymentTransactionEngine.PTxCore;
 using Level = TELNOVO.PaymentTransactionEngine.EventLogArgs.Level;
 using PINPadMessageID = TELNOVO.PaymentTransactionEngine.Message.PINPadMessageID;
 

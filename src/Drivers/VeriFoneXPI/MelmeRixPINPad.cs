@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using TELNOVO.PaymentTransactionEngine.EventLogArgs;
+using static TELNOVO.PaymentTransactionEngine.EventLogArgs;
 
 namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
 {

@@ -1,9 +1,6 @@
-using TELNOVO.PaymentTransactionEngine.L4Reason;
-using TELNOVO.PaymentTransactionEngine.L4Recs;
-using TELNOVO.PaymentTransactionEngine.L10Config;
-using TELNOVO.PaymentTransactionEngine.TagsObject;
-using TELNOVO.PaymentTransactionEngine.PTxCore;
-using TELNOVO.PaymentTransactionEngine.EventLogArgs;
+using static TELNOVO.PaymentTransactionEngine.TagsObject;
+using static TELNOVO.PaymentTransactionEngine.PTxCore;
+using static TELNOVO.PaymentTransactionEngine.EventLogArgs;
 using System.IO.Ports;
 using System;
 using System.Globalization;

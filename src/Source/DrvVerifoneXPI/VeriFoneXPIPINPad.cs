@@ -2,19 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
-using TELNOVO.PaymentTransactionEngine.PTxCore;
-using TELNOVO.PaymentTransactionEngine.TagsObject;
+using static TELNOVO.PaymentTransactionEngine.TagsObject;
+using static TELNOVO.PaymentTransactionEngine.TagsObject.Element;
 
 namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
 {
+    using static TELNOVO.PaymentTransactionEngine.PTxCore;
+
     public partial class VeriFoneXPIPINPad : PINPadBase, IPINPad
     {
-        private VeriFoneXPIDriverConfig _driverProperties;
-        private int _xpiResponseCode;
-        private bool _cashbackPromptPerformed;
-
-        private const Int32 ManualEntryMinDigits = 12;
-
         private bool XpiC25WriteToScriptFile(Element scriptTag, Int32 scriptCount, Int32 scriptIndex, String scriptData)
         {
             Byte[] commandBuffer = new Byte[300];                                       // Outgoing command buffer

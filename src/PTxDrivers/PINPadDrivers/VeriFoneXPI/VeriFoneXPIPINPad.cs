@@ -5,8 +5,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using TELNOVO.PaymentTransactionEngine;
-using TELNOVO.PaymentTransactionEngine.EventLogArgs;
-using TELNOVO.PaymentTransactionEngine.TransactionObjects;
+using static TELNOVO.PaymentTransactionEngine.EventLogArgs;
 
 namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
 {

@@ -3,15 +3,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Ports;
 using System.Runtime.InteropServices;
-using TELNOVO.Core.Security;
 using System.Xml.Serialization;
 using TELNOVO.PaymentTransactionEngine;
-using TELNOVO.PaymentTransactionEngine.Hardware;
 using TELNOVO.PaymentTransactionEngine.PINPadDrivers;
 using TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI;
-using TELNOVO.PaymentTransactionEngine.Utilities;
-using TELNOVO.PaymentTransactionEngine.PTxCore;
-using TELNOVO.PaymentTransactionEngine.CardParsers;
+using static TELNOVO.PaymentTransactionEngine.PTxCore;
 
 namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI {
   /// <summary>

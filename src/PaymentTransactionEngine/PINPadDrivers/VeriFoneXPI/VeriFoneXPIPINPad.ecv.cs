@@ -5,7 +5,7 @@ using System.Linq;
 using System.Text;
 using System.IO;
 using TELNOVO.PaymentTransactionEngine;
-using TELNOVO.PaymentTransactionEngine.Message;
+using static TELNOVO.PaymentTransactionEngine.Message;
 
 namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
 {

@@ -8,10 +8,8 @@ using System.Threading;
 using System.Data;
 using System.Drawing;
 using System.Drawing.Imaging;
-using TELNOVO.PaymentTransactionEngine.Message;
-using TELNOVO.PaymentTransactionEngine.EventLogArgs;
-using TELNOVO.PaymentTransactionEngine.Communications;
-using TELNOVO.PaymentTransactionEngine.Utils;
+using static TELNOVO.PaymentTransactionEngine.Message;
+using static TELNOVO.PaymentTransactionEngine.EventLogArgs;
 
 namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
 {

@@ -6,9 +6,7 @@ using System.IO.Ports;
 using System.Threading;
 using System.Linq;
 using System.Drawing;
-using TELNOVO.PaymentTransactionEngine.PTxCore;
-using TELNOVO.PaymentTransactionEngine.FormAgent;
-using TELNOVO.PaymentTransactionEngine.PartialSelection;
+using static TELNOVO.PaymentTransactionEngine.PTxCore;
 
 namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
 {

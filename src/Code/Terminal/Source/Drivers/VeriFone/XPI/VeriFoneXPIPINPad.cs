@@ -6,7 +6,8 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
     using System.Globalization;
     using System.Threading;
 
-    using TELNOVO.PaymentTransactionEngine.EventLogArgs;
+    using static TELNOVO.PaymentTransactionEngine.EventLogArgs;
+    using static TELNOVO.PaymentTransactionEngine.TagsObject;
 
     public partial class VeriFoneXPIPINPad : PINPadBase, IPINPad
     {
