@@ -7,20 +7,22 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers
     public enum PINPadEvent
     {
         None = 0, OK = None, Ok = None, Entry = None, Success = None, Successful = None, Finish = None,
-        Ok1 = 1,
+        Ok1 = 1,    // menu item or form button 1, 2...
         Ok2 = 2,
-        Cancel = 3, UserCancel = Cancel, Cancelled = Cancel,
-        Timeout = 4, UserTimeout = Timeout,
-        Clear = 5,
-        Back = 6, UserBackup = Back,
-        ButtonCancel = 7,
-        GetEFData = 8,
-        Error = 9, ERROR = Error, ErrorTransaction = Error, TransactionError = Error, Fail = Error,
-        ListResponse = 10,
-        ErrorDuplicateOption = 11,
-        ErrorInvalidField = 12,
-        UnsupportedCharacters = 13,
-        UnsupportedLanguage = 14,
+        Ok3 = 3,
+        Ok4 = 4,
+        Cancel = 5, UserCancel = Cancel, Cancelled = Cancel,
+        Timeout = 6, UserTimeout = Timeout,
+        Clear = 7,
+        Back = 8, UserBackup = Back,
+        ButtonCancel = 9,
+        GetEFData = 10,
+        Error = 11, ERROR = Error, ErrorTransaction = Error, TransactionError = Error, Fail = Error,
+        ListResponse = 12,
+        ErrorDuplicateOption = 13,
+        ErrorInvalidField = 14,
+        UnsupportedCharacters = 15,
+        UnsupportedLanguage = 16,
     }
 
     /// <summary>Which PIN the cardholder is asked for.</summary>

@@ -90,7 +90,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
             switch (_xpiResponseCode)
             {
                 case 0x00:
-                    return PINPadEvent.Successful;
+                    return response.Length > 2 ? (PINPadEvent)(response[2] - 0x30) : PINPadEvent.Successful;  // the item chosen: Ok1, Ok2...
                 case 0x02:
                     _tagsObj.SetIntValue(TagsObject.Element.CustomCodeSuffix, 0x04);
                     return PINPadEvent.UserTimeout;
