@@ -95,10 +95,11 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers
             Thread.Sleep(milliseconds);
         }
 
-        /// <summary>The transaction amount formatted for display.</summary>
+        /// <summary>The transaction amount formatted for display; "" while no amount is set.</summary>
         protected virtual string GetTransactionString()
         {
-            return LanguageUtils.GetAmountString(_tagsObj.GetIntValue(TagsObject.Element.TransactionAmount), _configObj.Merchant.CurrencyCode);
+            int amount = _tagsObj.GetIntValue(TagsObject.Element.TransactionAmount);
+            return amount < 0 ? "" : LanguageUtils.GetAmountString(amount, _configObj.Merchant.CurrencyCode);
         }
 
         protected virtual string GetAmountConfirmationString()
