@@ -719,7 +719,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI {
       _savedMACBlock = macValue;
 
       if (macText.Length > S66MaxPacketSize) {
-        return XpiS73ValidateMac(macText + "2", macValue);
+        return XpiS73ValidateMac(macText, macValue);
       }
       string calculatedMac = XpiS66CreateMac(macText);
       if (calculatedMac == macValue) {
