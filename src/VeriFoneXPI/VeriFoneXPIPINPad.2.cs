@@ -150,7 +150,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                 using (Process ddlDownload = new Process())
                 {
                     TriggerEventLog(Level.Test, "VeriFoneXPI: DDL");
-                    string fileExecute = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) + @"\ddl.exe";
+                    string fileExecute = Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "ddl.exe");
                     string port = Regex.Replace(_configObj.PINPad.SerialCommPort, "[^0-9.]", "");
                     string arg = String.Format(CultureInfo.InvariantCulture, "-p{0} -b115200 -f\"{1}\"", port, Path.GetFileName(fullFileName));
                     TriggerEventLog(Level.Trace, fileExecute + " " + arg);

@@ -22,6 +22,7 @@ namespace XpiPinPad
         public string SignatureParameters;       // S03
         public int KeyIndex;                     // E10
         public int Cancels;                      // S00 and FormAgent 72
+        public string EParms;                    // E02: the last EParms given
         int counter;
         string loadName;
         int loadSize, loadPacket;
@@ -59,11 +60,11 @@ namespace XpiPinPad
             s.Send("E11" + EncryptionMode);
         }
 
-        // "E21" code, then from byte 6: track 2 FS track 1 FS track 3
+        // "E21" code, then from byte 6: track 2 FS track 1 FS track 3 of the card read; 01 without a card
         [Command("E20")]
         void DerivedKeySupport(Request r, Session s)
         {
-            s.Send(r.Body == "00" ? "E2100" + Fs + Script.Track2 + Fs + Script.Track1 + Fs + Script.Track3 : "E2101");
+            s.Send(r.Body == "00" && Script.Track2.Length > 0 ? "E2100" + Fs + Script.Track2 + Fs + Script.Track1 + Fs + Script.Track3 : "E2101");
         }
 
         // code, status, 3-digit length, EParms; only in VSP mode
@@ -75,8 +76,8 @@ namespace XpiPinPad
                 s.Send("99");
                 return;
             }
-            var eparms = Hex(Md5(Script.SerialNumber + ":" + ++counter));
-            s.Send("0000" + eparms.Length.ToString("000") + eparms);
+            EParms = Hex(Md5(Script.SerialNumber + ":" + ++counter));
+            s.Send("0000" + EParms.Length.ToString("000") + EParms);
         }
 
         // "E07" code, type FS key id FS base64 of tags DF9020 (card data under a per-transaction key) and DF9021 (KSN)
@@ -134,7 +135,8 @@ namespace XpiPinPad
             bool ok = d.Length > 5 && d[3] * 256 + d[4] == d.Length - 5;
             var rid = ok ? Part() : null;
             var index = rid != null ? Part() : null;
-            ok = index != null && Part() != null && Part() != null && p < d.Length;
+            var modulus = index != null ? Part() : null;
+            ok = modulus != null && modulus.Length <= 248 && Part() != null && p < d.Length;    // EMV: moduli up to 248 bytes
             if (!ok)
             {
                 Answer(s, "D11", false);
@@ -377,20 +379,26 @@ namespace XpiPinPad
             s.Send("M41" + Fs + string.Join(Fs.ToString(), results));
         }
 
-        // "XVCL" FS function: FS 1 FS track 1 FS track 2 FS track 3, or FS 0 and a message in the fifth field
+        // "XVCL" FS function: FS 1 FS track 1 FS track 2 FS track 3, or FS 0 and a message in the fifth field.
+        // VCL admin functions need VSP (the VeriShield crypto library) in force.
         [Command("XVCL")]
         void AdminFunction(Request r, Session s)
         {
-            bool ok = r.Fields.Length == 2 && AdminFunctions.Contains(r.Field(1));
-            s.Send("XVCL" + Fs + (ok
+            bool known = r.Fields.Length == 2 && AdminFunctions.Contains(r.Field(1));
+            s.Send("XVCL" + Fs + (known && EncryptionMode == "VSP"
                 ? "1" + Fs + Track(Script.Track1) + Fs + Track(Script.Track2) + Fs + Track(Script.Track3)
-                : "0" + Fs + Fs + Fs + Fs + "unknown admin function"));
+                : "0" + Fs + Fs + Fs + Fs + (known ? "VCL not active" : "unknown admin function")));
         }
 
-        // Cancel: the driver reads no answer.
+        // Cancel: the driver reads no answer. S00 with a signature form shown asks for the signature (Signature.cs).
         [Command("S00"), Command("72")]
         void Cancel(Request r, Session s)
         {
+            if (r.Text == "S00" && Form != null && Form.IndexOf("SIGN", StringComparison.OrdinalIgnoreCase) >= 0)
+            {
+                RequestSignature(r, s);
+                return;
+            }
             Cancels++;
         }
 
