@@ -3,7 +3,8 @@
 // on the command line, prints each result and the tags that changed, and closes it.
 //
 //   mono XpiHost.exe [--data DIR] STEP...
-//   STEP  Name=value      sets a tag (numbers as int, true/false as bool, Type.Member as that enum's number, else text)
+//   STEP  Name=value      sets a tag (numbers as int but 00 as text; true/false as bool; Type.Member as that enum's
+//                         number; else text), or a PTxCoreProperties setting (ProprietaryEmvTags=EMVTagDF53,EMVTagDF54)
 //         Method[:a:b]    calls an IPINPad method; arguments: text, numbers, booleans, enum names, a,b,c for arrays,
 //                         k=v,k=v for a dictionary
 //         Cancel:MS       calls Cancel from another thread after MS milliseconds, while the next step runs
@@ -82,6 +83,15 @@ namespace XpiHost
             int colon = step.IndexOf(':');
             if (eq > 0 && (colon < 0 || eq < colon))
             {
+                FieldInfo setting = typeof(PTxCoreProperties).GetField(step.Substring(0, eq));
+                if (setting != null)
+                {
+                    string value = step.Substring(eq + 1);
+                    setting.SetValue(null, setting.FieldType != typeof(List<TagsObject.Element>) ? Convert(value, setting.FieldType)
+                        : value.Split(',').Select(v => (TagsObject.Element)Enum.Parse(typeof(TagsObject.Element), v)).ToList());
+                    Console.WriteLine(step);
+                    return;
+                }
                 SetTag(tags, step.Substring(0, eq), step.Substring(eq + 1));
                 return;
             }
@@ -94,17 +104,17 @@ namespace XpiHost
                 return;
             }
 
-            // Overloads with the given number of parameters, those taking the fewest strings first
+            // Overloads with the given number of parameters, those taking the fewest strings (or string arrays) first
             foreach (MethodInfo method in typeof(IPINPad).GetMethods()
                 .Where(m => m.Name == name && m.GetParameters().Length == values.Length)
-                .OrderBy(m => m.GetParameters().Count(p => p.ParameterType == typeof(string))))
+                .OrderBy(m => m.GetParameters().Count(p => p.ParameterType == typeof(string) || p.ParameterType == typeof(string[]))))
             {
                 object[] arguments;
                 try
                 {
                     arguments = method.GetParameters().Select((p, i) => Convert(values[i], p.ParameterType)).ToArray();
                 }
-                catch (Exception ex) when (ex is FormatException || ex is ArgumentException || ex is OverflowException)
+                catch (Exception ex) when (ex is FormatException || ex is ArgumentException || ex is OverflowException || ex is InvalidOperationException)
                 {
                     continue;
                 }
@@ -120,7 +130,7 @@ namespace XpiHost
             var element = (TagsObject.Element)Enum.Parse(typeof(TagsObject.Element), name);
             int dot = value.LastIndexOf('.');
             Type enumType = dot < 0 ? null : typeof(TagsObject).Assembly.GetTypes().FirstOrDefault(t => t.IsEnum && t.Name == value.Substring(0, dot));
-            if (int.TryParse(value, out int number))
+            if (int.TryParse(value, out int number) && number.ToString() == value)    // "00" (a response code) stays text
             {
                 tags.SetIntValue(element, number);
             }

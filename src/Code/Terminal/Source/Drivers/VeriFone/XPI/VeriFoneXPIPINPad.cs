@@ -426,7 +426,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                         ParseTagList(tlvlst);
                     }
 
-                    dataoffset += taglen - 1;
+                    dataoffset = 7 + taglen - 1;
                     if (dataoffset < buffer.Length)
                     {
                         switch ((char)buffer[dataoffset++])
