@@ -20,7 +20,7 @@ namespace TELNOVO.PaymentTransactionEngine
 
         public enum TxnClass { Purchase, Refund }
         public enum HostResult { Approved, Approved_CP2, Declined, Unavailable }
-        public enum E2EEMode { NotConfigured, VSP, EMV_DUKPT_VSD, VeriShield, VeriFone }
+        public enum E2EEMode { NotConfigured, VSP, EMV_DUKPT_VSD, VeriShield = VSP, VeriFone = EMV_DUKPT_VSD }
         public enum KeyManagement { None, SADE, DukptVisa, MAC }
 
         // Terminal capabilities (9F33) byte 2: CVM capabilities

@@ -814,12 +814,12 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI {
 
       // Remove the terminating null on Swiped data
       string sTrk1 = _tagsObj.GetStringValue(TagsObject.Element.SwipedTrack1);
-      if (sTrk1.IndexOf('?') < sTrk1.Length - 1) {
+      if (sTrk1.EndsWith("?", StringComparison.Ordinal)) {
         sTrk1 = sTrk1.Substring(0, sTrk1.Length - 1);
         _tagsObj.SetStringValue(TagsObject.Element.SwipedTrack1, sTrk1);
       }
       string sTrk2 = _tagsObj.GetStringValue(TagsObject.Element.SwipedTrack2);
-      if (sTrk2.IndexOf('?') < sTrk2.Length - 1) {
+      if (sTrk2.EndsWith("?", StringComparison.Ordinal)) {
         sTrk2 = sTrk2.Substring(0, sTrk2.Length - 1);
         _tagsObj.SetStringValue(TagsObject.Element.SwipedTrack2, sTrk2);
       }
