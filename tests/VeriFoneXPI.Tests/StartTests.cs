@@ -72,7 +72,7 @@ namespace VeriFoneXPI.Tests
         }
 
         [Fact]
-        public void CancelFromAnotherThreadEndsAWaitForAReply()
+        public async Task CancelFromAnotherThreadEndsAWaitForAReply()
         {
             using (var h = new PinPadHarness())
             {
@@ -80,9 +80,9 @@ namespace VeriFoneXPI.Tests
                 h.Open();
                 var watch = Stopwatch.StartNew();
                 Task<string> job = Task.Run(() => h.Driver.GetSerialNumber());
-                Task.Delay(300).Wait();
+                await Task.Delay(300);
                 Assert.True(h.Driver.Cancel());
-                Assert.Equal("", job.Result);
+                Assert.Equal("", await job);
                 Assert.True(watch.ElapsedMilliseconds < 3000, "returned after " + watch.ElapsedMilliseconds + " ms");
                 Assert.Contains("S00", h.Commands());
             }
