@@ -181,7 +181,7 @@ namespace TELNOVO.PaymentTransactionEngine
 
         private void ReadLoop(NetworkStream stream)
         {
-            var buffer = new byte[4096];
+            var buffer = new byte[65536];
             try
             {
                 int count;
