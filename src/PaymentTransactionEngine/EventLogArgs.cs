@@ -44,10 +44,5 @@ namespace TELNOVO.PaymentTransactionEngine
             Data = data;
             Label = label;
         }
-
-        public override string ToString()
-        {
-            return (Sent ? "TX " : "RX ") + (Label ?? "") + " " + B2Utilities.HexArrayToString(Data);
-        }
     }
 }

@@ -26,7 +26,7 @@ namespace TELNOVO.PaymentTransactionEngine
         {
             public enum Code { Success = 0, CancelPINPad = 3, TimeoutPINPad = 4, ErrorPINPad = 9 }
             public enum CardEntryMode { Manual = 1, Swiped = 2, Inserted = 3, ContactlessSwipe = 4, ContactlessChip = 5 }
-            public enum CardCVVStatus { NotProvided, Verified, Illegible, NotPresent }
+            public enum CardCVVStatus { NotProvided, Verified }
         }
 
         private static readonly Dictionary<OperatorMessageID, string> OperatorTexts = new Dictionary<OperatorMessageID, string>

@@ -66,7 +66,7 @@ namespace XpiPinPad
                 s.SendRaw(0x04);
                 return;
             }
-            var ksn = Hex(Md5(Script.SerialNumber).Take(7).Concat(new[] { (byte)(++counter >> 16), (byte)(counter >> 8), (byte)counter }).ToArray());
+            var ksn = Hex(NextKsn());
             s.Send("73." + (Script.Pin.Length == 0 ? "" : ksn + PinBlock(Script.Pin, f[0], PinKey ?? Script.DeviceKey)));
         }
 

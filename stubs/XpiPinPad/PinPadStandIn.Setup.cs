@@ -89,7 +89,7 @@ namespace XpiPinPad
                 s.Send(EncryptionMode != "VSD" ? "E0799" : "E0701");
                 return;
             }
-            var ksn = Md5(Script.SerialNumber).Take(7).Concat(new[] { (byte)(++counter >> 16), (byte)(counter >> 8), (byte)counter }).ToArray();
+            var ksn = NextKsn();
             byte[] encrypted;
             using (var des = TripleDES.Create())
             {
@@ -425,6 +425,12 @@ namespace XpiPinPad
         static string Track(string track)
         {
             return track.Length > 0 ? track + "?" : "";
+        }
+
+        // A key serial number: this device's id and a transaction counter (10 bytes)
+        byte[] NextKsn()
+        {
+            return Md5(Script.SerialNumber).Take(7).Concat(new[] { (byte)(++counter >> 16), (byte)(counter >> 8), (byte)counter }).ToArray();
         }
 
         static byte[] Md5(string text)

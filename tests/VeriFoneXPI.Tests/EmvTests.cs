@@ -27,11 +27,6 @@ namespace VeriFoneXPI.Tests
             return h;
         }
 
-        static string[] Names(PinPadHarness h)
-        {
-            return h.Commands().Select(c => c.Substring(0, 3)).ToArray();
-        }
-
         static string Tag(PinPadHarness h, int tag)
         {
             return PinPadStandIn.Hex(h.PinPad.Emv[tag]);
@@ -68,7 +63,7 @@ namespace VeriFoneXPI.Tests
                 h.Script.Cashback = 2000;
                 h.Script.Set("Chip9F07", "FF00");
                 Assert.True(h.Driver.EmvExecute());
-                Assert.Equal(new[] { "C20", "S21", "S11", "C32" }, Names(h));
+                Assert.Equal(new[] { "C20", "S21", "S11", "C32" }, h.Names());
                 Assert.Equal("FF00", h.Tags.GetStringValue(E.ApplicationUsageControl));
                 Assert.Equal("000000003250", Tag(h, 0x9F02));
                 Assert.Equal("000000002000", h.Tags.GetStringValue(E.EMVOtherAmount));
@@ -87,7 +82,7 @@ namespace VeriFoneXPI.Tests
             {
                 h.Script.Key = "Cancel";
                 Assert.False(h.Driver.EmvExecute());
-                Assert.Equal("S11", Names(h).Last());
+                Assert.Equal("S11", h.Names().Last());
                 Assert.Equal((int)TagsObject.ErrorCondition.userCancel, h.Tags.GetIntValue(E.ErrorId));
             }
         }
@@ -100,7 +95,7 @@ namespace VeriFoneXPI.Tests
                 h.Tags.SetIntValue(E.TrxAccountSelection, TagsObject.TxnCardCategoryCode.EbtSelect);
                 h.Script.MenuChoice = "2";
                 Assert.True(h.Driver.EmvExecute());
-                Assert.Equal(new[] { "S11", "S13", "C32" }, Names(h).Skip(2));
+                Assert.Equal(new[] { "S11", "S13", "C32" }, h.Names().Skip(2));
                 Assert.Equal((int)TagsObject.TxnFundSourceCode.DefaultAccount, h.Tags.GetIntValue(E.FundSource));
             }
         }
@@ -117,7 +112,7 @@ namespace VeriFoneXPI.Tests
                 h.Config.Terminal.KeyManagement = PTxCore.KeyManagement.DukptVisa;
                 h.Tags.SetIntValue(E.TrxType, type);
                 Assert.True(h.Driver.EmvExecute());
-                Assert.Equal(new[] { "C32" }.Concat(prompts.Select(p => "S67")), Names(h));
+                Assert.Equal(new[] { "C32" }.Concat(prompts.Select(p => "S67")), h.Names());
                 Assert.Equal(prompts, string.Concat(h.Commands().Skip(1).Select(c => c.Split('\x1C')[1])));
                 Assert.Equal(PinPadStandIn.PinBlock("1234", "4761739001010010", h.Script.DeviceKey), h.Tags.GetStringValue(E.PinBlock));
             }
@@ -134,7 +129,7 @@ namespace VeriFoneXPI.Tests
                 h.Tags.SetIntValue(E.HostTransType, TagsObject.HostTxnType.Authorisation);
                 h.Script.CardDecision = decision;
                 Assert.True(h.Driver.EmvExecute());
-                Assert.Equal(commands, Names(h));
+                Assert.Equal(commands, h.Names());
                 Assert.Equal(commands.Length == 2 ? 3 : -1, h.PinPad.HostResult);             // 3: force AAC
                 Assert.Equal(commands.Length == 2 ? "Z3" : "", h.Tags.GetStringValue(E.AUTH_RESPONSE_CODE));
             }
@@ -199,7 +194,7 @@ namespace VeriFoneXPI.Tests
                 h.Script.Set("Chip9F34", "440302");    // enciphered offline PIN
                 h.Script.Pin = "";
                 Assert.True(h.Driver.EmvVerifyOfflinePin());
-                Assert.Equal(new[] { "C32" }, Names(h));
+                Assert.Equal(new[] { "C32" }, h.Names());
                 Assert.Equal("0000080000", h.Tags.GetStringValue(E.EMVTerminalVerificationResults));    // PIN not entered
                 Assert.Contains(h.Log, e => e.Text == "No PIN Entered");                                  // C33's PIN status
                 Assert.Equal((int)TagsObject.ReqId.PostHostResponse, h.Tags.GetIntValue(E.RequestId));
@@ -215,7 +210,7 @@ namespace VeriFoneXPI.Tests
                 Assert.False(h.Driver.EmvExecute());
                 Assert.Equal((int)B2TransactionError.Incomplete, h.Tags.GetIntValue(E.INTERNAL_BLACKBOARD_STATUS));
                 Assert.True(h.Driver.EmvRemoveCard(""));
-                Assert.Equal("C32", Names(h).Last());                  // no I02: the driver knows the card is out
+                Assert.Equal("C32", h.Names().Last());                  // no I02: the driver knows the card is out
             }
         }
 
@@ -233,7 +228,7 @@ namespace VeriFoneXPI.Tests
                 Assert.Equal(fallback, h.Tags.GetIntValue(E.FALLBACK_FRAUD_FLG));
                 Assert.Equal(error, h.Tags.GetIntValue(E.ErrorId));
                 Assert.Equal((int)B2TransactionError.SystemError, h.Tags.GetIntValue(E.INTERNAL_BLACKBOARD_STATUS));
-                Assert.Equal("C36", Names(h).Last());                  // the card's tags read after the error
+                Assert.Equal("C36", h.Names().Last());                  // the card's tags read after the error
             }
         }
     }

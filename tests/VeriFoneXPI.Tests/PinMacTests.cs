@@ -25,16 +25,6 @@ namespace VeriFoneXPI.Tests
             return h;
         }
 
-        // The commands received, once there are count of them (S14 has no answer: the driver does not wait for it)
-        static string[] Commands(PinPadHarness h, int count)
-        {
-            for (int i = 0; i < 100 && h.Commands().Length < count; i++)
-            {
-                Thread.Sleep(20);
-            }
-            return h.Commands();
-        }
-
         static string Tag(PinPadHarness h, TagsObject.Element element)
         {
             return h.Tags.GetStringValue(element);
@@ -80,7 +70,7 @@ namespace VeriFoneXPI.Tests
                 Assert.Equal("Z62." + Pan + Fs + "0412NIncorrect PIN, try again" + Fs + Fs + "Re-enter PIN", h.Commands()[0]);
                 Assert.Matches("^[0-9A-F]{20}$", Tag(h, TagsObject.Element.KeySerialNumber_18));
                 Assert.Equal(PinPadStandIn.PinBlock("1234", Pan, h.Script.DeviceKey), Tag(h, TagsObject.Element.PinBlock));
-                Assert.Equal("S14" + Fs, Commands(h, 2)[1]);
+                Assert.Equal("S14" + Fs, h.Commands(2)[1]);
             }
         }
 
@@ -153,7 +143,7 @@ namespace VeriFoneXPI.Tests
                 h.Script.Key = key;
                 h.Script.MenuChoice = "2";
                 Assert.Equal(result, h.Driver.DoMsrDebit(true));
-                Assert.Equal(commands, string.Join(" ", Commands(h, commands.Split(' ').Length).Select(c => c.Substring(0, c.StartsWith("Z62.") ? 4 : 3))));
+                Assert.Equal(commands, string.Join(" ", h.Commands(commands.Split(' ').Length).Select(c => c.Substring(0, c.StartsWith("Z62.") ? 4 : 3))));
                 Assert.Equal(ebt ? (int)TagsObject.TxnFundSourceCode.DefaultAccount : -1, h.Tags.GetIntValue(TagsObject.Element.FundSource));
                 Assert.Equal(result == PINPadEvent.Entry ? PinPadStandIn.PinBlock("1234", Pan, h.Script.DeviceKey) : "", Tag(h, TagsObject.Element.PinBlock));
             }

@@ -3,6 +3,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
 using System.Xml.Serialization;
 using TELNOVO.PaymentTransactionEngine;
 using TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI;
@@ -60,6 +63,19 @@ namespace VeriFoneXPI.Tests
         public string[] Commands()
         {
             return PinPad.LogSnapshot();
+        }
+
+        /// <summary>The commands, once there are count of them (the driver does not wait for the answerless S14), 2 s at most.</summary>
+        public string[] Commands(int count)
+        {
+            SpinWait.SpinUntil(() => Commands().Length >= count, 2000);
+            return Commands();
+        }
+
+        /// <summary>The names of the commands the pad received, in order.</summary>
+        public string[] Names()
+        {
+            return Commands().Select(c => Regex.Match(c, @"^(X[A-Z]+|SFL|\D\d\d)").Value).ToArray();
         }
 
         public void Dispose()

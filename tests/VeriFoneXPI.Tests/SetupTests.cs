@@ -15,12 +15,6 @@ namespace VeriFoneXPI.Tests
         const char Fs = '\x1C';
         const string EmvInfo = "1010021010000000";    // D25 for PTxCore.xml; the pad holds it already, so no reboot wait
 
-        // The command names the pad received, in order.
-        static string[] Names(PinPadHarness h)
-        {
-            return h.Commands().Select(c => Regex.Match(c, @"^(X[A-Z]+|SFL|\D\d\d)").Value).ToArray();
-        }
-
         static string Field(string record, int start, int length)
         {
             return record.Substring(start, length).TrimEnd('\0');
@@ -71,7 +65,7 @@ namespace VeriFoneXPI.Tests
                 Assert.True(h.Open().Initialize());
 
                 Assert.Equal("S14 S95 D01 D12 D16 D15 D13 D15 D13 D15 D13 D15 D13 D15 D13 D16 D14 D14 D14 D14 D14 "
-                    + "D16 D17 D17 D21 D23 D17 D20 D17 D16 D19 D19 D19 D11 D11 D18 D25", string.Join(" ", Names(h)));
+                    + "D16 D17 D17 D21 D23 D17 D20 D17 D16 D19 D19 D19 D11 D11 D18 D25", string.Join(" ", h.Names()));
                 Assert.True(h.PinPad.PinBypass);
                 Assert.Equal(new[] { "A0000000031010", "A0000000041010", "A0000002771010", "A0000000032010", "A0000000043060" },
                     h.PinPad.Tables["AID"].Select(r => Field(r, 4, 32)));
@@ -105,7 +99,7 @@ namespace VeriFoneXPI.Tests
                 h.Driver.Close();
 
                 Assert.Equal(new[] { "XBATCH", "XVER", "S95", "E00", "XCLOCK", "XSETVAR", "SFL", "XDAT", "XDAT", "XDAT", "XVER",
-                    "S04", "S03", "E00", "E10", "D01", "D16", "D12", "D15" }, Names(h).Take(19));    // D12 after the EST template
+                    "S04", "S03", "E00", "E10", "D01", "D16", "D12", "D15" }, h.Names().Take(19));    // D12 after the EST template
                 Assert.InRange(h.PinPad.Clock.Value, DateTime.Now.AddSeconds(-30), DateTime.Now);
                 Assert.Equal("1", h.PinPad.Variables["SFLXDAT"]);
                 Assert.Equal(forms, h.PinPad.Files["PTxE.tgz"]);
@@ -132,7 +126,7 @@ namespace VeriFoneXPI.Tests
                 h.PinPad.EncryptionMode = held;
                 h.Script.EmvInfo = "1210021010000000";
                 Assert.True(h.Open().Initialize());
-                Assert.Equal(selected, Names(h).Contains("E10"));
+                Assert.Equal(selected, h.Names().Contains("E10"));
                 Assert.Equal(expected, h.PinPad.EncryptionMode);
             }
         }
@@ -168,7 +162,7 @@ namespace VeriFoneXPI.Tests
             {
                 h.Config.CAKeys[0].Modulus = new string('A', 2 * 249);    // longer than EMV allows: D11 answers 01
                 Assert.False(h.Open().Initialize());
-                Assert.Equal("D11", Names(h).Last());
+                Assert.Equal("D11", h.Names().Last());
                 Assert.Empty(h.PinPad.Tables["CAPK"]);
             }
         }
