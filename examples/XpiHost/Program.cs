@@ -100,7 +100,7 @@ namespace XpiHost
             if (name == "Cancel" && values.Length == 1)
             {
                 int delay = int.Parse(values[0]);
-                new Thread(() => { Thread.Sleep(delay); Console.WriteLine("Cancel = " + pinPad.Cancel()); }).Start();
+                new Thread(() => { Thread.Sleep(delay); Console.WriteLine("Cancel = " + pinPad.Cancel()); }) { IsBackground = true }.Start();    // none after Close
                 return;
             }
 
