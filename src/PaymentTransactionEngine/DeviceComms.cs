@@ -167,8 +167,6 @@ namespace TELNOVO.PaymentTransactionEngine
         private TcpClient _client;
         private NetworkStream _stream;
 
-        public DeviceCommsEthernet() { }
-
         public override void Open(params object[] args)
         {
             _client = new TcpClient();

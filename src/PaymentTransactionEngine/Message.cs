@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace TELNOVO.PaymentTransactionEngine
 {
     /// <summary>
-    /// Operator texts and cardholder prompts. Prompts come in English and French; other languages fall back to English.
+    /// Operator texts and cardholder prompts. Prompts come in English, French and Hebrew; other languages fall back to English.
     /// </summary>
     public static class Message
     {
@@ -51,29 +51,29 @@ namespace TELNOVO.PaymentTransactionEngine
 
         private static readonly Dictionary<PINPadMessageID, string[]> PINPadTexts = new Dictionary<PINPadMessageID, string[]>
         {
-            // English, French
-            { PINPadMessageID.AmountConfirmation, new[] { "Amount {0} OK?", "Montant {0} OK?" } },
-            { PINPadMessageID.CHEQUING, new[] { "CHEQUING", "CHEQUE" } },
-            { PINPadMessageID.Cancel, new[] { "Cancel", "Annuler" } },
-            { PINPadMessageID.CreditOrDebit, new[] { "Credit or Debit", "Credit ou Debit" } },
-            { PINPadMessageID.DEFAULT, new[] { "DEFAULT", "DEFAUT" } },
-            { PINPadMessageID.EnterAccountType, new[] { "Account type", "Type de compte" } },
-            { PINPadMessageID.EnterPin, new[] { "Enter PIN", "Entrez NIP" } },
-            { PINPadMessageID.ExpiryDate, new[] { "Expiry date", "Date d'expiration" } },
-            { PINPadMessageID.FSSwiped, new[] { "Card swiped", "Carte glissee" } },
-            { PINPadMessageID.FSWIPE, new[] { "Swipe card", "Glissez carte" } },
-            { PINPadMessageID.IncorrectPinPresentYourCardToTryAgain, new[] { "Incorrect PIN, try again", "NIP errone, reessayez" } },
-            { PINPadMessageID.InsertChipCard, new[] { "Insert chip card", "Inserez carte a puce" } },
-            { PINPadMessageID.ManualEntry, new[] { "Manual entry", "Entree manuelle" } },
-            { PINPadMessageID.PIN_RE_ENTRY_53, new[] { "Re-enter PIN", "Entrez NIP a nouveau" } },
-            { PINPadMessageID.PresentYourCard, new[] { "Present card", "Presentez carte" } },
-            { PINPadMessageID.SAVINGS, new[] { "SAVINGS", "EPARGNE" } },
-            { PINPadMessageID.SECCODE, new[] { "Security code", "Code de securite" } },
-            { PINPadMessageID.ShowWelcome, new[] { "Welcome", "Bienvenue" } },
-            { PINPadMessageID.SwipeCard, new[] { "Swipe card", "Glissez carte" } },
-            { PINPadMessageID.SwipeChipCard, new[] { "Insert or swipe", "Inserez ou glissez" } },
-            { PINPadMessageID.SwipeChipContactlessCard, new[] { "Tap, insert or swipe", "Presentez, inserez ou glissez" } },
-            { PINPadMessageID.WaitPINPad, new[] { "Please wait", "Veuillez patienter" } },
+            // English, French, Hebrew
+            { PINPadMessageID.AmountConfirmation, new[] { "Amount {0} OK?", "Montant {0} OK?", "אשר סכום {0}" } },
+            { PINPadMessageID.CHEQUING, new[] { "CHEQUING", "CHEQUE", "עובר ושב" } },
+            { PINPadMessageID.Cancel, new[] { "Cancel", "Annuler", "ביטול" } },
+            { PINPadMessageID.CreditOrDebit, new[] { "Credit or Debit", "Credit ou Debit", "אשראי או חיוב" } },
+            { PINPadMessageID.DEFAULT, new[] { "DEFAULT", "DEFAUT", "ברירת מחדל" } },
+            { PINPadMessageID.EnterAccountType, new[] { "Account type", "Type de compte", "סוג חשבון" } },
+            { PINPadMessageID.EnterPin, new[] { "Enter PIN", "Entrez NIP", "הקש קוד סודי" } },
+            { PINPadMessageID.ExpiryDate, new[] { "Expiry date", "Date d'expiration", "תוקף" } },
+            { PINPadMessageID.FSSwiped, new[] { "Card swiped", "Carte glissee", "הכרטיס הועבר" } },
+            { PINPadMessageID.FSWIPE, new[] { "Swipe card", "Glissez carte", "העבר כרטיס" } },
+            { PINPadMessageID.IncorrectPinPresentYourCardToTryAgain, new[] { "Incorrect PIN, try again", "NIP errone, reessayez", "קוד שגוי, נסה שוב" } },
+            { PINPadMessageID.InsertChipCard, new[] { "Insert chip card", "Inserez carte a puce", "הכנס כרטיס שבב" } },
+            { PINPadMessageID.ManualEntry, new[] { "Manual entry", "Entree manuelle", "הקשה ידנית" } },
+            { PINPadMessageID.PIN_RE_ENTRY_53, new[] { "Re-enter PIN", "Entrez NIP a nouveau", "הקש קוד שוב" } },
+            { PINPadMessageID.PresentYourCard, new[] { "Present card", "Presentez carte", "הצג כרטיס" } },
+            { PINPadMessageID.SAVINGS, new[] { "SAVINGS", "EPARGNE", "חיסכון" } },
+            { PINPadMessageID.SECCODE, new[] { "Security code", "Code de securite", "קוד אבטחה" } },
+            { PINPadMessageID.ShowWelcome, new[] { "Welcome", "Bienvenue", "ברוכים הבאים" } },
+            { PINPadMessageID.SwipeCard, new[] { "Swipe card", "Glissez carte", "העבר כרטיס" } },
+            { PINPadMessageID.SwipeChipCard, new[] { "Insert or swipe", "Inserez ou glissez", "הכנס או העבר" } },
+            { PINPadMessageID.SwipeChipContactlessCard, new[] { "Tap, insert or swipe", "Presentez, inserez ou glissez", "קרב, הכנס או העבר" } },
+            { PINPadMessageID.WaitPINPad, new[] { "Please wait", "Veuillez patienter", "נא להמתין" } },
         };
 
         public static string GetOperatorText(OperatorMessageID id)
@@ -84,7 +84,7 @@ namespace TELNOVO.PaymentTransactionEngine
         public static string GetPINPadText(PINPadMessageID id, PTxCore.Language language)
         {
             string[] texts = PINPadTexts[id];
-            return language == PTxCore.Language.French ? texts[1] : texts[0];
+            return language == PTxCore.Language.French ? texts[1] : language == PTxCore.Language.Hebrew ? texts[2] : texts[0];
         }
     }
 }

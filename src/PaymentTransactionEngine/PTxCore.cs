@@ -38,9 +38,18 @@ namespace TELNOVO.PaymentTransactionEngine
         {
             byte cvm = CvmByte(string.IsNullOrEmpty(contactlessCaps) ? contactCaps : contactlessCaps);
             byte b1 = 0x20;                                                 // EMV mode supported
-            if (!string.IsNullOrEmpty(contactCaps)) b1 |= 0x10;             // EMV contact chip supported
-            if ((cvm & CvmOnlinePin) != 0) b1 |= 0x04;                      // Online PIN supported
-            if ((cvm & CvmSignature) != 0) b1 |= 0x02;                      // Signature supported
+            if (!string.IsNullOrEmpty(contactCaps))
+            {
+                b1 |= 0x10;                                                 // EMV contact chip supported
+            }
+            if ((cvm & CvmOnlinePin) != 0)
+            {
+                b1 |= 0x04;                                                 // Online PIN supported
+            }
+            if ((cvm & CvmSignature) != 0)
+            {
+                b1 |= 0x02;                                                 // Signature supported
+            }
             return b1;
         }
 
@@ -76,13 +85,24 @@ namespace TELNOVO.PaymentTransactionEngine
             return configAid != null ? configAid.EnableFallback : config.EMV.EnableBrandNotPresentFallback;
         }
 
-        /// <summary>Cashback on a purchase, when the config allows it for the card's category.</summary>
+        /// <summary>Cashback on a purchase, when the config allows it for the card's category and the card's usage control
+        /// (9F07), where it gave one, allows it domestically (issuer country 5F28 = the terminal's) or internationally.</summary>
         public static bool IsCashbackAllowed(this TagsObject tags, PTxCoreConfig config)
         {
             TxnType type = (TxnType)tags.GetIntValue(TagsObject.Element.TrxType);
             if (type != TxnType.Purchase && type != TxnType.Goods)
             {
                 return false;
+            }
+            byte[] usageControl = B2Utilities.StringToHexArray(tags.GetStringValue(TagsObject.Element.ApplicationUsageControl));
+            if (usageControl.Length >= 2)
+            {
+                int.TryParse(tags.GetStringValue(TagsObject.Element.EMVIssuerCountryCode), NumberStyles.None, CultureInfo.InvariantCulture, out int issuerCountry);
+                byte cashbackBit = issuerCountry == (int)config.Merchant.CountryCode ? (byte)0x80 : (byte)0x40;   // domestic : international
+                if ((usageControl[1] & cashbackBit) == 0)
+                {
+                    return false;
+                }
             }
             switch ((TagsObject.TxnCardCategoryCode)tags.GetIntValue(TagsObject.Element.TrxCardCategory))
             {

@@ -165,8 +165,14 @@ namespace TELNOVO.PaymentTransactionEngine
         public int GetIntValue(Element element)
         {
             object value = Get(element);
-            if (value is int i) return i;
-            if (value is bool b) return b ? 1 : 0;
+            if (value is int number)
+            {
+                return number;
+            }
+            if (value is bool flag)
+            {
+                return flag ? 1 : 0;
+            }
             return int.TryParse(value as string, NumberStyles.Integer, CultureInfo.InvariantCulture, out int parsed) ? parsed : -1;
         }
 
@@ -181,10 +187,16 @@ namespace TELNOVO.PaymentTransactionEngine
         public bool GetBoolValue(Element element)
         {
             object value = Get(element);
-            if (value is bool b) return b;
-            if (value is int i) return i != 0;
-            string s = value as string;
-            return s != null && (s == "1" || string.Equals(s, "true", StringComparison.OrdinalIgnoreCase));
+            if (value is bool flag)
+            {
+                return flag;
+            }
+            if (value is int number)
+            {
+                return number != 0;
+            }
+            string text = value as string;
+            return text != null && (text == "1" || string.Equals(text, "true", StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>Every element that holds a value, with the value as a string.</summary>
@@ -193,7 +205,10 @@ namespace TELNOVO.PaymentTransactionEngine
             var copy = new Dictionary<Element, string>();
             lock (_values)
             {
-                foreach (var pair in _values) copy[pair.Key] = Convert.ToString(pair.Value, CultureInfo.InvariantCulture);
+                foreach (var pair in _values)
+                {
+                    copy[pair.Key] = Convert.ToString(pair.Value, CultureInfo.InvariantCulture);
+                }
             }
             return copy;
         }

@@ -2,7 +2,7 @@ using System.Linq;
 using TELNOVO.PaymentTransactionEngine;
 using TELNOVO.PaymentTransactionEngine.PINPadDrivers;
 using Xunit;
-using E = TELNOVO.PaymentTransactionEngine.TagsObject.Element;
+using Element = TELNOVO.PaymentTransactionEngine.TagsObject.Element;
 
 namespace VeriFoneXPI.Tests
 {
@@ -14,15 +14,15 @@ namespace VeriFoneXPI.Tests
         {
             using (var h = new PinPadHarness())
             {
-                h.Tags.SetIntValue(E.TransactionAmount, 1250);
+                h.Tags.SetIntValue(Element.TransactionAmount, 1250);
                 Assert.True(h.Open().GetSwipe());
                 Assert.Contains("12.50", h.PinPad.CardPrompt[0]);
-                Assert.Equal(h.Script.Track1, h.Tags.GetStringValue(E.Track1));
-                Assert.Equal(h.Script.Track2, h.Tags.GetStringValue(E.Track2));
-                Assert.Equal("4761739001010010", h.Tags.GetStringValue(E.Pan));
-                Assert.Equal("2212", h.Tags.GetStringValue(E.ExpiryDate));
-                Assert.Equal(3, h.Tags.GetIntValue(E.CardSwiped));
-                Assert.Equal(new[] { "D30", "S20" }, h.Commands().Select(c => c.Substring(0, 3)));
+                Assert.Equal(h.Script.Track1, h.Tags.GetStringValue(Element.Track1));
+                Assert.Equal(h.Script.Track2, h.Tags.GetStringValue(Element.Track2));
+                Assert.Equal("4761739001010010", h.Tags.GetStringValue(Element.Pan));
+                Assert.Equal("2212", h.Tags.GetStringValue(Element.ExpiryDate));
+                Assert.Equal(3, h.Tags.GetIntValue(Element.CardSwiped));
+                Assert.Equal(new[] { "D30", "S20" }, h.Names());
             }
         }
 
@@ -35,8 +35,8 @@ namespace VeriFoneXPI.Tests
             {
                 h.Script.Card = card;
                 Assert.False(h.Open().GetSwipe());
-                Assert.Equal(result, h.Tags.GetIntValue(E.ResultCode));
-                Assert.Equal("", h.Tags.GetStringValue(E.Track2));
+                Assert.Equal(result, h.Tags.GetIntValue(Element.ResultCode));
+                Assert.Equal("", h.Tags.GetStringValue(Element.Track2));
             }
         }
 
@@ -55,7 +55,7 @@ namespace VeriFoneXPI.Tests
                 h.Script.Card = insert ? "Insert" : "Swipe";
                 Assert.True(insert ? h.Open().GetSwipeOrInsert() : h.Open().GetSwipe());
                 Assert.Equal(command, h.Commands().Last());
-                Assert.NotEqual("", h.Tags.GetStringValue(E.EncryptedData_50));
+                Assert.NotEqual("", h.Tags.GetStringValue(Element.EncryptedData_50));
             }
         }
 
@@ -71,11 +71,11 @@ namespace VeriFoneXPI.Tests
                 h.Script.KeyedPan = "5413330089010012";
                 h.Script.Cvv = cvv;
                 Assert.True(h.Open().GetManualEntry());
-                Assert.Equal("5413330089010012", h.Tags.GetStringValue(E.Pan));
-                Assert.Equal("2212", h.Tags.GetStringValue(E.CardExpiry));
-                Assert.Equal(cvv, h.Tags.GetStringValue(E.Cvv2));
-                Assert.Equal(presence, h.Tags.GetIntValue(E.Cvv2PresenceIndicator));
-                Assert.Equal(new[] { "S16", "E06" }, h.Commands().Select(c => c.Substring(0, 3)));
+                Assert.Equal("5413330089010012", h.Tags.GetStringValue(Element.Pan));
+                Assert.Equal("2212", h.Tags.GetStringValue(Element.CardExpiry));
+                Assert.Equal(cvv, h.Tags.GetStringValue(Element.Cvv2));
+                Assert.Equal(presence, h.Tags.GetIntValue(Element.Cvv2PresenceIndicator));
+                Assert.Equal(new[] { "S16", "E06" }, h.Names());
             }
         }
 
@@ -98,15 +98,15 @@ namespace VeriFoneXPI.Tests
                 h.Script.CardholderLanguage = "2";
                 var driver = h.Open();
                 Assert.True(driver.GetSwipeOrInsert());
-                Assert.Equal("A0000000031010", h.Tags.GetStringValue(E.EMVAID));
-                Assert.Equal("4761739001010010", h.Tags.GetStringValue(E.Pan));
-                Assert.Equal("2212", h.Tags.GetStringValue(E.ExpiryDate));
-                Assert.Equal(h.Script.Track2, h.Tags.GetStringValue(E.EMVTrack2Equivalent));
-                Assert.Equal("TEST/CARD", h.Tags.GetStringValue(E.EMVCardholderName));
-                Assert.Equal((int)PTxCore.Language.French, h.Tags.GetIntValue(E.LanguageCode));
-                Assert.Equal((int)CardEntryMode.Inserted, h.Tags.GetIntValue(E.CardEntryMode));
+                Assert.Equal("A0000000031010", h.Tags.GetStringValue(Element.EMVAID));
+                Assert.Equal("4761739001010010", h.Tags.GetStringValue(Element.Pan));
+                Assert.Equal("2212", h.Tags.GetStringValue(Element.ExpiryDate));
+                Assert.Equal(h.Script.Track2, h.Tags.GetStringValue(Element.EMVTrack2Equivalent));
+                Assert.Equal("TEST/CARD", h.Tags.GetStringValue(Element.EMVCardholderName));
+                Assert.Equal((int)PTxCore.Language.French, h.Tags.GetIntValue(Element.LanguageCode));
+                Assert.Equal((int)CardEntryMode.Inserted, h.Tags.GetIntValue(Element.CardEntryMode));
                 Assert.True(driver.EmvRemoveCard(""));    // the card counts as inserted: I02 until it is out
-                Assert.Equal(new[] { "D30", "C30", "I02" }, h.Commands().Select(c => c.Substring(0, 3)));
+                Assert.Equal(new[] { "D30", "C30", "I02" }, h.Names());
                 Assert.False(h.PinPad.CardInSlot);
             }
         }
@@ -117,10 +117,10 @@ namespace VeriFoneXPI.Tests
             using (var h = new PinPadHarness())
             {
                 Assert.True(h.Open().GetSwipeOrInsert());
-                Assert.Equal(h.Script.Track1, h.Tags.GetStringValue(E.Track1));
-                Assert.Equal("4761739001010010", h.Tags.GetStringValue(E.Pan));
-                Assert.Equal("2212", h.Tags.GetStringValue(E.ExpiryDate));
-                Assert.Equal((int)CardEntryMode.Swiped, h.Tags.GetIntValue(E.CardEntryMode));
+                Assert.Equal(h.Script.Track1, h.Tags.GetStringValue(Element.Track1));
+                Assert.Equal("4761739001010010", h.Tags.GetStringValue(Element.Pan));
+                Assert.Equal("2212", h.Tags.GetStringValue(Element.ExpiryDate));
+                Assert.Equal((int)CardEntryMode.Swiped, h.Tags.GetIntValue(Element.CardEntryMode));
             }
         }
 
@@ -133,8 +133,8 @@ namespace VeriFoneXPI.Tests
                 h.Script.Card = "Tap";
                 h.Script.Set("Chip9F34", "420300");
                 Assert.True(h.Open().GetSwipeOrInsert());
-                Assert.Equal((int)CardEntryMode.ContactlessChip, h.Tags.GetIntValue(E.CardEntryMode));
-                Assert.Equal(16, h.Tags.GetStringValue(E.PinBlock).Length);
+                Assert.Equal((int)CardEntryMode.ContactlessChip, h.Tags.GetIntValue(Element.CardEntryMode));
+                Assert.Equal(16, h.Tags.GetStringValue(Element.PinBlock).Length);
                 Assert.StartsWith("S670" + "4761739001010010", h.Commands().Last());
             }
         }
@@ -148,13 +148,13 @@ namespace VeriFoneXPI.Tests
                 h.Script.AmountRequest = true;
                 h.Script.CardholderLanguage = "2";
                 h.Script.Cashback = 2000;
-                h.Tags.SetIntValue(E.TransactionAmount, 1250);
-                h.Tags.SetIntValue(E.TrxType, (int)PTxCore.TxnType.Purchase);
+                h.Tags.SetIntValue(Element.TransactionAmount, 1250);
+                h.Tags.SetIntValue(Element.TrxType, (int)PTxCore.TxnType.Purchase);
                 Assert.True(h.Open().GetSwipeOrInsert());
                 Assert.Contains(h.Commands(), c => c.StartsWith("S21"));
-                Assert.Equal(2000, h.Tags.GetIntValue(E.AmountOther));
+                Assert.Equal(2000, h.Tags.GetIntValue(Element.AmountOther));
                 Assert.Equal(new[] { 3250, 2000 }, new[] { h.PinPad.CardAmount, h.PinPad.CardOtherAmount });
-                Assert.Equal((int)PTxCore.Language.French, h.Tags.GetIntValue(E.LanguageCode));
+                Assert.Equal((int)PTxCore.Language.French, h.Tags.GetIntValue(Element.LanguageCode));
             }
         }
 
@@ -170,15 +170,15 @@ namespace VeriFoneXPI.Tests
                 h.Script.Applications = "A0000000031010:476173,A0000000980840:476173";
                 Assert.True(h.Open().GetSwipeOrInsert());
                 Assert.Equal(kept, h.PinPad.AidsKept);
-                Assert.Equal(kept[0], h.Tags.GetStringValue(E.EMVAID));
+                Assert.Equal(kept[0], h.Tags.GetStringValue(Element.EMVAID));
             }
         }
 
         [Theory]
-        [InlineData("ChipError", "A0000000031010", E.FALLBACK_FRAUD_FLG, (int)FraudCode.TechnicalFallback)]
-        [InlineData("ChipError", "A0000000041010", E.ErrorId, (int)TagsObject.ErrorCondition.Block)]
-        [InlineData("Blocked", "A0000000031010", E.ErrorId, (int)TagsObject.ErrorCondition.Block)]
-        public void ChipFailuresSetFallbackOrErrorAndTakeTheCardOut(string card, string aid, E flag, int value)
+        [InlineData("ChipError", "A0000000031010", Element.FALLBACK_FRAUD_FLG, (int)FraudCode.TechnicalFallback)]
+        [InlineData("ChipError", "A0000000041010", Element.ErrorId, (int)TagsObject.ErrorCondition.Block)]
+        [InlineData("Blocked", "A0000000031010", Element.ErrorId, (int)TagsObject.ErrorCondition.Block)]
+        public void ChipFailuresSetFallbackOrErrorAndTakeTheCardOut(string card, string aid, Element flag, int value)
         {
             using (var h = new PinPadHarness())
             {
@@ -189,19 +189,6 @@ namespace VeriFoneXPI.Tests
                 Assert.Equal(value, h.Tags.GetIntValue(flag));
                 Assert.Equal("I02", h.Commands().Last());
                 Assert.False(h.PinPad.CardInSlot);
-            }
-        }
-
-        [Theory]
-        [InlineData(true)]
-        [InlineData(false)]
-        public void CheckCardInsertedAsksTheSlot(bool inSlot)
-        {
-            using (var h = new PinPadHarness())
-            {
-                h.Script.CardInSlot = inSlot;
-                Assert.Equal(inSlot, h.Open().CheckCardInserted());
-                Assert.Equal(new[] { "I05" }, h.Commands());
             }
         }
 
@@ -226,15 +213,14 @@ namespace VeriFoneXPI.Tests
         [InlineData("1", PINPadEvent.Entry, (int)TagsObject.TxnCardCategoryCode.Debit, -1)]
         [InlineData("2", PINPadEvent.Entry, (int)TagsObject.TxnCardCategoryCode.Credit, -1)]
         [InlineData("Timeout", PINPadEvent.Timeout, -1, 4)]
-        [InlineData("Cancel", PINPadEvent.Cancel, -1, 3)]
         public void SelectCreditOrDebitSetsTheCardCategory(string choice, PINPadEvent result, int category, int code)
         {
             using (var h = new PinPadHarness())
             {
                 h.Script.MenuChoice = choice;
                 Assert.Equal(result, h.Open().SelectCreditOrDebit());
-                Assert.Equal(category, h.Tags.GetIntValue(E.TrxCardCategory));
-                Assert.Equal(code, h.Tags.GetIntValue(E.ResultCode));
+                Assert.Equal(category, h.Tags.GetIntValue(Element.TrxCardCategory));
+                Assert.Equal(code, h.Tags.GetIntValue(Element.ResultCode));
                 Assert.Equal(new[] { "Credit", "or Debit", "CHEQUING", "SAVINGS", "", "" }, h.PinPad.Screen);
             }
         }

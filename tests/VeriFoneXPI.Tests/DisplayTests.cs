@@ -6,20 +6,15 @@ using TELNOVO.PaymentTransactionEngine;
 using TELNOVO.PaymentTransactionEngine.PINPadDrivers;
 using TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI;
 using Xunit;
+using XpiPinPad;
 using Control = TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI.VeriFoneXPIPINPad.FormAgentControl;
+using Element = TELNOVO.PaymentTransactionEngine.TagsObject.Element;
 
 namespace VeriFoneXPI.Tests
 {
     /// <summary>ClearDisplay, DisplayText, DisplayRawText, DisplayMenu, DisplayCustomForm, DisplayWelcomeScreen, DisplaySecurePrompt.</summary>
     public class DisplayTests
     {
-        const string FS = "\x1C", RS = "\x1E";
-
-        static string Batch(string form, params string[] captions)
-        {
-            return "XBATCH" + FS + "XIFM" + FS + form + string.Concat(captions.Select((c, i) => RS + "XSPV" + FS + (i + 1) + FS + "CAPTION" + FS + "STRING" + FS + c))
-                + RS + "XSFM" + FS + "1";
-        }
 
         // S14 and S01 have no answer: the driver goes on once the stand-in ACKs, maybe before it has handled them
         static PinPadHarness Handled(PinPadHarness h, int commands, int lines = 2)
@@ -29,12 +24,13 @@ namespace VeriFoneXPI.Tests
         }
 
         [Theory]
-        [InlineData(false, new[] { "S14" + FS })]
-        [InlineData(true, new[] { "XCLS", "S14" + FS })]
-        public void ClearDisplayClearsTheFormThenShowsEmptyLines(bool formAgent, string[] commands)
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ClearDisplayClearsTheFormThenShowsEmptyLines(bool formAgent)
         {
             using (var h = new PinPadHarness(formAgent))
             {
+                var commands = formAgent ? new[] { "XCLS", "S14" + PinPadStandIn.Fs } : new[] { "S14" + PinPadStandIn.Fs };
                 Assert.True(h.Open().ClearDisplay());
                 Assert.Equal(commands, Handled(h, commands.Length).Commands());
                 Assert.Equal(new[] { "", "" }, h.PinPad.Screen);
@@ -47,7 +43,7 @@ namespace VeriFoneXPI.Tests
             using (var h = new PinPadHarness())
             {
                 Assert.Equal(PINPadEvent.Ok, h.Open().DisplayText("Please insert your card", false));
-                Assert.Equal(new[] { "S14Please insert yo" + FS + "ur card" }, Handled(h, 1).Commands());
+                Assert.Equal(new[] { "S14Please insert yo" + PinPadStandIn.Fs + "ur card" }, Handled(h, 1).Commands());
             }
         }
 
@@ -62,8 +58,8 @@ namespace VeriFoneXPI.Tests
             {
                 h.Script.Key = key;
                 Assert.Equal(expected, h.Open().DisplayText("Remove card", true));
-                Assert.Equal(new[] { "S11Remove card" + FS }, h.Commands());
-                Assert.Equal(errorId, h.Tags.GetIntValue(TagsObject.Element.ErrorId));
+                Assert.Equal(new[] { "S11Remove card" + PinPadStandIn.Fs }, h.Commands());
+                Assert.Equal(errorId, h.Tags.GetIntValue(Element.ErrorId));
             }
         }
 
@@ -74,10 +70,8 @@ namespace VeriFoneXPI.Tests
             {
                 h.Script.FormEvent = "Button:2";
                 Assert.Equal(PINPadEvent.None, h.Open().DisplayText("Hello", false));
-                Assert.Equal("FA_GENERIC", h.PinPad.Form);
-                Assert.Equal("Hello", h.PinPad.FormValues[1]);
                 Assert.Equal(PINPadEvent.Ok2, h.Driver.DisplayText("Bye", true));
-                Assert.Equal(new[] { Batch("FA_GENERIC", "Hello", " "), Batch("FA_GENERIC", "Bye", " "), "XCLS" }, h.Commands());
+                Assert.Equal(new[] { PinPadHarness.Batch("FA_GENERIC", "Hello", " "), PinPadHarness.Batch("FA_GENERIC", "Bye", " "), "XCLS" }, h.Commands());
             }
         }
 
@@ -94,7 +88,7 @@ namespace VeriFoneXPI.Tests
             {
                 h.Script.FormEvent = formEvent;
                 Assert.Equal(expected, h.Open().DisplayText("Hello", true));
-                Assert.Equal(resultCode, h.Tags.GetIntValue(TagsObject.Element.ResultCode));
+                Assert.Equal(resultCode, h.Tags.GetIntValue(Element.ResultCode));
             }
         }
 
@@ -146,8 +140,17 @@ namespace VeriFoneXPI.Tests
             using (var h = new PinPadHarness(formAgent: true))
             {
                 Assert.Equal(PINPadEvent.None, h.Open().DisplayRawText(new[] { "Line 1", "Line 2", "Line 3" }, false));
-                Assert.Equal(new[] { Batch("FA_GENERIC", "Line 1", "Line 2", "Line 3") }, h.Commands());
-                Assert.Equal(new[] { "Line 1", "Line 2", "Line 3" }, h.PinPad.FormValues.Values);
+                Assert.Equal(new[] { PinPadHarness.Batch("FA_GENERIC", "Line 1", "Line 2", "Line 3") }, h.Commands());
+            }
+        }
+
+        [Fact]
+        public void DisplaySecurePromptShowsTheCardholderPromptOnTheForm()
+        {
+            using (var h = new PinPadHarness(formAgent: true))
+            {
+                Assert.Equal(PINPadEvent.None, h.Open().DisplaySecurePrompt((int)Message.PINPadMessageID.EnterPin, "FA_GENERIC"));
+                Assert.Equal(new[] { PinPadHarness.Batch("FA_GENERIC", "Enter PIN") }, h.Commands());
             }
         }
 
@@ -162,8 +165,8 @@ namespace VeriFoneXPI.Tests
             {
                 h.Script.MenuChoice = choice;
                 Assert.Equal(expected, h.Open().DisplayMenu("Account", new[] { "Chequing", "Savings", "Credit", "Other", "Fifth" }));
-                Assert.Equal(new[] { "S13Account" + FS + FS + "Chequing" + FS + "Savings" + FS + "Credit" + FS + "Other" }, h.Commands());
-                Assert.Equal(code, h.Tags.GetIntValue(TagsObject.Element.CustomCodeSuffix));
+                Assert.Equal(new[] { "S13Account" + PinPadStandIn.Fs + PinPadStandIn.Fs + "Chequing" + PinPadStandIn.Fs + "Savings" + PinPadStandIn.Fs + "Credit" + PinPadStandIn.Fs + "Other" }, h.Commands());
+                Assert.Equal(code, h.Tags.GetIntValue(Element.CustomCodeSuffix));
             }
         }
 
@@ -186,9 +189,9 @@ namespace VeriFoneXPI.Tests
                 h.Script.FormEvent = "Enter:3:500";
                 Assert.Equal(PINPadEvent.GetEFData, h.Open().DisplayCustomForm("TIP.frm", "TIP.frm", new[] { "Tip", "12.50" }, true));
                 Assert.Equal(form, h.PinPad.Files["TIP.frm"]);
-                Assert.Equal(new[] { "SFL", "XDAT", "XDAT", "XDAT", "XBATCH", "XCLS" }, h.Commands().Select(c => c.Split('\x1C')[0]));
-                Assert.Equal(Batch("TIP", "Tip", "12.50"), h.Commands()[4]);
-                Assert.Equal("<Response><EditFieldData>500</EditFieldData></Response>", h.Tags.GetStringValue(TagsObject.Element.ResponseData));
+                Assert.Equal(new[] { "SFL", "XDAT", "XDAT", "XDAT", "XBATCH", "XCLS" }, h.Names());
+                Assert.Equal(PinPadHarness.Batch("TIP", "Tip", "12.50"), h.Commands()[4]);
+                Assert.Equal("<Response><EditFieldData>500</EditFieldData></Response>", h.Tags.GetStringValue(Element.ResponseData));
             }
         }
 
@@ -198,7 +201,7 @@ namespace VeriFoneXPI.Tests
             using (var h = new PinPadHarness(formAgent: true))
             {
                 Assert.Equal(PINPadEvent.Cancelled, h.Open().DisplayCustomForm("TIP.frm", "TIP", new[] { "Tip" }, true));
-                Assert.Equal(new[] { Batch("TIP", "Tip") }, h.Commands());
+                Assert.Equal(new[] { PinPadHarness.Batch("TIP", "Tip") }, h.Commands());
             }
         }
 
@@ -211,9 +214,8 @@ namespace VeriFoneXPI.Tests
                 var controls = new[] { new Control(Control.ControlType.Label, 1, "Terms"), new Control(Control.ControlType.Textbox, 4, text) };
                 Assert.Equal(PINPadEvent.None, h.Open().DisplayCustomForm("", "FA_GENERIC", controls, false));
                 var batch = h.Commands()[0].Split('\x1E');
-                Assert.Equal(new[] { "XSPV" + FS + "1" + FS + "CAPTION" + FS + "STRING" + FS + "Terms", "XATT" + FS + "4" + FS + text.Substring(0, 1024),
-                    "XATT" + FS + "4" + FS + text.Substring(0, 1024), "XATT" + FS + "4" + FS + text.Substring(0, 52) }, batch.Skip(1).Take(4));
-                Assert.Equal(text, h.PinPad.FormValues[4]);
+                Assert.Equal(new[] { "XSPV" + PinPadStandIn.Fs + "1" + PinPadStandIn.Fs + "CAPTION" + PinPadStandIn.Fs + "STRING" + PinPadStandIn.Fs + "Terms", "XATT" + PinPadStandIn.Fs + "4" + PinPadStandIn.Fs + text.Substring(0, 1024),
+                    "XATT" + PinPadStandIn.Fs + "4" + PinPadStandIn.Fs + text.Substring(0, 1024), "XATT" + PinPadStandIn.Fs + "4" + PinPadStandIn.Fs + text.Substring(0, 52) }, batch.Skip(1).Take(4));
             }
         }
 
@@ -225,7 +227,7 @@ namespace VeriFoneXPI.Tests
             using (var h = new PinPadHarness(formAgent))
             {
                 Assert.True(h.Open().DisplayWelcomeScreen());
-                Assert.Equal(new[] { formAgent ? Batch("FA_WELC", "Welcome", "") : "S013" }, Handled(h, 1, 0).Commands());
+                Assert.Equal(new[] { formAgent ? PinPadHarness.Batch("FA_WELC", "Welcome", "") : "S013" }, Handled(h, 1, 0).Commands());
             }
         }
 

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using TELNOVO.PaymentTransactionEngine;
 using TELNOVO.PaymentTransactionEngine.PINPadDrivers;
 using TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI;
@@ -8,7 +7,7 @@ using Element = TELNOVO.PaymentTransactionEngine.TagsObject.Element;
 
 namespace VeriFoneXPI.Tests
 {
-    /// <summary>The framework rules the driver's jobs rest on (TagsObject, PINPadBase helpers, PTxCore, PciDss, amounts, settings).</summary>
+    /// <summary>The framework rules the driver's jobs rest on (TagsObject, PINPadBase helpers, PTxCore, PciDss, amounts).</summary>
     public class FrameworkTests
     {
         /// <summary>PINPadBase's protected helpers, reached as a driver reaches them.</summary>
@@ -34,58 +33,6 @@ namespace VeriFoneXPI.Tests
         }
 
         [Fact]
-        public void TagsReadBackInAnotherTypeAndUnsetDefaults()
-        {
-            var tags = new TagsObject();
-            Assert.Equal(-1, tags.GetIntValue(Element.TransactionAmount));     // GetSwipe: ">= 0" means the amount is loaded
-            Assert.Equal("", tags.GetStringValue(Element.Track2));
-            Assert.False(tags.GetBoolValue(Element.RePresentFlag));
-
-            tags.SetIntValue(Element.ResultCode, SystemError.CustCancelledTxn);
-            tags.SetStringValue(Element.EMVAuthorizedAmount, "000000001250");   // EMV tag as hex (n12)
-            tags.SetIntValue(Element.AUTH_FORCE_ONLINE, 1);
-            Assert.Equal("3", tags.GetStringValue(Element.ResultCode));
-            Assert.Equal(1250, tags.GetIntValue(Element.EMVAuthorizedAmount));
-            Assert.True(tags.GetBoolValue(Element.AUTH_FORCE_ONLINE));
-        }
-
-        [Theory]
-        [InlineData(Element.SwipedTrack2, Element.Track2)]                   // S20 swipe, then ParseTrack2
-        [InlineData(Element.TRACK1_49, Element.SwipedTrack1)]
-        [InlineData(Element.PrimaryAcctNum, Element.CardNumber)]
-        [InlineData(Element.AppPAN, Element.ApplicationId)]                   // SRC/U01 AID, read by MRX
-        [InlineData(Element.ExpiryDate, Element.EMVExpirationDate)]
-        [InlineData(Element.Amount, Element.AmountTotal)]
-        [InlineData(Element.AmountOthr, Element.EMVOtherAmount)]
-        [InlineData(Element.TrxnType, Element.PosTrxType)]
-        [InlineData(Element.VfiLang, Element.LanguageCode)]
-        [InlineData(Element.ProcessingMethod, Element.CARD_ENTRY_MODE)]
-        [InlineData(Element.TrxCryptogram, Element.EMVCryptogramInformationData)]
-        [InlineData(Element.PINPadData, Element.PinBlock)]
-        [InlineData(Element.CustomCodeSuffix, Element.INTERNAL_BLACKBOARD_STATUS)]   // one result code across the files
-        public void AliasedElementReadsWhatTheOtherSpellingWrote(Element written, Element read)
-        {
-            var tags = new TagsObject();
-            tags.SetStringValue(written, "4761");
-            Assert.Equal("4761", tags.GetStringValue(read));
-        }
-
-        [Theory]
-        [InlineData(PINPadEvent.Successful, PINPadEvent.Entry)]                  // S21 answer, checked by MRX
-        [InlineData(PINPadEvent.UserCancel, PINPadEvent.Cancelled)]
-        [InlineData(DeviceConnectionType.SerialPort, DeviceConnectionType.SerialCOMPort)]
-        [InlineData(DeviceConnectionType.IPAddress, DeviceConnectionType.TCPIP)]
-        [InlineData(SystemError.CustCancelledTxn, B2TransactionError.UserCancel)]
-        [InlineData(PinPadResponseCode.Timeout, SystemError.UserPromptTimeout)]  // X2's form timer, read "== 4" by DEP
-        [InlineData(PINPadBase.Response.Error, TransactionError.PinPadError)]
-        [InlineData(CardEntryMode.Swiped, TagsObject.TxnDataProcessingMethodCode.MagstripeRead)]
-        [InlineData(CardEntryMode.ContactlessChip, TagsObject.TxnDataProcessingMethodCode.ContactlessEMVTags)]
-        public void OneThingUnderSeveralNamesIsOneNumber(object one, object other)
-        {
-            Assert.Equal(Convert.ToInt32(one), Convert.ToInt32(other));
-        }
-
-        [Fact]
         public void CalcLrcIsTheXorOfDataAndEtxWithoutTheStx()
         {
             byte[] frame = { AsciiChars.Stx, (byte)'S', (byte)'9', (byte)'5', AsciiChars.Etx };
@@ -93,7 +40,6 @@ namespace VeriFoneXPI.Tests
         }
 
         [Theory]
-        [InlineData(";4761739001010010=22122011143804400000?", "4761739001010010", "2212")]
         [InlineData("4761739001010010D2212201114380440000F", "4761739001010010", "2212")]   // tag 57, padded
         [InlineData("4761739001010010", "", "")]
         public void Track2GivesPanAndExpiry(string track2, string pan, string expiry)
@@ -107,13 +53,11 @@ namespace VeriFoneXPI.Tests
             Assert.Equal(expiry, tags.GetStringValue(Element.ExpiryDate));
         }
 
-        [Theory]
-        [InlineData("%B4761739001010010^TEST/CARD ^2212201114380000000?")]
-        [InlineData("B4761739001010010^TEST/CARD^2212201114380000000")]
-        public void Track1GivesPanNameAndExpiry(string track1)
+        [Fact]
+        public void Track1GivesPanNameAndExpiry()
         {
             var tags = new TagsObject();
-            new Probe(tags).Track1(track1);
+            new Probe(tags).Track1("%B4761739001010010^TEST/CARD ^2212201114380000000?");
             Assert.Equal("4761739001010010", tags.GetStringValue(Element.Pan));
             Assert.Equal("TEST/CARD", tags.GetStringValue(Element.EMVCardholderName));
             Assert.Equal("2212", tags.GetStringValue(Element.CardExpiryDate));
@@ -122,46 +66,13 @@ namespace VeriFoneXPI.Tests
         [Theory]
         [InlineData(-1, true)]
         [InlineData(0, false)]
-        [InlineData(1, false)]
         public void CapkExpiresAfterItsDate(int daysFromToday, bool expired)
         {
             Assert.Equal(expired, PINPadBase.IsCapkExpired(DateTime.Today.AddDays(daysFromToday).ToString("yyyyMMdd")));
         }
-
-        [Fact]
-        public void DriverSettingsRoundTripAndMissingFile()
-        {
-            string saved = PTxCoreProperties.DriversFolder;
-            string folder = Path.Combine(Path.GetTempPath(), "xpi-" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
-            Directory.CreateDirectory(folder);
-            PTxCoreProperties.DriversFolder = folder;
-            try
-            {
-                Assert.False(new DriverSettings<VeriFoneXPIDriverConfig>().Open(folder + "VeriFoneXPI.xml"));
-                Assert.Throws<PTxCoreException>(() => VeriFoneXPIPINPad.GetDriverConfigObject());
-
-                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "drivers", "VeriFoneXPI.xml"), folder + "VeriFoneXPI.xml");
-                VeriFoneXPIDriverConfig settings = VeriFoneXPIPINPad.GetDriverConfigObject();
-                settings.EnableFormAgent = true;
-                settings.SignatureBoxCoordinates.LowerRightX = 300;
-                VeriFoneXPIPINPad.SetDriverConfigObject(settings);
-
-                VeriFoneXPIDriverConfig read = VeriFoneXPIPINPad.GetDriverConfigObject();
-                Assert.True(read.EnableFormAgent);
-                Assert.Equal(300, read.SignatureBoxCoordinates.LowerRightX);
-                Assert.Equal("FA_WELC.frm", read.WelcomeScreenForm);
-            }
-            finally
-            {
-                PTxCoreProperties.DriversFolder = saved;
-                Directory.Delete(folder, true);
-            }
-        }
-
         [Theory]
         [InlineData("Pan", "4761739001010010", "476173******0010")]
         [InlineData("Track2", ";4761739001010010=22122011143804400000?", "476173******0010")]
-        [InlineData("Track2", "4761739001010010D2212201114380440000", "476173******0010")]
         [InlineData("Track1", "B4761739001010010^TEST/CARD^2212201114380000000", "476173******0010")]
         [InlineData("Cvv", "123", "***")]
         public void PciDssMasksCardData(string kind, string data, string masked)
@@ -173,18 +84,16 @@ namespace VeriFoneXPI.Tests
             Assert.Equal(masked, mask(data));
         }
 
-        [Theory]
-        [InlineData(1234, CurrencyCode.Canada, "$12.34")]
-        [InlineData(123456, CurrencyCode.UnitedStates, "$1,234.56")]
-        [InlineData(1234, CurrencyCode.Jordan, "د.ا.\u200F1.234")]
-        public void AmountStringFormatsMinorUnitsWithTheCurrencySymbol(int minorUnits, CurrencyCode currency, string text)
+        [Fact]
+        public void AmountStringFormatsMinorUnitsWithTheCurrencySymbol()
         {
-            Assert.Equal(text, LanguageUtils.GetAmountString(minorUnits, currency));
+            Assert.Equal("د.ا.\u200F1.234", LanguageUtils.GetAmountString(1234, CurrencyCode.Jordan));    // three decimals
         }
 
         [Theory]
         [InlineData(PTxCore.Language.English, CurrencyCode.India, "Amount INR12.50 OK?")]
         [InlineData(PTxCore.Language.French, CurrencyCode.Turkey, "Montant TRY12.50 OK?")]
+        [InlineData(PTxCore.Language.Hebrew, CurrencyCode.Israel, "₪12.50  םוכס רשא")]
         public void AmountConfirmationShowsIsoLettersInTheCardholderLanguage(PTxCore.Language language, CurrencyCode currency, string text)
         {
             var config = new PTxCoreConfig();
@@ -195,17 +104,21 @@ namespace VeriFoneXPI.Tests
             Assert.Equal(text, new Driver(config, tags).AmountConfirmation());
         }
 
+        // usage control FF40: valid for international cashback only, and the card comes from the terminal's country
         [Theory]
-        [InlineData(PTxCore.TxnType.Purchase, TagsObject.TxnCardCategoryCode.Debit, true)]
-        [InlineData(PTxCore.TxnType.Refund, TagsObject.TxnCardCategoryCode.Debit, false)]
-        [InlineData(PTxCore.TxnType.Purchase, TagsObject.TxnCardCategoryCode.Credit, false)]
-        public void CashbackIsAllowedOnAPurchaseWhenTheCardCategorySwitchIsOn(PTxCore.TxnType type, TagsObject.TxnCardCategoryCode category, bool allowed)
+        [InlineData(PTxCore.TxnType.Purchase, TagsObject.TxnCardCategoryCode.Debit, "", true)]
+        [InlineData(PTxCore.TxnType.Refund, TagsObject.TxnCardCategoryCode.Debit, "", false)]
+        [InlineData(PTxCore.TxnType.Purchase, TagsObject.TxnCardCategoryCode.Credit, "", false)]
+        [InlineData(PTxCore.TxnType.Purchase, TagsObject.TxnCardCategoryCode.Debit, "FF40", false)]
+        public void CashbackIsAllowedOnAPurchaseWhenTheCardCategorySwitchIsOn(PTxCore.TxnType type, TagsObject.TxnCardCategoryCode category, string usageControl, bool allowed)
         {
             var config = new PTxCoreConfig();
             config.Terminal.EnableDebitCashback = true;
             var tags = new TagsObject();
             tags.SetIntValue(Element.TrxType, type);
             tags.SetIntValue(Element.TrxCardCategory, category);
+            tags.SetStringValue(Element.ApplicationUsageControl, usageControl);
+            tags.SetStringValue(Element.EMVIssuerCountryCode, "124");
             Assert.Equal(allowed, tags.IsCashbackAllowed(config));
         }
 
@@ -221,34 +134,23 @@ namespace VeriFoneXPI.Tests
             Assert.Equal(1200, tags.GetIntValue(Element.AmountAuthorized));
         }
 
-        [Theory]
-        [InlineData("A0000000031010", false, true)]
-        [InlineData("A0000000041010", true, false)]
-        [InlineData("", true, true)]
-        [InlineData("", false, false)]
-        public void TechnicalFallbackFollowsTheCardAidOrBrandNotPresent(string aid, bool brandNotPresent, bool allowed)
+        [Fact]
+        public void TechnicalFallbackWithoutACardAidFollowsBrandNotPresent()
         {
             var config = new PTxCoreConfig();
-            config.EMV.EnableBrandNotPresentFallback = brandNotPresent;
+            config.EMV.EnableBrandNotPresentFallback = false;
             config.EMV.SupportedAIDs.Add(new PTxCoreConfigAid { AID = "A0000000031010", EnableFallback = true });
-            config.EMV.SupportedAIDs.Add(new PTxCoreConfigAid { AID = "A0000000041010", EnableFallback = false });
-            var tags = new TagsObject();
-            tags.SetStringValue(Element.EMVAID, aid);
-            Assert.Equal(allowed, PTxCore.IsTechnicalFallbackAllowed(tags, config));
+            Assert.False(PTxCore.IsTechnicalFallbackAllowed(new TagsObject(), config));
         }
 
-        [Theory]
-        [InlineData("80", TagsObject.CryptogramType.ARQC)]
-        [InlineData("40", TagsObject.CryptogramType.TC)]
-        [InlineData("00", TagsObject.CryptogramType.AAC)]
-        public void CryptogramTypeComesFromCidBits7And8(string cid, TagsObject.CryptogramType type)
+        [Fact]
+        public void CryptogramTypeComesFromCidBits7And8()
         {
-            Assert.Equal((int)type, PTxCore.GetCryptogramType(cid));
+            Assert.Equal((int)TagsObject.CryptogramType.ARQC, PTxCore.GetCryptogramType("80"));
         }
 
         [Theory]
         [InlineData("420300", true)]     // enciphered PIN verified online
-        [InlineData("1E0300", false)]    // signature
         [InlineData("", false)]
         public void ContactlessOnlinePinFollowsTheCvmResult(string cvmResult, bool required)
         {

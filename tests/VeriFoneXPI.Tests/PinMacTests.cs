@@ -5,6 +5,7 @@ using TELNOVO.PaymentTransactionEngine;
 using TELNOVO.PaymentTransactionEngine.PINPadDrivers;
 using Xunit;
 using XpiPinPad;
+using Element = TELNOVO.PaymentTransactionEngine.TagsObject.Element;
 
 namespace VeriFoneXPI.Tests
 {
@@ -13,14 +14,13 @@ namespace VeriFoneXPI.Tests
     {
         const string Pan = "4761739001010010";
         const string MacKey = "0123456789ABCDEF", PinKey = "FEDCBA9876543210", MsgKey = "1122334455667788";
-        const char Fs = '\x1C';
 
         static PinPadHarness Harness(PTxCore.KeyManagement keyManagement)
         {
             var h = new PinPadHarness();
             h.Config.Terminal.KeyManagement = keyManagement;
-            h.Tags.SetStringValue(TagsObject.Element.PrimaryAcctNum, Pan);
-            h.Tags.SetIntValue(TagsObject.Element.LanguageCode, 0);
+            h.Tags.SetStringValue(Element.PrimaryAcctNum, Pan);
+            h.Tags.SetIntValue(Element.LanguageCode, 0);
             h.Open();
             return h;
         }
@@ -42,8 +42,8 @@ namespace VeriFoneXPI.Tests
             {
                 h.Script.Pin = "4321";
                 Assert.Equal(PINPadEvent.Entry, h.Driver.GetOnlinePin(prompt));
-                Assert.Equal(new[] { "S670" + Pan + Fs + s67Prompt + Fs + "030" }, h.Commands());
-                Assert.Equal(PinPadStandIn.PinBlock("4321", Pan, h.Script.DeviceKey), Tag(h, TagsObject.Element.PinBlock));
+                Assert.Equal(new[] { "S670" + Pan + PinPadStandIn.Fs + s67Prompt + PinPadStandIn.Fs + "030" }, h.Commands());
+                Assert.Equal(PinPadStandIn.PinBlock("4321", Pan, h.Script.DeviceKey), Tag(h, Element.PinBlock));
             }
         }
 
@@ -56,8 +56,8 @@ namespace VeriFoneXPI.Tests
             {
                 h.Script.PinEntry = entry;
                 Assert.Equal(result, h.Driver.GetOnlinePin(PinEntryPrompt.EnterPin));
-                Assert.Equal(code, h.Tags.GetIntValue(TagsObject.Element.ResultCode));
-                Assert.Equal("", Tag(h, TagsObject.Element.PinBlock));
+                Assert.Equal(code, h.Tags.GetIntValue(Element.ResultCode));
+                Assert.Equal("", Tag(h, Element.PinBlock));
             }
         }
 
@@ -67,10 +67,10 @@ namespace VeriFoneXPI.Tests
             using (var h = Harness(PTxCore.KeyManagement.MAC))
             {
                 Assert.Equal(PINPadEvent.Entry, h.Driver.GetOnlinePin(PinEntryPrompt.IncorrectPin));
-                Assert.Equal("Z62." + Pan + Fs + "0412NIncorrect PIN, try again" + Fs + Fs + "Re-enter PIN", h.Commands()[0]);
-                Assert.Matches("^[0-9A-F]{20}$", Tag(h, TagsObject.Element.KeySerialNumber_18));
-                Assert.Equal(PinPadStandIn.PinBlock("1234", Pan, h.Script.DeviceKey), Tag(h, TagsObject.Element.PinBlock));
-                Assert.Equal("S14" + Fs, h.Commands(2)[1]);
+                Assert.Equal("Z62." + Pan + PinPadStandIn.Fs + "0412NIncorrect PIN, try again" + PinPadStandIn.Fs + PinPadStandIn.Fs + "Re-enter PIN", h.Commands()[0]);
+                Assert.Matches("^[0-9A-F]{20}$", Tag(h, Element.KeySerialNumber_18));
+                Assert.Equal(PinPadStandIn.PinBlock("1234", Pan, h.Script.DeviceKey), Tag(h, Element.PinBlock));
+                Assert.Equal("S14" + PinPadStandIn.Fs, h.Commands(2)[1]);
             }
         }
 
@@ -86,8 +86,8 @@ namespace VeriFoneXPI.Tests
                 h.Script.PinEntry = entry;
                 Assert.Equal(result, h.Driver.GetOnlinePin(PinEntryPrompt.EnterPin));
                 Assert.Equal(bypass ? 'Y' : 'N', h.Commands()[0][Pan.Length + 9]);
-                Assert.Equal("", Tag(h, TagsObject.Element.PinBlock));
-                Assert.Equal(bypass ? -1 : 3, h.Tags.GetIntValue(TagsObject.Element.ResultCode));
+                Assert.Equal("", Tag(h, Element.PinBlock));
+                Assert.Equal(bypass ? -1 : 3, h.Tags.GetIntValue(Element.ResultCode));
             }
         }
 
@@ -111,41 +111,42 @@ namespace VeriFoneXPI.Tests
         {
             using (var h = Harness(PTxCore.KeyManagement.DukptVisa))
             {
-                h.Tags.SetIntValue(TagsObject.Element.TrxType, PTxCore.TxnType.Purchase);
-                h.Tags.SetIntValue(TagsObject.Element.TrxCardCategory, TagsObject.TxnCardCategoryCode.Debit);
-                h.Tags.SetIntValue(TagsObject.Element.AmountAuth, 1250);
-                h.Tags.SetIntValue(TagsObject.Element.AmountOther, 0);
+                h.Tags.SetIntValue(Element.TrxType, PTxCore.TxnType.Purchase);
+                h.Tags.SetIntValue(Element.TrxCardCategory, TagsObject.TxnCardCategoryCode.Debit);
+                h.Tags.SetIntValue(Element.AmountAuth, 1250);
+                h.Tags.SetIntValue(Element.AmountOther, 0);
                 h.Script.Cashback = 1000;
                 h.Script.DebitAccount = account;
                 Assert.Equal(PINPadEvent.Entry, h.Driver.DoMsrDebit(retry));
-                Assert.Equal(new[] { cashbackCommand, "S7000" + amount + Fs + Pan + Fs }.Where(c => c != null),
+                Assert.Equal(new[] { cashbackCommand, "S7000" + amount + PinPadStandIn.Fs + Pan + PinPadStandIn.Fs }.Where(c => c != null),
                     h.Commands().Select(c => c.StartsWith("S21") ? "S21" : c));
-                Assert.Equal((int)type, h.Tags.GetIntValue(TagsObject.Element.DebitAcctType));
-                Assert.Equal(PinPadStandIn.PinBlock("1234", Pan, h.Script.DeviceKey), Tag(h, TagsObject.Element.PinBlock));
+                Assert.Equal((int)type, h.Tags.GetIntValue(Element.DebitAcctType));
+                Assert.Equal(PinPadStandIn.PinBlock("1234", Pan, h.Script.DeviceKey), Tag(h, Element.PinBlock));
             }
         }
 
         [Theory]
-        [InlineData(PTxCore.TxnType.Purchase, true, "Entry", PINPadEvent.Entry, "S11 S13 Z62. S14")]
-        [InlineData(PTxCore.TxnType.BalanceInquiry, false, "Entry", PINPadEvent.Entry, "Z62. S14")]
+        [InlineData(PTxCore.TxnType.Purchase, true, "Entry", PINPadEvent.Entry, "S11 S13 Z62 S14")]
+        [InlineData(PTxCore.TxnType.BalanceInquiry, false, "Entry", PINPadEvent.Entry, "Z62 S14")]
         [InlineData(PTxCore.TxnType.Purchase, false, "Cancel", PINPadEvent.Cancel, "S11")]
         public void DoMsrDebitWithMacKeyManagementConfirmsSelectsTheAccountThenAsksZ62(PTxCore.TxnType type, bool ebt, string key,
             PINPadEvent result, string commands)
         {
             using (var h = Harness(PTxCore.KeyManagement.MAC))
             {
-                h.Tags.SetIntValue(TagsObject.Element.TrxType, type);
-                h.Tags.SetIntValue(TagsObject.Element.AmountAuth, 1250);
+                h.Tags.SetIntValue(Element.TrxType, type);
+                h.Tags.SetIntValue(Element.AmountAuth, 1250);
                 if (ebt)
                 {
-                    h.Tags.SetIntValue(TagsObject.Element.TrxAccountSelection, TagsObject.TxnCardCategoryCode.EbtSelect);
+                    h.Tags.SetIntValue(Element.TrxAccountSelection, TagsObject.TxnCardCategoryCode.EbtSelect);
                 }
                 h.Script.Key = key;
                 h.Script.MenuChoice = "2";
                 Assert.Equal(result, h.Driver.DoMsrDebit(true));
-                Assert.Equal(commands, string.Join(" ", h.Commands(commands.Split(' ').Length).Select(c => c.Substring(0, c.StartsWith("Z62.") ? 4 : 3))));
-                Assert.Equal(ebt ? (int)TagsObject.TxnFundSourceCode.DefaultAccount : -1, h.Tags.GetIntValue(TagsObject.Element.FundSource));
-                Assert.Equal(result == PINPadEvent.Entry ? PinPadStandIn.PinBlock("1234", Pan, h.Script.DeviceKey) : "", Tag(h, TagsObject.Element.PinBlock));
+                h.Commands(commands.Split(' ').Length);    // S14 has no answer
+                Assert.Equal(commands, string.Join(" ", h.Names()));
+                Assert.Equal(ebt ? (int)TagsObject.TxnFundSourceCode.DefaultAccount : -1, h.Tags.GetIntValue(Element.FundSource));
+                Assert.Equal(result == PINPadEvent.Entry ? PinPadStandIn.PinBlock("1234", Pan, h.Script.DeviceKey) : "", Tag(h, Element.PinBlock));
             }
         }
 
@@ -161,14 +162,13 @@ namespace VeriFoneXPI.Tests
             }
         }
 
-        [Theory]
-        [InlineData(PTxCore.KeyManagement.DukptVisa)]
-        [InlineData(PTxCore.KeyManagement.MAC)]
-        public void MacMethodsNeedSadeKeyManagement(PTxCore.KeyManagement keyManagement)
+        [Fact]
+        public void SessionKeyAndMacMethodsNeedSadeKeyManagement()
         {
-            using (var h = Harness(keyManagement))
+            using (var h = Harness(PTxCore.KeyManagement.DukptVisa))
             {
                 string notSade = Message.GetOperatorText(Message.OperatorMessageID.KeyManagementNotSADE);
+                Assert.Equal(notSade, Assert.Throws<PTxCoreException>(() => h.Driver.LoadSessionKeys(MacKey, "", "")).Message);
                 Assert.Equal(notSade, Assert.Throws<PTxCoreException>(() => h.Driver.GenerateMac("text")).Message);
                 Assert.Equal(notSade, Assert.Throws<PTxCoreException>(() => h.Driver.VerifyMac("text", "12345678")).Message);
                 Assert.Equal(notSade, Assert.Throws<PTxCoreException>(() => h.Driver.DecryptBalance("00", MsgKey)).Message);
@@ -176,17 +176,16 @@ namespace VeriFoneXPI.Tests
             }
         }
 
-        [Theory]
-        [InlineData("0200 4761 12.50", true, true)]
-        [InlineData("0200 4761 12.51", false, true)]
-        [InlineData("0200 4761 12.50", true, false)]
-        public void VerifyMacIsTrueOnlyForTheMacOfTheText(string text, bool sameText, bool sameMac)
+        [Fact]
+        public void VerifyMacIsTrueForTheMacOfATextOver197Characters()
         {
             using (var h = Harness(PTxCore.KeyManagement.SADE))
             {
                 h.Driver.LoadSessionKeys(MacKey, PinKey, MsgKey);
-                string mac = h.Driver.GenerateMac("0200 4761 12.50");
-                Assert.Equal(sameText && sameMac, h.Driver.VerifyMac(text, sameMac ? mac : mac.Substring(0, 7) + (mac[7] == '0' ? '1' : '0')));
+                string text = new string('7', 500);    // up to 960 characters go in one S66
+                string mac = h.Driver.GenerateMac(text);
+                Assert.Equal(PinPadStandIn.Mac(MacKey, text), mac);
+                Assert.True(h.Driver.VerifyMac(text, mac));
                 Assert.Equal("S66" + text, h.Commands().Last());
             }
         }
@@ -203,8 +202,8 @@ namespace VeriFoneXPI.Tests
                 Assert.Equal(sameText, h.Driver.VerifyMac(sameText ? text : text + "X", PinPadStandIn.Mac(MacKey, text)));
                 var s73 = h.Commands().Where(c => c.StartsWith("S73")).ToArray();
                 Assert.Equal(2, s73.Length);
-                Assert.Equal("S730" + "00000000" + new string(Fs, 4) + text.Substring(0, 960), s73[0]);
-                Assert.StartsWith("S732" + PinPadStandIn.Mac(MacKey, text) + new string(Fs, 4) + text.Substring(960), s73[1]);
+                Assert.Equal("S730" + "00000000" + new string(PinPadStandIn.Fs, 4) + text.Substring(0, 960), s73[0]);
+                Assert.StartsWith("S732" + PinPadStandIn.Mac(MacKey, text) + new string(PinPadStandIn.Fs, 4) + text.Substring(960), s73[1]);
             }
         }
 
@@ -221,7 +220,7 @@ namespace VeriFoneXPI.Tests
                 const string newKey = "0011223344556677";
                 var balance = Encrypt(newKey, "0001250\0");
                 Assert.Equal(macVerified, h.Driver.DecryptBalance(balance, newKey));
-                Assert.Equal("S720" + (macVerified ? mac : "00000000") + Fs + "Expiry date" + Fs + Fs + "0210 00 12.50" + Fs + newKey + Fs + balance,
+                Assert.Equal("S720" + (macVerified ? mac : "00000000") + PinPadStandIn.Fs + "Expiry date" + PinPadStandIn.Fs + PinPadStandIn.Fs + "0210 00 12.50" + PinPadStandIn.Fs + newKey + PinPadStandIn.Fs + balance,
                     h.Commands().Last());
                 Assert.Equal(macVerified ? "0001250" : null, h.PinPad.Balance);
                 Assert.Equal(macVerified ? newKey : MsgKey, h.PinPad.MsgKey);

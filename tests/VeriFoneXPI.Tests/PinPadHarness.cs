@@ -78,6 +78,15 @@ namespace VeriFoneXPI.Tests
             return Commands().Select(c => Regex.Match(c, @"^(X[A-Z]+|SFL|\D\d\d)").Value).ToArray();
         }
 
+        /// <summary>The XBATCH that shows a FormAgent form with its caption controls 1, 2, … set.</summary>
+        public static string Batch(string form, params string[] captions)
+        {
+            string fs = PinPadStandIn.Fs.ToString();
+            return "XBATCH" + fs + "XIFM" + fs + form
+                + string.Concat(captions.Select((caption, index) => "\x1EXSPV" + fs + (index + 1) + fs + "CAPTION" + fs + "STRING" + fs + caption))
+                + "\x1EXSFM" + fs + "1";
+        }
+
         public void Dispose()
         {
             PinPad.Stop();

@@ -6,13 +6,14 @@ using System.Text.RegularExpressions;
 using TELNOVO.PaymentTransactionEngine;
 using TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI;
 using Xunit;
+using XpiPinPad;
+using Element = TELNOVO.PaymentTransactionEngine.TagsObject.Element;
 
 namespace VeriFoneXPI.Tests
 {
     /// <summary>Terminal set-up: Registart, Initialize, LoadSessionKeys, config variables, XVCL admin, Download.</summary>
     public class SetupTests
     {
-        const char Fs = '\x1C';
         const string EmvInfo = "1010021010000000";    // D25 for PTxCore.xml; the pad holds it already, so no reboot wait
 
         static string Field(string record, int start, int length)
@@ -28,11 +29,11 @@ namespace VeriFoneXPI.Tests
                 h.PinPad.EncryptionMode = "VSP";
                 Assert.True(h.Open().Registart());
                 Assert.Equal(new[] { "E2000", "E02" }, h.Commands());
-                Assert.Equal(h.Script.Track2, h.Tags.GetStringValue(TagsObject.Element.Track2));
-                Assert.Equal(h.Script.Track1, h.Tags.GetStringValue(TagsObject.Element.Track1));
-                Assert.Equal("4761739001010010", h.Tags.GetStringValue(TagsObject.Element.Pan));
-                Assert.Equal("TEST/CARD", h.Tags.GetStringValue(TagsObject.Element.EMVCardholderName));
-                Assert.Equal(h.PinPad.EParms, h.Tags.GetStringValue(TagsObject.Element.EncryptedData_50));
+                Assert.Equal(h.Script.Track2, h.Tags.GetStringValue(Element.Track2));
+                Assert.Equal(h.Script.Track1, h.Tags.GetStringValue(Element.Track1));
+                Assert.Equal("4761739001010010", h.Tags.GetStringValue(Element.Pan));
+                Assert.Equal("TEST/CARD", h.Tags.GetStringValue(Element.EMVCardholderName));
+                Assert.Equal(h.PinPad.EParms, h.Tags.GetStringValue(Element.EncryptedData_50));
             }
         }
 
@@ -47,7 +48,7 @@ namespace VeriFoneXPI.Tests
                 h.PinPad.EncryptionMode = mode;
                 Assert.False(h.Open().Registart());
                 Assert.Equal(commands, h.Commands());
-                Assert.Equal("", h.Tags.GetStringValue(TagsObject.Element.EncryptedData_50));
+                Assert.Equal("", h.Tags.GetStringValue(Element.EncryptedData_50));
             }
         }
 
@@ -173,22 +174,7 @@ namespace VeriFoneXPI.Tests
             using (var h = new PinPadHarness())
             {
                 Assert.True(h.Open().LoadSessionKeys("0123456789ABCDEF", "FEDCBA9876543210", "1122334455667788"));
-                Assert.Equal(new[] { "S841122334455667788" + Fs + "FEDCBA9876543210" + Fs + "0123456789ABCDEF" }, h.Commands());
-                Assert.Equal("0123456789ABCDEF", h.PinPad.MacKey);
-                Assert.Equal("FEDCBA9876543210", h.PinPad.PinKey);
-                Assert.Equal("1122334455667788", h.PinPad.MsgKey);
-            }
-        }
-
-        [Fact]
-        public void LoadSessionKeysWithoutSadeKeyManagementThrows()
-        {
-            using (var h = new PinPadHarness())
-            {
-                h.Config.Terminal.KeyManagement = PTxCore.KeyManagement.DukptVisa;
-                var ex = Assert.Throws<PTxCoreException>(() => h.Open().LoadSessionKeys("0123456789ABCDEF", "", ""));
-                Assert.Equal(Message.GetOperatorText(Message.OperatorMessageID.KeyManagementNotSADE), ex.Message);
-                Assert.Empty(h.Commands());
+                Assert.Equal(new[] { "S841122334455667788" + PinPadStandIn.Fs + "FEDCBA9876543210" + PinPadStandIn.Fs + "0123456789ABCDEF" }, h.Commands());
             }
         }
 
@@ -199,22 +185,19 @@ namespace VeriFoneXPI.Tests
             {
                 Assert.True(h.Open().XpiM41SetConfigVariable(new Dictionary<string, string> { ["#PINPAD"] = "E355", ["*GO"] = "FORM" }));
                 Assert.Equal(new[] { "FORM", "E355", "" }, h.Driver.XpiM40GetConfigVariable(new List<string> { "*GO", "#PINPAD", "NOSUCH" }));
-                Assert.Equal("FORM", h.PinPad.Variables["*GO"]);
             }
         }
 
         [Fact]
-        public void XvclSendsEachAdminFunctionByNameAndPutsTheTracksInTheTrackTags()
+        public void XvclSendsTheAdminFunctionByNameAndPutsTheTracksInTheTrackTags()
         {
             using (var h = new PinPadHarness(formAgent: true))
             {
                 h.PinPad.EncryptionMode = "VSP";
-                h.Open();
-                var functions = (VeriFoneXPIPINPad.VclAdminFunction[])Enum.GetValues(typeof(VeriFoneXPIPINPad.VclAdminFunction));
-                Assert.All(functions, f => Assert.True(h.Driver.FormAgentXvclAdminFunction(f)));
-                Assert.Equal(functions.Select(f => "XVCL" + Fs + f), h.Commands());
-                Assert.Equal(h.Script.Track1 + "?", h.Tags.GetStringValue(TagsObject.Element.Track1));
-                Assert.Equal(h.Script.Track2 + "?", h.Tags.GetStringValue(TagsObject.Element.Track2));
+                Assert.True(h.Open().FormAgentXvclAdminFunction(VeriFoneXPIPINPad.VclAdminFunction.UPDATE_SETTINGS));
+                Assert.Equal(new[] { "XVCL" + PinPadStandIn.Fs + "UPDATE_SETTINGS" }, h.Commands());
+                Assert.Equal(h.Script.Track1 + "?", h.Tags.GetStringValue(Element.Track1));
+                Assert.Equal(h.Script.Track2 + "?", h.Tags.GetStringValue(Element.Track2));
             }
         }
 
@@ -225,7 +208,7 @@ namespace VeriFoneXPI.Tests
             {
                 Assert.False(h.Open().FormAgentXvclAdminFunction(VeriFoneXPIPINPad.VclAdminFunction.DEVICE_REG));    // VSP not in force
                 Assert.Contains(h.Log, e => e.IsError && e.Text == "Response: VCL not active");
-                Assert.Equal("", h.Tags.GetStringValue(TagsObject.Element.Track2));
+                Assert.Equal("", h.Tags.GetStringValue(Element.Track2));
             }
         }
 

@@ -4,6 +4,7 @@ using System.Linq;
 using TELNOVO.PaymentTransactionEngine;
 using TELNOVO.PaymentTransactionEngine.PINPadDrivers;
 using Xunit;
+using Element = TELNOVO.PaymentTransactionEngine.TagsObject.Element;
 
 namespace VeriFoneXPI.Tests
 {
@@ -32,7 +33,7 @@ namespace VeriFoneXPI.Tests
                 Assert.Equal(PINPadEvent.Success, Capture(h, dual));
 
                 string sig = h.DriversFolder + "VeriFoneXPI.sig";
-                Assert.Equal(sig, h.Tags.GetStringValue(TagsObject.Element.SignatureFile_30));
+                Assert.Equal(sig, h.Tags.GetStringValue(Element.SignatureFile_30));
                 Assert.Equal(h.PinPad.Signature, File.ReadAllBytes(sig));
                 using (var bitmap = new Bitmap(sig + ".bmp"))
                 {
@@ -43,8 +44,7 @@ namespace VeriFoneXPI.Tests
                     Assert.All(new[] { new Point(0, 5), new Point(30, 5), new Point(10, 20), new Point(40, 30) },
                         p => Assert.NotEqual(black, bitmap.GetPixel(p.X, p.Y).ToArgb()));
                 }
-                Assert.Equal(new[] { "XBATCH\x1CXIFM\x1C" + form + "\x1EXSPV\x1C" + "1\x1C" + "CAPTION\x1CSTRING\x1CTotal 12.50"
-                    + "\x1EXSPV\x1C" + "2\x1C" + "CAPTION\x1CSTRING\x1CSign below\x1EXSFM\x1C" + "1", "S00", "XCLS" }, h.Commands());
+                Assert.Equal(new[] { PinPadHarness.Batch(form, "Total 12.50", "Sign below"), "S00", "XCLS" }, h.Commands());
             }
         }
 
@@ -60,7 +60,7 @@ namespace VeriFoneXPI.Tests
                 h.Script.Signature = strokes;
                 h.Script.SignatureDelay = delay;
                 Assert.Equal(result, Capture(h, false));
-                Assert.Equal(code, h.Tags.GetIntValue(TagsObject.Element.ResultCode));
+                Assert.Equal(code, h.Tags.GetIntValue(Element.ResultCode));
                 Assert.False(File.Exists(h.DriversFolder + "VeriFoneXPI.sig"));
                 Assert.Equal(delay > 0 ? new[] { "S00", "72", "XCLS" } : new[] { "S00", "XCLS" }, h.Commands().Skip(1));
             }

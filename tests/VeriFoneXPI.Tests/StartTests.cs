@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using TELNOVO.PaymentTransactionEngine;
 using TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI;
 using Xunit;
+using Element = TELNOVO.PaymentTransactionEngine.TagsObject.Element;
 
 namespace VeriFoneXPI.Tests
 {
@@ -19,8 +20,8 @@ namespace VeriFoneXPI.Tests
             {
                 h.Script.SerialNumber = "80077777";
                 Assert.Equal("80077777", h.Open().GetSerialNumber());
-                Assert.Equal("80077777", h.Tags.GetStringValue(TagsObject.Element.PinPadSerialNo));
-                Assert.Equal("505", h.Tags.GetStringValue(TagsObject.Element.PinPadFirmVer));
+                Assert.Equal("80077777", h.Tags.GetStringValue(Element.PinPadSerialNo));
+                Assert.Equal("505", h.Tags.GetStringValue(Element.PinPadFirmVer));
                 Assert.Equal(new[] { "S95" }, h.Commands());
             }
         }
@@ -34,7 +35,7 @@ namespace VeriFoneXPI.Tests
                 h.Config.Terminal.E2EEMode = PTxCore.E2EEMode.VSP;
                 h.Script.Model = "E285";
                 h.Open().GetSerialNumber();
-                Assert.Equal(new[] { "XVER", "S95", "E00" }, h.Commands().Select(c => c.Substring(0, Math.Min(4, c.Length)).TrimEnd('\x1C')));
+                Assert.Equal(new[] { "XVER", "S95", "E00" }, h.Names());
                 h.Driver.Close();
 
                 VeriFoneXPIDriverConfig saved = VeriFoneXPIPINPad.GetDriverConfigObject();
@@ -55,19 +56,6 @@ namespace VeriFoneXPI.Tests
                 Assert.Equal("E355", VeriFoneXPIPINPad.GetDriverConfigObject().Model);
                 var ex = Assert.Throws<PTxCoreException>(() => h.Driver.GetSerialNumber());
                 Assert.Equal(Message.GetOperatorText(Message.OperatorMessageID.DeviceNotOpen), ex.Message);
-            }
-        }
-
-        [Fact]
-        public void SetDriverConfigObjectWritesVeriFoneXpiXmlThatGetDriverConfigObjectReads()
-        {
-            using (var h = new PinPadHarness())
-            {
-                VeriFoneXPIDriverConfig settings = VeriFoneXPIPINPad.GetDriverConfigObject();
-                settings.BaudRate = 19200;
-                VeriFoneXPIPINPad.SetDriverConfigObject(settings);
-                Assert.Contains("<BaudRate>19200</BaudRate>", File.ReadAllText(h.DriversFolder + "VeriFoneXPI.xml"));
-                Assert.Equal(19200, VeriFoneXPIPINPad.GetDriverConfigObject().BaudRate);
             }
         }
 

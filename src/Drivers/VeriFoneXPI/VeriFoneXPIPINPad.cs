@@ -18,7 +18,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
         //*******************************************************************************************
         private string XpiS66CreateMac(string macText)
         {
-            byte[] s66Data = new byte[200];
+            byte[] s66Data = new byte[3 + macText.Length];
             int index = 0;
 
             TriggerEventLog(EventLogArgs.Level.Normal, "VeriFoneXPI: S66 Create MAC");

@@ -560,7 +560,12 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI {
       if (!_open) {
         throw new PTxCoreException(Message.GetOperatorText(Message.OperatorMessageID.DeviceNotOpen));
       }
-      throw new PTxCoreException(Message.GetOperatorText(Message.OperatorMessageID.FormAgentRequired));
+      if (!_driverProperties.EnableFormAgent) {
+        throw new PTxCoreException(Message.GetOperatorText(Message.OperatorMessageID.FormAgentRequired));
+      }
+
+      // Use Form Agent to display forms without prompt.
+      return FormAgentDisplayForm(formName, new string[] { GetPINPadText((Message.PINPadMessageID)promptIndex, _cardHolderLanguage) }, false);
     }
 
     /// <summary>

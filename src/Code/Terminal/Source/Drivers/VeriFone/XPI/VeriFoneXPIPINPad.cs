@@ -451,7 +451,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                     TriggerEventLog(Level.Information, "Response Code: 99 - Error", true);
 
                     // Aux Code Parameter OPTIONAL
-                    if (dataoffset > 7)
+                    if (buffer.Length > 7)
                     {
                         if (buffer.Length < 7)
                             return false;
