@@ -25,69 +25,69 @@ namespace XpiPinPad
 
     public partial class PinPadStandIn
     {
-        static readonly string[] TextTags = { "50", "5F20", "9F12" };
+        private static readonly string[] TextTags = { "50", "5F20", "9F12" };
 
         public string[] CardPrompt;                // D30: lines 1, 3, 4
         public int CardAmount = -1, CardOtherAmount = -1;    // amounts the driver gave in its U00 answer
         public string[] AidsKept;                  // the driver's U01 answer
         public readonly List<string> RemovePrompts = new List<string>();    // I02 texts
-        bool? slot;
-        int removeWaits;
+        private bool? _slot;
+        private int _removeWaits;
 
         public bool CardInSlot
         {
-            get { return slot ?? Script.CardInSlot; }
-            set { slot = value; }
+            get { return _slot ?? Script.CardInSlot; }
+            set { _slot = value; }
         }
 
         // "D30" FS 1 FS 0 line 1 FS 0|1 FS 0 line 3 FS 0 line 4
         [Command("D30")]
-        void PromptMessageChanges(Request r, Session s)
+        private void PromptMessageChanges(Request request, Session session)
         {
-            var f = r.Body.Split(Fs);
-            bool ok = f.Length == 6 && f[1] == "1" && f[2].StartsWith("0") && f[4].StartsWith("0") && f[5].StartsWith("0");
+            var fields = request.Body.Split(Fs);
+            bool ok = fields.Length == 6 && fields[1] == "1" && fields[2].StartsWith("0") && fields[4].StartsWith("0") && fields[5].StartsWith("0");
             if (ok)
             {
-                CardPrompt = new[] { f[2].Substring(1), f[4].Substring(1), f[5].Substring(1) };
+                CardPrompt = new[] { fields[2].Substring(1), fields[4].Substring(1), fields[5].Substring(1) };
             }
-            Answer(s, "D30", ok);
+            Answer(session, "D30", ok);
         }
 
         // "S20" timeout (3): "00" track 2 FS track 1 FS track 3 FS 1 (chip card: service code 2xx/6xx) or 0; 02, 03
         [Command("S20")]
-        void ObtainTrack2(Request r, Session s)
+        private void ObtainTrack2(Request request, Session session)
         {
-            if (r.Body.Length != 3 || r.Number(3, 3) < 0)
+            if (request.Body.Length != 3 || request.Number(3, 3) < 0)
             {
-                s.Send("01");
+                session.Send("01");
                 return;
             }
-            if (EndedByCardholder(s))
+            if (EndedByCardholder(session))
             {
                 return;
             }
-            int sep = Script.Track2.IndexOf('=');
-            bool chip = sep > 0 && Script.Track2.Length > sep + 5 && "26".Contains(Script.Track2[sep + 5]);
+            int separator = Script.Track2.IndexOf('=');
+            bool chip = separator > 0 && Script.Track2.Length > separator + 5 && "26".Contains(Script.Track2[separator + 5]);
             CardData = Script.Track2;
-            s.Send("00" + Track(Script.Track2) + Fs + Track(Script.Track1) + Fs + Track(Script.Track3) + Fs + (chip ? "1" : "0"));
+            session.Send("00" + Track(Script.Track2) + Fs + Track(Script.Track1) + Fs + Fs + (chip ? "1" : "0"));
         }
 
         // "S16" language FS 0111 FS CVV wanted (0/1) FS 1 FS timeout (3): "00" PAN FS expiry FS issue [FS CVV]; 02, 03
         [Command("S16")]
-        void ObtainCardData(Request r, Session s)
+        private void ObtainCardData(Request request, Session session)
         {
-            var f = r.Body.Split(Fs);
-            if (f.Length != 5 || f[1] != "0111" || f[2] != "0" && f[2] != "1" || f[4].Length != 3)
+            var fields = request.Body.Split(Fs);
+            if (fields.Length != 5 || fields[1] != "0111" || fields[2] != "0" && fields[2] != "1" || fields[4].Length != 3)
             {
-                s.Send("01");
+                session.Send("01");
                 return;
             }
-            if (EndedByCardholder(s))
+            if (EndedByCardholder(session))
             {
                 return;
             }
             CardData = Script.KeyedPan + "=" + Script.KeyedExpiry;
-            s.Send("00" + Script.KeyedPan + Fs + Script.KeyedExpiry + Fs + (f[2] == "1" && Script.Cvv.Length > 0 ? Fs + Script.Cvv : ""));
+            session.Send("00" + Script.KeyedPan + Fs + Script.KeyedExpiry + Fs + (fields[2] == "1" && Script.Cvv.Length > 0 ? Fs + Script.Cvv : ""));
         }
 
         // "C30" length (2) C1 TLVs: timeout, record, date, time, transaction type, language, currency[, amount, other
@@ -95,12 +95,12 @@ namespace XpiPinPad
         // length (2) and TLVs: 00 chip (inserted or tapped), 21 swiped, 06 timeout, 08 cancel, 22 chip error, 24 blocked,
         // 42 no application kept, 99 a malformed request.
         [Command("C30")]
-        void EnableCardInsert(Request r, Session s)
+        private void EnableCardInsert(Request request, Session session)
         {
-            var c1 = Tlvs(r.Data, 5).Where(t => t.Key == 0xC1).Select(t => t.Value).ToList();
-            if (r.Data.Length < 5 || r.Data[3] * 256 + r.Data[4] != r.Data.Length - 5 || c1.Count < 7 || c1[5].Length != 1)
+            var c1 = Tlvs(request.Data, 5).Where(tlv => tlv.Key == 0xC1).Select(tlv => tlv.Value).ToList();
+            if (request.Data.Length < 5 || request.Data[3] * 256 + request.Data[4] != request.Data.Length - 5 || c1.Count < 7 || c1[5].Length != 1)
             {
-                s.Send("C3199");
+                session.Send("C3199");
                 return;
             }
             string language = Script.CardholderLanguage.Length > 0 ? Script.CardholderLanguage : ((char)c1[5][0]).ToString();
@@ -117,25 +117,25 @@ namespace XpiPinPad
                 CardInSlot = Script.Card != "Tap";
                 if (CardInSlot && Script.Applications.Length > 0)
                 {
-                    var candidates = Script.Applications.Split(',').Select(a => a.Split(':'))
-                        .Select(a => Tlv(0xC2, Tlv(0x4F, Bytes(a[0])).Concat(Tlv(0x42, Bytes(a.Length > 1 ? a[1] : ""))).ToArray()));
-                    var reply = Ask(s, "U01", candidates.SelectMany(c => c).ToArray());
+                    var candidates = Script.Applications.Split(',').Select(application => application.Split(':'))
+                        .Select(parts => Tlv(0xC2, Tlv(0x4F, Bytes(parts[0])).Concat(Tlv(0x42, Bytes(parts.Length > 1 ? parts[1] : ""))).ToArray()));
+                    var reply = Ask(session, "U01", candidates.SelectMany(candidate => candidate).ToArray());
                     if (reply == null || reply.Length < 4)
                     {
                         return;
                     }
-                    AidsKept = Tlvs(reply, 4).Where(t => t.Key == 0xC1).Select(t => Hex(Tlvs(t.Value, 0).First().Value)).ToArray();
+                    AidsKept = Tlvs(reply, 4).Where(tlv => tlv.Key == 0xC1).Select(tlv => Hex(Tlvs(tlv.Value, 0).First().Value)).ToArray();
                     if (AidsKept.Length == 0)
                     {
-                        s.Send("C3142\0\0");
+                        session.Send("C3142\0\0");
                         return;
                     }
                     card[0x4F] = Bytes(AidsKept[0]);
                 }
                 if (CardInSlot && Script.AmountRequest)
                 {
-                    var reply = Ask(s, "U00", Tlv(0x4F, card[0x4F]).Concat(Tlv(0xC2, Latin1.GetBytes(language))).ToArray());
-                    var amounts = reply == null ? null : Tlvs(reply, 5).Where(t => t.Key == 0xC1).Select(t => t.Value).ToList();
+                    var reply = Ask(session, "U00", Tlv(0x4F, card[0x4F]).Concat(Tlv(0xC2, Latin1.GetBytes(language))).ToArray());
+                    var amounts = reply == null ? null : Tlvs(reply, 5).Where(tlv => tlv.Key == 0xC1).Select(tlv => tlv.Value).ToList();
                     if (amounts == null || amounts.Count != 3)
                     {
                         return;
@@ -149,44 +149,44 @@ namespace XpiPinPad
                 var track2 = Hex(card[0x57]).TrimEnd('F').Replace('D', '=');
                 card[0x9FA005] = Latin1.GetBytes(track2 + Fs + Script.Track1);
                 CardData = track2;
-                tags.AddRange(card.SelectMany(t => Tlv(t.Key, t.Value)));
+                tags.AddRange(card.SelectMany(tlv => Tlv(tlv.Key, tlv.Value)));
             }
-            s.Send(Latin1.GetBytes("C31" + code).Concat(new[] { (byte)(tags.Count >> 8), (byte)tags.Count }).Concat(tags).ToArray());
+            session.Send(Latin1.GetBytes("C31" + code).Concat(new[] { (byte)(tags.Count >> 8), (byte)tags.Count }).Concat(tags).ToArray());
         }
 
         // "S21" language (1) amount "d.cc" FS tip, cashback, surcharge flags FS: "00" tip FS cashback FS
         [Command("S21")]
-        void DataEntryRequest(Request r, Session s)
+        private void DataEntryRequest(Request request, Session session)
         {
-            var f = r.Body.Split(Fs);
-            bool ok = f.Length == 3 && f[0].Length >= 5 && f[1].Length == 3 && f[1].All(c => c == '0' || c == '1');
-            s.Send(!ok ? "01" : "00" + Fs + (f[1][1] == '1' ? Script.Cashback : 0) + Fs);
+            var fields = request.Body.Split(Fs);
+            bool ok = fields.Length == 3 && fields[0].Length >= 5 && fields[1].Length == 3 && fields[1].All(flag => flag == '0' || flag == '1');
+            session.Send(!ok ? "01" : "00" + Fs + (fields[1][1] == '1' ? Script.Cashback : 0) + Fs);
         }
 
         // "I05": "I05" 1 (a card in the slot) or 0
         [Command("I05")]
-        void CardPresenceRequest(Request r, Session s)
+        private void CardPresenceRequest(Request request, Session session)
         {
-            s.Send("I05" + (r.Text == "I05" ? CardInSlot ? "1" : "0" : "9"));
+            session.Send("I05" + (request.Text == "I05" ? CardInSlot ? "1" : "0" : "9"));
         }
 
         // "I02" [FS text]: the text shows until the card is out: "I02" 0 (out) or 1 (still in, prompt again)
         [Command("I02")]
-        void CardRemove(Request r, Session s)
+        private void CardRemove(Request request, Session session)
         {
-            RemovePrompts.Add(r.Field(1));
-            if (CardInSlot && removeWaits++ < Script.RemoveAfter)
+            RemovePrompts.Add(request.Field(1));
+            if (CardInSlot && _removeWaits++ < Script.RemoveAfter)
             {
-                s.Send("I021");
+                session.Send("I021");
                 return;
             }
             CardInSlot = false;
-            removeWaits = 0;
-            s.Send("I020");
+            _removeWaits = 0;
+            session.Send("I020");
         }
 
         // The scripted card's data objects, by tag
-        SortedDictionary<int, byte[]> Chip()
+        private SortedDictionary<int, byte[]> Chip()
         {
             var track2 = Script.Track2 + (Script.Track2.Length % 2 == 1 ? "F" : "");
             var pan = track2.Split('=')[0];
@@ -202,7 +202,7 @@ namespace XpiPinPad
                 [0x5F34] = Bytes("01"),
                 [0x9F34] = Bytes("1E0300"),
             };
-            foreach (var pair in Script.Values.Where(v => v.Key.StartsWith("Chip", StringComparison.OrdinalIgnoreCase) && v.Key.Length > 4))
+            foreach (var pair in Script.Values.Where(entry => entry.Key.StartsWith("Chip", StringComparison.OrdinalIgnoreCase) && entry.Key.Length > 4))
             {
                 var tag = pair.Key.Substring(4).ToUpperInvariant();
                 card[Convert.ToInt32(tag, 16)] = TextTags.Contains(tag) ? Latin1.GetBytes(pair.Value) : Bytes(pair.Value);
@@ -211,40 +211,40 @@ namespace XpiPinPad
         }
 
         // Sends a device request (name, 2-byte length, TLVs) and returns the driver's answer to it, or null
-        byte[] Ask(Session s, string name, byte[] tlvs)
+        private byte[] Ask(Session session, string name, byte[] tlvs)
         {
-            var reply = s.Send(Latin1.GetBytes(name).Concat(new[] { (byte)(tlvs.Length >> 8), (byte)tlvs.Length }).Concat(tlvs).ToArray())
-                ? s.Receive(Session.AckTimeout, name) : null;
+            var reply = session.Send(Latin1.GetBytes(name).Concat(new[] { (byte)(tlvs.Length >> 8), (byte)tlvs.Length }).Concat(tlvs).ToArray())
+                ? session.Receive(Session.AckTimeout, name) : null;
             Logged?.Invoke("  " + name + " answer: " + (reply == null ? "none" : Printable(reply.Text)));
             return reply?.Data;
         }
 
         // True when the cardholder lets the prompt time out (02) or cancels it (03): that answer is sent
-        bool EndedByCardholder(Session s)
+        private bool EndedByCardholder(Session session)
         {
             var end = Script.Card == "Timeout" ? "02" : Script.Card == "Cancel" ? "03" : null;
             if (end != null)
             {
-                s.Send(end);
+                session.Send(end);
             }
             return end != null;
         }
 
-        static IEnumerable<byte> Tlv(int tag, byte[] value)
+        private static IEnumerable<byte> Tlv(int tag, byte[] value)
         {
-            var t = tag > 0xFFFF ? new[] { (byte)(tag >> 16), (byte)(tag >> 8), (byte)tag } : tag > 0xFF ? new[] { (byte)(tag >> 8), (byte)tag } : new[] { (byte)tag };
-            return t.Concat(value.Length > 127 ? new byte[] { 0x81, (byte)value.Length } : new[] { (byte)value.Length }).Concat(value);
+            var tagBytes = tag > 0xFFFF ? new[] { (byte)(tag >> 16), (byte)(tag >> 8), (byte)tag } : tag > 0xFF ? new[] { (byte)(tag >> 8), (byte)tag } : new[] { (byte)tag };
+            return tagBytes.Concat(value.Length > 127 ? new byte[] { 0x81, (byte)value.Length } : new[] { (byte)value.Length }).Concat(value);
         }
 
         // TLVs from start: tags 9FA0xx take three bytes, those with low bits 1F two; lengths may be 81 nn
-        static List<KeyValuePair<int, byte[]>> Tlvs(byte[] data, int start)
+        private static List<KeyValuePair<int, byte[]>> Tlvs(byte[] data, int start)
         {
             var list = new List<KeyValuePair<int, byte[]>>();
             for (int i = start; i + 1 < data.Length;)
             {
                 int size = data[i] == 0x9F && data[i + 1] == 0xA0 ? 3 : (data[i] & 0x1F) == 0x1F ? 2 : 1;
                 int tag = 0;
-                for (int k = 0; k < size && i < data.Length; k++)
+                for (int j = 0; j < size && i < data.Length; j++)
                 {
                     tag = tag * 256 + data[i++];
                 }
@@ -259,7 +259,7 @@ namespace XpiPinPad
             return list;
         }
 
-        static int Number(byte[] value)
+        private static int Number(byte[] value)
         {
             return value.Length == 4 ? value[0] << 24 | value[1] << 16 | value[2] << 8 | value[3] : -1;
         }

@@ -19,9 +19,9 @@ namespace XpiPinPad
 
     public partial class PinPadStandIn
     {
-        static readonly string[] Keys = { "Entry", "Cancel", "Clear", null, "Timeout" };          // S11 codes 00-04
-        static readonly string[] MenuEnds = { null, null, "Timeout", "Cancel", "Back" };          // S13 codes 02-04
-        static readonly string[] EditEvents = { null, null, "Enter", "Cancel", "Timeout", "FormCancel" };    // XEVT key events
+        private static readonly string[] Keys = { "Entry", "Cancel", "Clear", null, "Timeout" };          // S11 codes 00-04
+        private static readonly string[] MenuEnds = { null, null, "Timeout", "Cancel", "Back" };          // S13 codes 02-04
+        private static readonly string[] EditEvents = { null, null, "Enter", "Cancel", "Timeout", "FormCancel" };    // XEVT key events
 
         public string[] Screen = new string[0];     // the XPI text lines shown
         public string Form;                         // the FormAgent form shown, null when none
@@ -29,9 +29,9 @@ namespace XpiPinPad
 
         // "S14" line 1 FS line 2: shown; no answer
         [Command("S14")]
-        void DisplayMessage(Request r, Session s)
+        private void DisplayMessage(Request request, Session session)
         {
-            var lines = r.Body.Split(Fs);
+            var lines = request.Body.Split(Fs);
             if (lines.Length == 2)
             {
                 Show(lines);
@@ -40,103 +40,103 @@ namespace XpiPinPad
 
         // "S11" line 1 FS line 2: shown until the cardholder presses a key; answers the key's code
         [Command("S11")]
-        void DisplayMessageWaitForKey(Request r, Session s)
+        private void DisplayMessageWaitForKey(Request request, Session session)
         {
-            var lines = r.Body.Split(Fs);
+            var lines = request.Body.Split(Fs);
             int key = Array.IndexOf(Keys, Script.Key);
             if (lines.Length == 2)
             {
                 Show(lines);
             }
-            s.Send(lines.Length == 2 && key >= 0 ? key.ToString("00") : "09");
+            session.Send(lines.Length == 2 && key >= 0 ? key.ToString("00") : "09");
         }
 
         // "S13" title FS line 2 FS item 1 FS ... item 4: "00" and the item picked, 02 timeout, 03 cancel, 04 back;
         // 12 a malformed request, 13 an item offered twice
         [Command("S13")]
-        void DisplayMenu(Request r, Session s)
+        private void DisplayMenu(Request request, Session session)
         {
-            var f = r.Body.Split(Fs);
-            var items = f.Skip(2).Where(i => i.Length > 0).ToList();
+            var fields = request.Body.Split(Fs);
+            var items = fields.Skip(2).Where(line => line.Length > 0).ToList();
             int end = Array.IndexOf(MenuEnds, Script.MenuChoice);
             int.TryParse(Script.MenuChoice, out int item);
-            Show(f);
-            s.Send(f.Length != 6 ? "12" : items.Distinct().Count() != items.Count ? "13" : end > 0 ? end.ToString("00")
-                : item >= 1 && item <= 4 && f[1 + item].Length > 0 ? "00" + item : "02");
+            Show(fields);
+            session.Send(fields.Length != 6 ? "12" : items.Distinct().Count() != items.Count ? "13" : end > 0 ? end.ToString("00")
+                : item >= 1 && item <= 4 && fields[1 + item].Length > 0 ? "00" + item : "02");
         }
 
         [Command("XCLS")]
-        void ClearScreen(Request r, Session s)
+        private void ClearScreen(Request request, Session session)
         {
             Show(new string[0]);
-            s.Send("XCLS" + Fs + (r.Text == "XCLS" ? "1" : "0"));
+            session.Send("XCLS" + Fs + (request.Text == "XCLS" ? "1" : "0"));
         }
 
         // "XBATCH" FS sub-commands split by RS: "XBATCH" FS, then "NAME" FS 1 (done) or 0 each, split by RS. After XSFM
         // the form shows: the scripted cardholder acts on it after FormEventDelay, unless the driver sends a command first.
         [Command("XBATCH")]
-        void Batch(Request r, Session s)
+        private void Batch(Request request, Session session)
         {
             var answers = new List<string>();
             bool shown = false;
-            foreach (var sub in r.Body.TrimStart(Fs).Split('\x1E'))
+            foreach (var subCommand in request.Body.TrimStart(Fs).Split('\x1E'))
             {
-                var f = sub.Split(Fs);
+                var fields = subCommand.Split(Fs);
                 bool ok = false;
                 int id = 0;
-                switch (f[0])
+                switch (fields[0])
                 {
                     case "XIFM":    // FS form name (without .frm)
-                        ok = f.Length == 2 && (Script.Forms.Split(',').Contains(f[1], StringComparer.OrdinalIgnoreCase)
-                            || Files.Keys.Any(n => string.Equals(Path.GetFileNameWithoutExtension(n), f[1], StringComparison.OrdinalIgnoreCase)));
+                        ok = fields.Length == 2 && (Script.Forms.Split(',').Contains(fields[1], StringComparer.OrdinalIgnoreCase)
+                            || Files.Keys.Any(name => string.Equals(Path.GetFileNameWithoutExtension(name), fields[1], StringComparison.OrdinalIgnoreCase)));
                         if (ok)
                         {
                             Screen = new string[0];
                             FormValues.Clear();
-                            Form = f[1];
+                            Form = fields[1];
                         }
                         break;
                     case "XSPV":    // FS control id FS property FS type FS value
-                        ok = Form != null && f.Length == 5 && int.TryParse(f[1], out id);
+                        ok = Form != null && fields.Length == 5 && int.TryParse(fields[1], out id);
                         if (ok)
                         {
-                            FormValues[id] = f[4];
+                            FormValues[id] = fields[4];
                         }
                         break;
                     case "XATT":    // FS control id FS text, appended
-                        ok = Form != null && f.Length == 3 && int.TryParse(f[1], out id);
+                        ok = Form != null && fields.Length == 3 && int.TryParse(fields[1], out id);
                         if (ok)
                         {
-                            FormValues[id] = (FormValues.TryGetValue(id, out var text) ? text : "") + f[2];
+                            FormValues[id] = (FormValues.TryGetValue(id, out var text) ? text : "") + fields[2];
                         }
                         break;
                     case "XSFM":    // FS 1
-                        ok = shown = Form != null && sub == "XSFM" + Fs + "1";
+                        ok = shown = Form != null && subCommand == "XSFM" + Fs + "1";
                         break;
                 }
-                answers.Add(f[0] + Fs + (ok ? "1" : "0"));
+                answers.Add(fields[0] + Fs + (ok ? "1" : "0"));
             }
-            s.Send("XBATCH" + Fs + string.Join("\x1E", answers));
+            session.Send("XBATCH" + Fs + string.Join("\x1E", answers));
             if (shown)
             {
-                Logged?.Invoke("  form: " + Form + string.Concat(FormValues.Select(v => " | " + v.Key + "=" + Printable(v.Value))));
-                FormAction(s);
+                Logged?.Invoke("  form: " + Form + string.Concat(FormValues.Select(entry => " | " + entry.Key + "=" + Printable(entry.Value))));
+                FormAction(session);
             }
         }
 
         // XEVT FS 2 FS button id FS caption, or FS 0 FS edit field id FS key event FS text
-        void FormAction(Session s)
+        private void FormAction(Session session)
         {
-            var e = Script.FormEvent.Split(new[] { ':' }, 3);
-            int code = Array.IndexOf(EditEvents, e[0]);
-            if (e.Length < 2 || !int.TryParse(e[1], out int id) || code < 0 && e[0] != "Button")
+            var formEvent = Script.FormEvent.Split(new[] { ':' }, 3);
+            int code = Array.IndexOf(EditEvents, formEvent[0]);
+            if (formEvent.Length < 2 || !int.TryParse(formEvent[1], out int id) || code < 0 && formEvent[0] != "Button")
             {
                 return;
             }
             Request next;
             try
             {
-                next = s.Receive(Math.Max(1, Script.FormEventDelay));
+                next = session.Receive(Math.Max(1, Script.FormEventDelay));
             }
             catch (IOException)
             {
@@ -144,14 +144,14 @@ namespace XpiPinPad
             }
             if (next != null)
             {
-                Handle(next, s);
+                Handle(next, session);
                 return;
             }
             var value = FormValues.TryGetValue(id, out var text) ? text : "";
-            s.Send("XEVT" + Fs + (code < 0 ? "2" + Fs + id + Fs + value : "0" + Fs + id + Fs + code + Fs + (e.Length > 2 ? e[2] : value)));
+            session.Send("XEVT" + Fs + (code < 0 ? "2" + Fs + id + Fs + value : "0" + Fs + id + Fs + code + Fs + (formEvent.Length > 2 ? formEvent[2] : value)));
         }
 
-        void Show(string[] lines)
+        private void Show(string[] lines)
         {
             Screen = lines;
             Form = null;

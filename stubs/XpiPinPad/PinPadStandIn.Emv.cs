@@ -18,49 +18,49 @@ namespace XpiPinPad
 
     public partial class PinPadStandIn
     {
-        static readonly int[] GenerateAcTags = { 0x9F27, 0x9F26, 0x9F36, 0x95, 0x9B };
+        private static readonly int[] GenerateAcTags = { 0x9F27, 0x9F26, 0x9F36, 0x95, 0x9B };
 
         public SortedDictionary<int, byte[]> Emv;  // the transaction's data objects, from C32 on
         public int MerchantDecision = -1;          // C32: 02 force AAC, else bits 01 force online, 04 offline, ...
         public int HostResult = -1;                // C34: 0 approved, 1 declined, 2 host not reached, 3 force AAC
         public readonly List<string> Scripts = new List<string>();    // C25 of this transaction: type ":" script (hex)
-        int atc;
+        private int _atc;
 
         // "C20" "01" tag (4 hex digits; a one-byte tag padded with 00): "C20" 00, length (3 digits), value (hex); 01 unknown
         [Command("C20")]
-        void GetEmvTag(Request r, Session s)
+        private void GetEmvTag(Request request, Session session)
         {
-            int tag = r.Body.Length == 6 && r.Body.StartsWith("01") && IsHex(r.Body.Substring(2), 4) ? Convert.ToInt32(r.Body.Substring(2), 16) : -1;
+            int tag = request.Body.Length == 6 && request.Body.StartsWith("01") && IsHex(request.Body.Substring(2), 4) ? Convert.ToInt32(request.Body.Substring(2), 16) : -1;
             var value = Data((tag >> 8 & 0x1F) == 0x1F ? tag : tag >> 8);
-            s.Send(value == null ? "C2001" : "C2000" + value.Length.ToString("000") + Hex(value));
+            session.Send(value == null ? "C2001" : "C2000" + value.Length.ToString("000") + Hex(value));
         }
 
         // "C36" length (2), E1 tag list: "C36" 00, length (2), the TLVs of the tags known (the others left out)
         [Command("C36")]
-        void GetEmvTags(Request r, Session s)
+        private void GetEmvTags(Request request, Session session)
         {
-            var list = Framed(r) ? Tlvs(r.Data, 5).FirstOrDefault(t => t.Key == 0xE1).Value : null;
-            s.Send(list == null ? Latin1.GetBytes("C3601") : Reply("C3600", TagList(list).Where(t => Data(t) != null).SelectMany(t => Tlv(t, Data(t)))));
+            var list = Framed(request) ? Tlvs(request.Data, 5).FirstOrDefault(tlv => tlv.Key == 0xE1).Value : null;
+            session.Send(list == null ? Latin1.GetBytes("C3601") : Reply("C3600", TagList(list).Where(tag => Data(tag) != null).SelectMany(tag => Tlv(tag, Data(tag)))));
         }
 
         // "C32" length (2), C1 TLVs: amount (4), other amount (4), issuer and acquirer records, merchant decision, four
         // display flags; E1 the tags wanted. The card's first GENERATE AC: "C33" 00, length (2), the TLVs (the
         // GENERATE AC results, then the tags wanted that are known) and a PIN status ('0' offline PIN entered, '1' none).
         [Command("C32")]
-        void EmvTxnRequest(Request r, Session s)
+        private void EmvTxnRequest(Request request, Session session)
         {
-            var tlvs = Framed(r) ? Tlvs(r.Data, 5) : new List<KeyValuePair<int, byte[]>>();
-            var c1 = tlvs.Where(t => t.Key == 0xC1).Select(t => t.Value).ToList();
-            var wanted = tlvs.FirstOrDefault(t => t.Key == 0xE1).Value;
+            var tlvs = Framed(request) ? Tlvs(request.Data, 5) : new List<KeyValuePair<int, byte[]>>();
+            var c1 = tlvs.Where(tlv => tlv.Key == 0xC1).Select(tlv => tlv.Value).ToList();
+            var wanted = tlvs.FirstOrDefault(tlv => tlv.Key == 0xE1).Value;
             if (c1.Count != 9 || c1[0].Length != 4 || c1[1].Length != 4 || c1[4].Length != 1 || wanted == null)
             {
-                s.Send("C3301");
+                session.Send("C3301");
                 return;
             }
             if (Script.EmvError.Length > 0)
             {
                 CardInSlot &= Script.EmvError != "23";
-                s.Send(Script.AuxCode.Length > 0 ? Reply("C33" + Script.EmvError, Latin1.GetBytes(Script.AuxCode)) : Latin1.GetBytes("C33" + Script.EmvError));
+                session.Send(Script.AuxCode.Length > 0 ? Reply("C33" + Script.EmvError, Latin1.GetBytes(Script.AuxCode)) : Latin1.GetBytes("C33" + Script.EmvError));
                 return;
             }
             Emv = Chip();
@@ -80,76 +80,76 @@ namespace XpiPinPad
             Emv[0x9F03] = Bytes(Number(c1[1]).ToString("D12"));
             Emv[0x95] = tvr;
             Emv[0x9B] = Bytes("E800");                        // data authentication, CVM, card and terminal risk management
-            Emv[0x9F36] = new[] { (byte)(++atc >> 8), (byte)atc };
-            Emv[0x9F37] = Md5(Script.SerialNumber + atc).Take(4).ToArray();
+            Emv[0x9F36] = new[] { (byte)(++_atc >> 8), (byte)_atc };
+            Emv[0x9F37] = Md5(Script.SerialNumber + _atc).Take(4).ToArray();
             GenerateAc(MerchantDecision == 2 || Script.CardDecision == "Decline" ? 0x00
                 : Script.CardDecision == "Approve" && (MerchantDecision & 1) == 0 ? 0x40 : 0x80);
             var tags = GenerateAcTags.Concat(TagList(wanted)).Distinct().Where(Emv.ContainsKey);
-            s.Send(Reply("C3300", tags.SelectMany(t => Tlv(t, Emv[t])).Concat(new[] { (byte)(pinEntered ? '0' : '1') })));
+            session.Send(Reply("C3300", tags.SelectMany(tag => Tlv(tag, Emv[tag])).Concat(new[] { (byte)(pinEntered ? '0' : '1') })));
         }
 
         // "C25" script type (2 hex: 71, 72), entry index (1), command count (2), length (3 digits), script (hex): "C25" 00;
         // 01 when malformed
         [Command("C25")]
-        void WriteScriptFile(Request r, Session s)
+        private void WriteScriptFile(Request request, Session session)
         {
-            var b = r.Body;
-            bool ok = b.Length > 8 && (b.StartsWith("71") || b.StartsWith("72")) && (b[2] == '0' || b[2] == '1') && r.Number(6, 2) > 0
-                && r.Number(8, 3) * 2 == b.Length - 8 && IsHex(b.Substring(8), b.Length - 8);
+            var body = request.Body;
+            bool ok = body.Length > 8 && (body.StartsWith("71") || body.StartsWith("72")) && (body[2] == '0' || body[2] == '1') && request.Number(6, 2) > 0
+                && request.Number(8, 3) * 2 == body.Length - 8 && IsHex(body.Substring(8), body.Length - 8);
             if (ok)
             {
-                Scripts.Add(b.Substring(0, 2) + ":" + b.Substring(8));
+                Scripts.Add(body.Substring(0, 2) + ":" + body.Substring(8));
             }
-            s.Send("C25" + (ok ? "00" : "01"));
+            session.Send("C25" + (ok ? "00" : "01"));
         }
 
         // "C34" length (2), C1 host result, C1 display flag, E1 with 8A and 91 from the host. The card's second GENERATE AC
         // (TC when approved, else AAC; 8A Z3 when the host was not reached): "C34" 00, length (2), TLVs.
         [Command("C34")]
-        void EmvTxnCompleteOnline(Request r, Session s)
+        private void EmvTxnCompleteOnline(Request request, Session session)
         {
-            var tlvs = Framed(r) ? Tlvs(r.Data, 5) : new List<KeyValuePair<int, byte[]>>();
-            var c1 = tlvs.Where(t => t.Key == 0xC1).Select(t => t.Value).ToList();
-            var host = tlvs.FirstOrDefault(t => t.Key == 0xE1).Value;
+            var tlvs = Framed(request) ? Tlvs(request.Data, 5) : new List<KeyValuePair<int, byte[]>>();
+            var c1 = tlvs.Where(tlv => tlv.Key == 0xC1).Select(tlv => tlv.Value).ToList();
+            var host = tlvs.FirstOrDefault(tlv => tlv.Key == 0xE1).Value;
             if (Emv == null || c1.Count != 2 || c1[0].Length != 1 || c1[0][0] > 3 || host == null)
             {
-                s.Send("C3401");
+                session.Send("C3401");
                 return;
             }
             HostResult = c1[0][0];
-            var issuer = Tlvs(host, 0).ToDictionary(t => t.Key, t => t.Value);
+            var issuer = Tlvs(host, 0).ToDictionary(tlv => tlv.Key, tlv => tlv.Value);
             Emv[0x8A] = HostResult < 2 && issuer.TryGetValue(0x8A, out var code) && code.Length == 2 ? code : Latin1.GetBytes("Z3");
             var tsi = Emv[0x9B];
-            if (issuer.TryGetValue(0x91, out var iad) && iad.Length > 0)
+            if (issuer.TryGetValue(0x91, out var authenticationData) && authenticationData.Length > 0)
             {
-                Emv[0x91] = iad;
+                Emv[0x91] = authenticationData;
                 tsi[0] |= 0x10;                               // issuer authentication performed
             }
             tsi[0] |= (byte)(Scripts.Count > 0 ? 0x04 : 0);   // script processing performed
             GenerateAc(HostResult == 0 ? 0x40 : 0x00);
-            s.Send(Reply("C3400", GenerateAcTags.Concat(new[] { 0x8A, 0x91 }).Where(Emv.ContainsKey).SelectMany(t => Tlv(t, Emv[t]))));
+            session.Send(Reply("C3400", GenerateAcTags.Concat(new[] { 0x8A, 0x91 }).Where(Emv.ContainsKey).SelectMany(tag => Tlv(tag, Emv[tag]))));
         }
 
         // The CID and the cryptogram: a digest of the transaction's data objects
-        void GenerateAc(int cid)
+        private void GenerateAc(int cid)
         {
             Emv[0x9F27] = new[] { (byte)cid };
-            Emv[0x9F26] = Md5(string.Concat(Emv.Where(t => t.Key != 0x9F26).Select(t => t.Key.ToString("X") + Hex(t.Value)))).Take(8).ToArray();
+            Emv[0x9F26] = Md5(string.Concat(Emv.Where(tlv => tlv.Key != 0x9F26).Select(tlv => tlv.Key.ToString("X") + Hex(tlv.Value)))).Take(8).ToArray();
         }
 
         // A data object of this transaction, else of the card; null when neither holds it
-        byte[] Data(int tag)
+        private byte[] Data(int tag)
         {
             return Emv != null && Emv.TryGetValue(tag, out var value) || Chip().TryGetValue(tag, out value) ? value : null;
         }
 
-        static bool Framed(Request r)
+        private static bool Framed(Request request)
         {
-            return r.Data.Length >= 5 && r.Data[3] * 256 + r.Data[4] == r.Data.Length - 5;
+            return request.Data.Length >= 5 && request.Data[3] * 256 + request.Data[4] == request.Data.Length - 5;
         }
 
         // Tag numbers one after another (EMV encoding: low bits 1F, then bytes while bit 8 is set)
-        static IEnumerable<int> TagList(byte[] list)
+        private static IEnumerable<int> TagList(byte[] list)
         {
             for (int i = 0; i < list.Length;)
             {
@@ -167,10 +167,10 @@ namespace XpiPinPad
         }
 
         // name and code, the length (2) of the data, the data
-        static byte[] Reply(string head, IEnumerable<byte> data)
+        private static byte[] Reply(string head, IEnumerable<byte> data)
         {
-            var d = data.ToArray();
-            return Latin1.GetBytes(head).Concat(new[] { (byte)(d.Length >> 8), (byte)d.Length }).Concat(d).ToArray();
+            var bytes = data.ToArray();
+            return Latin1.GetBytes(head).Concat(new[] { (byte)(bytes.Length >> 8), (byte)bytes.Length }).Concat(bytes).ToArray();
         }
     }
 }

@@ -19,35 +19,35 @@ namespace XpiPinPad
     {
         public byte[] Signature;                 // the signature last sent
 
-        void RequestSignature(Request r, Session s)
+        private void RequestSignature(Request request, Session session)
         {
-            var next = Script.SignatureDelay > 0 ? s.Receive(Script.SignatureDelay) : null;
+            var next = Script.SignatureDelay > 0 ? session.Receive(Script.SignatureDelay) : null;
             if (next != null)
             {
-                Handle(next, s);    // the driver gave up waiting (72) before the cardholder signed
+                Handle(next, session);    // the driver gave up waiting (72) before the cardholder signed
                 return;
             }
             bool little = SignatureParameters != null && SignatureParameters.EndsWith("1", StringComparison.Ordinal);
             var box = SignatureBox ?? new[] { 0, 0, 479, 271 };
             var strokes = Script.Signature.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries)
-                .Select(t => t.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).SelectMany(p => p.Split(',').Select(int.Parse)).ToList()).ToList();
-            var points = strokes.SelectMany(p => p.Concat(new[] { 0xFFFF, 0xFFFF })).ToList();
+                .Select(stroke => stroke.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).SelectMany(point => point.Split(',').Select(int.Parse)).ToList()).ToList();
+            var points = strokes.SelectMany(stroke => stroke.Concat(new[] { 0xFFFF, 0xFFFF })).ToList();
             var data = new List<byte>();
             if (strokes.Count > 0)
             {
-                foreach (int v in box.Concat(new[] { points.Count / 2 }).Concat(points))
+                foreach (int value in box.Concat(new[] { points.Count / 2 }).Concat(points))
                 {
-                    data.AddRange(little ? new[] { (byte)v, (byte)(v >> 8) } : new[] { (byte)(v >> 8), (byte)v });
+                    data.AddRange(little ? new[] { (byte)value, (byte)(value >> 8) } : new[] { (byte)(value >> 8), (byte)value });
                 }
             }
             Signature = data.ToArray();
             int size = Script.SignaturePacketSize;
-            s.Send("S01" + Signature.Length.ToString("00000") + size.ToString("0000") + "0" + (little ? "1" : "0") + "100");
+            session.Send("S01" + Signature.Length.ToString("00000") + size.ToString("0000") + "0" + (little ? "1" : "0") + "100");
             for (int sent = 0; sent < Signature.Length; sent += size)
             {
                 var part = Signature.Skip(sent).Take(size).ToArray();
                 var head = "S02" + (sent + size < Signature.Length ? "Y" : "N") + part.Length.ToString("0000");
-                if (!s.Send(Latin1.GetBytes(head).Concat(part).ToArray()))
+                if (!session.Send(Latin1.GetBytes(head).Concat(part).ToArray()))
                 {
                     return;
                 }

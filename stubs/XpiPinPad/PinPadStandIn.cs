@@ -30,14 +30,13 @@ namespace XpiPinPad
         public const char Fs = '\x1C';
         public static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
 
-        static readonly Dictionary<string, MethodInfo> Handlers = typeof(PinPadStandIn)
+        private static readonly Dictionary<string, MethodInfo> Handlers = typeof(PinPadStandIn)
             .GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
-            .SelectMany(m => m.GetCustomAttributes<CommandAttribute>().Select(a => new { a.Name, m }))
-            .ToDictionary(x => x.Name, x => x.m);
+            .SelectMany(method => method.GetCustomAttributes<CommandAttribute>().Select(attribute => new { attribute.Name, Method = method }))
+            .ToDictionary(handler => handler.Name, handler => handler.Method);
 
         public readonly Script Script;
         public readonly List<string> Log = new List<string>();           // every command received, as text
-        public readonly List<string> Unhandled = new List<string>();     // those no handler answered
         public event Action<string> Logged;                              // the same, printable, as it happens
 
         // State set by the commands
@@ -48,9 +47,9 @@ namespace XpiPinPad
         public string EncryptionMode;            // E00 reports it, E10 sets it
         public string CardData;                  // the card data last read (card handlers set it; E06 encrypts it)
 
-        TcpListener listener;
-        Thread thread;
-        volatile bool running;
+        private TcpListener _listener;
+        private Thread _thread;
+        private volatile bool _running;
         internal int Naks;
 
         public PinPadStandIn(Script script)
@@ -59,23 +58,23 @@ namespace XpiPinPad
             EncryptionMode = script.EncryptionMode;
         }
 
-        internal bool Running => running;
+        internal bool Running => _running;
 
         public int Start(int port)
         {
-            listener = new TcpListener(IPAddress.Loopback, port);
-            listener.Start();
-            running = true;
-            thread = new Thread(Serve) { IsBackground = true, Name = "XpiPinPad" };
-            thread.Start();
-            return ((IPEndPoint)listener.LocalEndpoint).Port;
+            _listener = new TcpListener(IPAddress.Loopback, port);
+            _listener.Start();
+            _running = true;
+            _thread = new Thread(Serve) { IsBackground = true, Name = "XpiPinPad" };
+            _thread.Start();
+            return ((IPEndPoint)_listener.LocalEndpoint).Port;
         }
 
         public void Stop()
         {
-            running = false;
-            listener?.Stop();
-            thread?.Join(2000);
+            _running = false;
+            _listener?.Stop();
+            _thread?.Join(2000);
         }
 
         public string[] LogSnapshot()
@@ -87,13 +86,13 @@ namespace XpiPinPad
         }
 
         // Connections one after another: the driver may close and reopen.
-        void Serve()
+        private void Serve()
         {
-            while (running)
+            while (_running)
             {
                 try
                 {
-                    using (var socket = listener.AcceptSocket())
+                    using (var socket = _listener.AcceptSocket())
                     {
                         socket.NoDelay = true;
                         var session = new Session(this, socket);
@@ -103,11 +102,11 @@ namespace XpiPinPad
                         }
                     }
                 }
-                catch (Exception e)
+                catch (Exception exception)
                 {
-                    if (running && !(e is IOException || e is SocketException))
+                    if (_running && !(exception is IOException || exception is SocketException))
                     {
-                        Logged?.Invoke("  error: " + e.Message);
+                        Logged?.Invoke("  error: " + exception.Message);
                     }
                 }
             }
@@ -134,10 +133,6 @@ namespace XpiPinPad
             }
             if (name == null)
             {
-                lock (Log)
-                {
-                    Unhandled.Add(request.Text);
-                }
                 Logged?.Invoke("  no handler");
                 return;
             }
@@ -146,20 +141,20 @@ namespace XpiPinPad
             {
                 Handlers[name].Invoke(this, new object[] { request, session });
             }
-            catch (TargetInvocationException e) when (!(e.InnerException is IOException || e.InnerException is SocketException))
+            catch (TargetInvocationException exception) when (!(exception.InnerException is IOException || exception.InnerException is SocketException))
             {
-                Logged?.Invoke("  handler error: " + e.InnerException);
+                Logged?.Invoke("  handler error: " + exception.InnerException);
             }
         }
 
         public static string Printable(string text)
         {
-            var sb = new StringBuilder();
-            foreach (char c in text)
+            var builder = new StringBuilder();
+            foreach (char character in text)
             {
-                sb.Append(c == Fs ? "<FS>" : c < ' ' || c > '~' ? "." : c.ToString());
+                builder.Append(character == Fs ? "<FS>" : character < ' ' || character > '~' ? "." : character.ToString());
             }
-            return sb.ToString();
+            return builder.ToString();
         }
 
         public static string Hex(byte[] bytes)
@@ -205,17 +200,17 @@ namespace XpiPinPad
     // One connection to the driver.
     public sealed class Session
     {
-        const byte Stx = 0x02, Etx = 0x03, Ack = 0x06, Nak = 0x15;
+        private const byte Stx = 0x02, Etx = 0x03, Ack = 0x06, Nak = 0x15;
         public const int AckTimeout = 10000;
 
-        readonly PinPadStandIn pad;
-        readonly Socket socket;
-        readonly Queue<byte[]> queued = new Queue<byte[]>();
+        private readonly PinPadStandIn _pad;
+        private readonly Socket _socket;
+        private readonly Queue<byte[]> _queued = new Queue<byte[]>();
 
         internal Session(PinPadStandIn pad, Socket socket)
         {
-            this.pad = pad;
-            this.socket = socket;
+            _pad = pad;
+            _socket = socket;
         }
 
         // Sends a frame and waits for the driver's ACK: resent on NAK, 3 tries. False when not ACKed.
@@ -241,7 +236,7 @@ namespace XpiPinPad
                 }
                 if (unit.Length != 1)
                 {
-                    queued.Enqueue(unit);    // the driver went on with a new frame: no ACK coming
+                    _queued.Enqueue(unit);    // the driver went on with a new frame: no ACK coming
                     return false;
                 }
                 if (unit[0] != Nak)
@@ -264,7 +259,7 @@ namespace XpiPinPad
         {
             while (true)
             {
-                var unit = queued.Count > 0 ? queued.Dequeue() : ReadSocket(timeoutMs);
+                var unit = _queued.Count > 0 ? _queued.Dequeue() : ReadSocket(timeoutMs);
                 if (unit == null)
                 {
                     return null;
@@ -275,9 +270,9 @@ namespace XpiPinPad
                 }
                 bool good = unit.Length >= 3 && unit[0] == Stx && unit[unit.Length - 2] == Etx
                     && unit[unit.Length - 1] == Lrc(unit, 1, unit.Length - 2);
-                if (good && pad.Naks < pad.Script.NakFirstFrames)
+                if (good && _pad.Naks < _pad.Script.NakFirstFrames)
                 {
-                    pad.Naks++;
+                    _pad.Naks++;
                     good = false;
                 }
                 Write(new[] { good ? Ack : Nak });
@@ -288,15 +283,15 @@ namespace XpiPinPad
                 var data = new byte[unit.Length - 3];
                 Array.Copy(unit, 1, data, 0, data.Length);
                 var request = new Request(data);
-                if (expected.Length == 0 || expected.Any(e => request.Text.StartsWith(e, StringComparison.Ordinal)))
+                if (expected.Length == 0 || expected.Any(name => request.Text.StartsWith(name, StringComparison.Ordinal)))
                 {
                     return request;
                 }
-                pad.Handle(request, this);
+                _pad.Handle(request, this);
             }
         }
 
-        static byte Lrc(byte[] buffer, int offset, int count)
+        private static byte Lrc(byte[] buffer, int offset, int count)
         {
             byte lrc = 0;
             for (int i = offset; i < offset + count; i++)
@@ -307,22 +302,22 @@ namespace XpiPinPad
         }
 
         // Each unit in one write: the driver takes whatever one receive returns as the unit.
-        void Write(byte[] unit)
+        private void Write(byte[] unit)
         {
             var buffer = new byte[unit.Length + 2];
             buffer[0] = (byte)(unit.Length >> 8);
             buffer[1] = (byte)unit.Length;
             unit.CopyTo(buffer, 2);
-            socket.Send(buffer);
+            _socket.Send(buffer);
         }
 
         // The next unit from the socket; null after timeoutMs (0: no limit); IOException when closed or stopped.
-        byte[] ReadSocket(int timeoutMs)
+        private byte[] ReadSocket(int timeoutMs)
         {
             var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-            while (!socket.Poll(100000, SelectMode.SelectRead))
+            while (!_socket.Poll(100000, SelectMode.SelectRead))
             {
-                if (!pad.Running)
+                if (!_pad.Running)
                 {
                     throw new IOException("stopped");
                 }
@@ -335,17 +330,17 @@ namespace XpiPinPad
             return ReadExact(head[0] * 256 + head[1]);
         }
 
-        byte[] ReadExact(int count)
+        private byte[] ReadExact(int count)
         {
             var buffer = new byte[count];
             for (int read = 0; read < count;)
             {
-                int n = socket.Receive(buffer, read, count - read, SocketFlags.None);
-                if (n == 0)
+                int received = _socket.Receive(buffer, read, count - read, SocketFlags.None);
+                if (received == 0)
                 {
                     throw new IOException("closed");
                 }
-                read += n;
+                read += received;
             }
             return buffer;
         }

@@ -22,7 +22,6 @@ namespace XpiPinPad
         public string EmvInfo = "";                // D25 settings the device holds at start (same settings again: no reboot)
         public string Track1 = "B4761739001010010^TEST/CARD^2212201114380000000";
         public string Track2 = "4761739001010010=22122011143804400000";
-        public string Track3 = "";
         public int NakFirstFrames;                 // NAK this many good frames first (resend test)
         public bool Silent;                        // ACK commands but never answer them (cancel test)
 
@@ -31,10 +30,10 @@ namespace XpiPinPad
             var script = new Script();
             foreach (var line in File.ReadAllLines(path))
             {
-                int eq = line.IndexOf('=');
-                if (eq > 0 && !line.TrimStart().StartsWith("#", StringComparison.Ordinal))
+                int separator = line.IndexOf('=');
+                if (separator > 0 && !line.TrimStart().StartsWith("#", StringComparison.Ordinal))
                 {
-                    script.Set(line.Substring(0, eq).Trim(), line.Substring(eq + 1).Trim());
+                    script.Set(line.Substring(0, separator).Trim(), line.Substring(separator + 1).Trim());
                 }
             }
             return script;
@@ -49,11 +48,6 @@ namespace XpiPinPad
                 var type = field.FieldType;
                 field.SetValue(this, type.IsEnum ? Enum.Parse(type, value, true) : Convert.ChangeType(value, type, CultureInfo.InvariantCulture));
             }
-        }
-
-        public string Get(string key, string fallback = "")
-        {
-            return Values.TryGetValue(key, out var value) ? value : fallback;
         }
     }
 }
