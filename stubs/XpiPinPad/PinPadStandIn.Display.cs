@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
 
 namespace XpiPinPad
 {
@@ -151,12 +152,14 @@ namespace XpiPinPad
             session.Send("XEVT" + Fs + (code < 0 ? "2" + Fs + id + Fs + value : "0" + Fs + id + Fs + code + Fs + (formEvent.Length > 2 ? formEvent[2] : value)));
         }
 
+        // Shown in the display's code page: Hebrew (1255) for a Hebrew cardholder, else Western (1252)
         private void Show(string[] lines)
         {
-            Screen = lines;
+            var codePage = Encoding.GetEncoding(Script.CardholderLanguage == "4" ? 1255 : 1252);
+            Screen = lines.Select(line => codePage.GetString(Latin1.GetBytes(line))).ToArray();
             Form = null;
             FormValues.Clear();
-            Logged?.Invoke("  screen: " + string.Join(" | ", lines.Select(Printable)));
+            Logged?.Invoke("  screen: " + string.Join(" | ", Screen.Select(Printable)));
         }
     }
 }

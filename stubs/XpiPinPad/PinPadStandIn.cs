@@ -152,7 +152,7 @@ namespace XpiPinPad
             var builder = new StringBuilder();
             foreach (char character in text)
             {
-                builder.Append(character == Fs ? "<FS>" : character < ' ' || character > '~' ? "." : character.ToString());
+                builder.Append(character == Fs ? "<FS>" : character < ' ' || character > '~' && character <= '\xFF' ? "." : character.ToString());    // past Latin-1: a letter shown
             }
             return builder.ToString();
         }

@@ -120,6 +120,19 @@ namespace VeriFoneXPI.Tests
             }
         }
 
+        [Fact]
+        public void APromptToAHebrewCardholderIsHebrewReversedForTheDisplay()
+        {
+            using (var h = new PinPadHarness())
+            {
+                h.Script.Card = "Insert";
+                h.Script.CardholderLanguage = "4";
+                Assert.True(h.Open().GetSwipeOrInsert());
+                h.Driver.DisplayText(Message.PINPadMessageID.WaitPINPad, false);
+                Assert.Equal(new[] { "ןיתמהל אנ", "" }, Handled(h, 3).PinPad.Screen);
+            }
+        }
+
         // GetEncodedLanguageByteArray: Hebrew in code page 1255, other text in 1252
         [Theory]
         [InlineData("\u05E9\u05DC\u05D5\u05DD", 1255)]
