@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Threading;
 using TELNOVO.PaymentTransactionEngine;
 using TELNOVO.PaymentTransactionEngine.PINPadDrivers;
 using Xunit;
