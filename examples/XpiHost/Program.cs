@@ -50,9 +50,11 @@ namespace XpiHost
             IPINPad pinPad = driver;
             pinPad.PINPadEventLog += (sender, e) => Console.WriteLine("  log " + e);
 
+            bool opened = false;
             try
             {
                 pinPad.Open();
+                opened = true;
                 Console.WriteLine("Open");
                 foreach (string step in steps)
                 {
@@ -73,6 +75,11 @@ namespace XpiHost
             catch (Exception ex)
             {
                 Console.WriteLine("Error: " + (ex is TargetInvocationException ? ex.InnerException : ex).Message);
+                if (opened)
+                {
+                    pinPad.Close();
+                    Console.WriteLine("Close");
+                }
                 return 1;
             }
         }

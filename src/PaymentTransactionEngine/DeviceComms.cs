@@ -187,11 +187,11 @@ namespace TELNOVO.PaymentTransactionEngine
                 {
                     Received(buffer, count, null);
                 }
-                Received(buffer, 0, new SocketException((int)SocketError.ConnectionReset));
+                Received(buffer, 0, stream == _stream ? new SocketException((int)SocketError.ConnectionReset) : null);
             }
             catch (Exception ex)
             {
-                Received(buffer, 0, ex);
+                Received(buffer, 0, stream == _stream ? ex : null);
             }
         }
 
@@ -204,6 +204,7 @@ namespace TELNOVO.PaymentTransactionEngine
         {
             if (_client != null)
             {
+                _stream = null;
                 _client.Close();
                 _client = null;
             }
@@ -220,9 +221,17 @@ namespace TELNOVO.PaymentTransactionEngine
             _port = new SerialPort((string)args[0], Convert.ToInt32(args[1]), (Parity)args[3], Convert.ToInt32(args[2]), StopBits.One);
             _port.DataReceived += (sender, e) =>
             {
-                var buffer = new byte[_port.BytesToRead];
-                int count = _port.Read(buffer, 0, buffer.Length);
-                Received(buffer, count, null);
+                var port = (SerialPort)sender;
+                try
+                {
+                    var buffer = new byte[port.BytesToRead];
+                    int count = port.Read(buffer, 0, buffer.Length);
+                    Received(buffer, count, null);
+                }
+                catch (InvalidOperationException)
+                {
+                    // the port was closed as the data arrived
+                }
             };
             _port.Open();
             ResetError();

@@ -18,7 +18,7 @@ namespace TELNOVO.PaymentTransactionEngine
         {
             AmountConfirmation, CHEQUING, Cancel, CreditOrDebit, DEFAULT, EnterAccountType, EnterPin, ExpiryDate, FSSwiped,
             FSWIPE, IncorrectPinPresentYourCardToTryAgain, InsertChipCard, ManualEntry, PIN_RE_ENTRY_53, PresentYourCard,
-            SAVINGS, SECCODE, ShowWelcome, SwipeCard, SwipeChipCard, SwipeChipContactlessCard, WaitPINPad
+            SAVINGS, SECCODE, ShowWelcome, SwipeCard, SwipeChipCard, SwipeChipContactlessCard, WaitPINPad, CREDIT, DEBIT
         }
 
         /// <summary>Response codes reported to the PTE; result codes share one number space (success 0, cancel 3, timeout 4, error 9).</summary>
@@ -54,8 +54,10 @@ namespace TELNOVO.PaymentTransactionEngine
             // English, French, Hebrew
             { PINPadMessageID.AmountConfirmation, new[] { "Amount {0} OK?", "Montant {0} OK?", "אשר סכום {0}" } },
             { PINPadMessageID.CHEQUING, new[] { "CHEQUING", "CHEQUE", "עובר ושב" } },
+            { PINPadMessageID.CREDIT, new[] { "CREDIT", "CREDIT", "אשראי" } },
             { PINPadMessageID.Cancel, new[] { "Cancel", "Annuler", "ביטול" } },
             { PINPadMessageID.CreditOrDebit, new[] { "Credit or Debit", "Credit ou Debit", "אשראי או חיוב" } },
+            { PINPadMessageID.DEBIT, new[] { "DEBIT", "DEBIT", "חיוב" } },
             { PINPadMessageID.DEFAULT, new[] { "DEFAULT", "DEFAUT", "ברירת מחדל" } },
             { PINPadMessageID.EnterAccountType, new[] { "Account type", "Type de compte", "סוג חשבון" } },
             { PINPadMessageID.EnterPin, new[] { "Enter PIN", "Entrez NIP", "הקש קוד סודי" } },

@@ -169,9 +169,9 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
 
                     ddlDownload.Start();
                     ddlDownload.BeginOutputReadLine();
+                    string output = ddlDownload.StandardError.ReadToEnd();
                     ddlDownload.WaitForExit();
 
-                    string output = ddlDownload.StandardError.ReadToEnd();
                     if (output.Length != 0)
                     {
                         TriggerEventLog(Level.Trace, "DDL Output Error: " + output);

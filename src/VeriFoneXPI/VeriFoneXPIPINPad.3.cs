@@ -374,7 +374,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                 if (tag == 0xDF9015)
                     TriggerEventLog(EventLogArgs.Level.Debug, String.Format(CultureInfo.InvariantCulture, "E2EE Tag {0:X}: {1}", tag, PciDss.MaskTrack2(value)));
                 else
-                    TriggerEventLog(EventLogArgs.Level.Debug, String.Format(CultureInfo.InvariantCulture, "E2EE Tag {0:X}: {1}", tag, value));
+                    TriggerEventLog(EventLogArgs.Level.Debug, String.Format(CultureInfo.InvariantCulture, "E2EE Tag {0:X}: {1}", tag, MaskLogValue(value)));
             }
             return e2eeTags;
         }

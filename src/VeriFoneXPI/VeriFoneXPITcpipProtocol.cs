@@ -34,7 +34,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
             var bufferLength = (buffer[0] * 256) + buffer[1];
             var data = new byte[bufferLength];
 
-            Array.Copy(buffer, 2, data, 0, bufferLength);
+            Array.Copy(buffer, 2, data, 0, Math.Min(bufferLength, buffer.Length - 2));
 
             return data;
         }

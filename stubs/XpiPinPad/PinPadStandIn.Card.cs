@@ -11,11 +11,11 @@ namespace XpiPinPad
 {
     public partial class Script
     {
-        public string Card = "Swipe";              // Swipe, Insert, Tap; or Timeout, Cancel; ChipError (C31 22), Blocked (C31 24)
+        public string Card = "Swipe";              // Swipe, Insert, Tap; or Timeout, Cancel; ChipError (C31 22), Blocked (C31 24), Error (C31 99 with AuxCode)
         public string CardholderLanguage = "";     // C2 of U00/C31: 1 English, 2 French, 3 Spanish, 4 Hebrew; "": C30's language
         public bool AmountRequest;                 // the chip card asks the driver for the amounts (U00) before C31
         public string Applications = "";           // "AID:IIN,...": candidates the driver picks from (U01); the first kept is selected
-        public int Cashback;                       // S21: the cashback keyed in, in cents
+        public int Cashback;                       // S21: the cashback keyed in, in cents; below 0 the cardholder cancels
         public string KeyedPan = "4761739001010010";    // S16
         public string KeyedExpiry = "2212";
         public string Cvv = "123";                 // S16, when asked for; "" keys none
@@ -93,7 +93,7 @@ namespace XpiPinPad
         // "C30" length (2) C1 TLVs: timeout, record, date, time, transaction type, language, currency[, amount, other
         // amount, type]. A chip card may ask U01 (which applications) and U00 (amounts) first; the read ends with "C31" code,
         // length (2) and TLVs: 00 chip (inserted or tapped), 21 swiped, 06 timeout, 08 cancel, 22 chip error, 24 blocked,
-        // 42 no application kept, 99 a malformed request.
+        // 42 no application kept, 99 a malformed request or a card error (length (2) and the aux code).
         [Command("C30")]
         private void EnableCardInsert(Request request, Session session)
         {
@@ -143,24 +143,24 @@ namespace XpiPinPad
                     CardAmount = Number(amounts[1]);
                     CardOtherAmount = Number(amounts[2]);
                 }
-                code = Script.Card == "ChipError" ? "22" : Script.Card == "Blocked" ? "24" : "00";
+                code = Script.Card == "ChipError" ? "22" : Script.Card == "Blocked" ? "24" : Script.Card == "Error" ? "99" : "00";
                 card[0x9F39] = new byte[] { (byte)(CardInSlot ? 0x05 : 0x07) };
                 card[0xC2] = Latin1.GetBytes(language);
                 var track2 = Hex(card[0x57]).TrimEnd('F').Replace('D', '=');
                 card[0x9FA005] = Latin1.GetBytes(track2 + Fs + Script.Track1);
                 CardData = track2;
-                tags.AddRange(card.SelectMany(tlv => Tlv(tlv.Key, tlv.Value)));
+                tags.AddRange(code == "99" ? Latin1.GetBytes(Script.AuxCode) : card.SelectMany(tlv => Tlv(tlv.Key, tlv.Value)));
             }
             session.Send(Latin1.GetBytes("C31" + code).Concat(new[] { (byte)(tags.Count >> 8), (byte)tags.Count }).Concat(tags).ToArray());
         }
 
-        // "S21" language (1) amount "d.cc" FS tip, cashback, surcharge flags FS: "00" tip FS cashback FS
+        // "S21" language (1) amount "d.cc" FS tip, cashback, surcharge flags FS: "00" tip FS cashback FS; "03" cancel
         [Command("S21")]
         private void DataEntryRequest(Request request, Session session)
         {
             var fields = request.Body.Split(Fs);
             bool ok = fields.Length == 3 && fields[0].Length >= 5 && fields[1].Length == 3 && fields[1].All(flag => flag == '0' || flag == '1');
-            session.Send(!ok ? "01" : "00" + Fs + (fields[1][1] == '1' ? Script.Cashback : 0) + Fs);
+            session.Send(!ok ? "01" : Script.Cashback < 0 ? "03" : "00" + Fs + (fields[1][1] == '1' ? Script.Cashback : 0) + Fs);
         }
 
         // "I05": "I05" 1 (a card in the slot) or 0

@@ -13,7 +13,7 @@ namespace XpiPinPad
     {
         public string CardDecision = "Online";     // the card's first GENERATE AC: Online (ARQC), Approve (TC), Decline (AAC)
         public string EmvError = "";               // C33 answers this code instead: 06 timeout, 08 cancel, 23 card removed, 99
-        public string AuxCode = "";                // with 99: the aux code (hex)
+        public string AuxCode = "";                // with 99 (C33, and C31 of an Error card): the aux code (hex)
     }
 
     public partial class PinPadStandIn

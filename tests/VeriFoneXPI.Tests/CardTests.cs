@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Threading.Tasks;
 using TELNOVO.PaymentTransactionEngine;
 using TELNOVO.PaymentTransactionEngine.PINPadDrivers;
 using Xunit;
@@ -76,6 +77,7 @@ namespace VeriFoneXPI.Tests
                 Assert.Equal(cvv, h.Tags.GetStringValue(Element.Cvv2));
                 Assert.Equal(presence, h.Tags.GetIntValue(Element.Cvv2PresenceIndicator));
                 Assert.Equal(new[] { "S16", "E06" }, h.Names());
+                Assert.DoesNotContain(h.Log, e => e.Text.Contains(h.Tags.GetStringValue(Element.EncryptedData_50).Split(':')[0]));
             }
         }
 
@@ -158,6 +160,23 @@ namespace VeriFoneXPI.Tests
             }
         }
 
+        [Fact]
+        public async Task CancellingTheCashbackPromptEndsTheCardRead()
+        {
+            using (var h = new PinPadHarness())
+            {
+                h.Script.Card = "Insert";
+                h.Script.AmountRequest = true;
+                h.Script.Cashback = -1;
+                h.Tags.SetIntValue(Element.TransactionAmount, 1250);
+                h.Tags.SetIntValue(Element.TrxType, (int)PTxCore.TxnType.Purchase);
+                var read = Task.Run(() => h.Open().GetSwipeOrInsert());
+                Assert.Same(read, await Task.WhenAny(read, Task.Delay(10000)));    // no U00 answer goes out: nothing more to wait for
+                Assert.False(await read);
+                Assert.Equal(3, h.Tags.GetIntValue(Element.ResultCode));
+            }
+        }
+
         [Theory]
         [InlineData(true, new[] { "A0000000980840" })]
         [InlineData(false, new[] { "A0000000031010", "A0000000980840" })]
@@ -178,12 +197,14 @@ namespace VeriFoneXPI.Tests
         [InlineData("ChipError", "A0000000031010", Element.FALLBACK_FRAUD_FLG, (int)FraudCode.TechnicalFallback)]
         [InlineData("ChipError", "A0000000041010", Element.ErrorId, (int)TagsObject.ErrorCondition.Block)]
         [InlineData("Blocked", "A0000000031010", Element.ErrorId, (int)TagsObject.ErrorCondition.Block)]
+        [InlineData("Error", "A0000000031010", Element.FALLBACK_FRAUD_FLG, (int)FraudCode.TechnicalFallback)]
         public void ChipFailuresSetFallbackOrErrorAndTakeTheCardOut(string card, string aid, Element flag, int value)
         {
             using (var h = new PinPadHarness())
             {
                 h.Script.Card = card;
                 h.Script.AmountRequest = true;
+                h.Script.AuxCode = "6985";
                 h.Script.Set("Chip4F", aid);
                 Assert.False(h.Open().GetSwipeOrInsert());
                 Assert.Equal(value, h.Tags.GetIntValue(flag));
@@ -221,7 +242,7 @@ namespace VeriFoneXPI.Tests
                 Assert.Equal(result, h.Open().SelectCreditOrDebit());
                 Assert.Equal(category, h.Tags.GetIntValue(Element.TrxCardCategory));
                 Assert.Equal(code, h.Tags.GetIntValue(Element.ResultCode));
-                Assert.Equal(new[] { "Credit", "or Debit", "CHEQUING", "SAVINGS", "", "" }, h.PinPad.Screen);
+                Assert.Equal(new[] { "Credit", "or Debit", "DEBIT", "CREDIT", "", "" }, h.PinPad.Screen);
             }
         }
     }

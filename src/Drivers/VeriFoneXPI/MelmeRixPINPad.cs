@@ -84,14 +84,14 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                     _tagsObj.GetIntValue(TagsObject.Element.ProcessingMethod) == (int)TagsObject.TxnDataProcessingMethodCode.EMVTagsFallback)
                 {
                     string s = _tagsObj.GetStringValue(TagsObject.Element.PrimaryAcctNum);
-                    if (s.IndexOf('?') < s.Length - 1)
+                    if (s.EndsWith("?", StringComparison.Ordinal))
                     {
                         // Strip off the ending ?
                         s = s.Substring(0, s.Length - 1);
                         _tagsObj.SetStringValue(TagsObject.Element.PrimaryAcctNum, s);
                     }
                     s = _tagsObj.GetStringValue(TagsObject.Element.ExpiryDate);
-                    if (s.IndexOf('?') < s.Length - 1)
+                    if (s.EndsWith("?", StringComparison.Ordinal))
                     {
                         // Strip off the ending ?
                         s = s.Substring(0, s.Length - 1);
@@ -152,7 +152,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                     l2 = s[1] + " " + s[2];
                 }
 
-                PINPadEvent eventCode = XpiS13DisplayMenu(l1, l2, GetPINPadText(Message.PINPadMessageID.CHEQUING, _cardHolderLanguage), GetPINPadText(Message.PINPadMessageID.SAVINGS, _cardHolderLanguage), "", "");
+                PINPadEvent eventCode = XpiS13DisplayMenu(l1, l2, GetPINPadText(Message.PINPadMessageID.DEBIT, _cardHolderLanguage), GetPINPadText(Message.PINPadMessageID.CREDIT, _cardHolderLanguage), "", "");
 
                 switch (eventCode)
                 {

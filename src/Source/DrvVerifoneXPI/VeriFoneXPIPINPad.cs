@@ -173,7 +173,8 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                         _deviceComms.RemoveFromReceiveBuffer(commandResponse.Length + 3, "U00 Request");
                         // ACK last response
                         XpiSendChar(0x06);                                                          // ACK
-                        ParseU00Request(commandResponse);
+                        if (!ParseU00Request(commandResponse))
+                            return false;
                         break;
 
                     case "U01":
@@ -182,7 +183,8 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                         _deviceComms.RemoveFromReceiveBuffer(commandResponse.Length + 3, "U01 Request");
                         // ACK last response
                         XpiSendChar(0x06);                                                          // ACK
-                        ParseU01Request(commandResponse);
+                        if (!ParseU01Request(commandResponse))
+                            return false;
                         break;
 
                     default:

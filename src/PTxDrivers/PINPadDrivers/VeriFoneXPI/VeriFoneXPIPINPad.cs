@@ -321,6 +321,11 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
 
                         TriggerEventLog(Level.Detail, "Swipe Indicator: " + ElementsNew[3]);
                     }
+                    else
+                    {
+                        _tagsObj.SetIntValue(TagsObject.Element.CustomCodeSuffix, 0x09);
+                        return false;
+                    }
 
                     break;
                 case 1:
@@ -332,7 +337,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
 
                     var Elements = Encoding.Default.GetString(Response, 3, Response.Length - 3).Split(Fs);
 
-                    if (Elements.Length > 1)
+                    if (Elements.Length > 2)
                     {
                         _tagsObj.SetStringValue(TagsObject.Element.Track2, Elements[0]);
                         TriggerEventLog(Level.Detail, "Track2 Data: " + PciDss.MaskTrack2(Elements[0]));
@@ -350,7 +355,10 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                         TriggerEventLog(Level.Detail, "Swipe Indicator: " + Elements[2]);
                     }
                     else
+                    {
                         _tagsObj.SetIntValue(TagsObject.Element.CustomCodeSuffix, 0x09);
+                        return false;
+                    }
 
                     break;
                 case 2:
@@ -426,15 +434,15 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                 case 0x00:
                     Int32 index = 0;
 
-                    while (response[index] != 0x1C)
+                    while (index < response.Length && response[index] != 0x1C)
                         index++;
 
                     Int32 start = ++index;
 
-                    while (response[index] != 0x1C)
+                    while (index < response.Length && response[index] != 0x1C)
                         index++;
 
-                    if (response.Length < (start + (index - start)))
+                    if (response.Length <= index)
                     {
                         _tagsObj.SetIntValue(TagsObject.Element.CustomCodeSuffix, 0x09);
                         return PINPadEvent.ErrorTransaction;

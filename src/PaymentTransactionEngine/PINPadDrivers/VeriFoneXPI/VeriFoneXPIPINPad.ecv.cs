@@ -297,14 +297,14 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
             switch (responseString[0])
             {
                 case "0": //Edit Field event
-                    TriggerEventLog(EventLogArgs.Level.Verbose, string.Format(CultureInfo.InvariantCulture, "Control Type=EditField, Control ID={0}, KeyEvent={1}, Control Data={2}, ", responseString[1], responseString[2], responseString[3]));
+                    TriggerEventLog(EventLogArgs.Level.Verbose, string.Format(CultureInfo.InvariantCulture, "Control Type=EditField, Control ID={0}, KeyEvent={1}, Control Data={2}, ", responseString[1], responseString[2], responseString.ElementAtOrDefault(3)));
                     switch (responseString[2])
                     {
                         case "2": //ev_EditFieldClose
                             returnValue = PINPadEvent.GetEFData;
                             TriggerEventLog(EventLogArgs.Level.Verbose, "KeyEvent: " + returnValue.ToString());
                             VeriFoneXPIPINPad.CustomFormResponseData customFormResponseData = new CustomFormResponseData();
-                            customFormResponseData.EditFieldData = responseString[3];
+                            customFormResponseData.EditFieldData = responseString.ElementAtOrDefault(3);
                             _tagsObj.SetStringValue(TagsObject.Element.ResponseData, BelneRex.SerializeData<CustomFormResponseData>(customFormResponseData));
                             break;
                         case "3": //ev_Cancel - Pressing the Cancel button on the keypad; ALL Cancel operations go to the status screen.
@@ -350,7 +350,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                         TriggerEventLog(EventLogArgs.Level.Verbose, "Button Event - " + returnValue.ToString());
                     break;
                 case "7": //List Box Event
-                    TriggerEventLog(EventLogArgs.Level.Verbose, string.Format(CultureInfo.InvariantCulture, "Control Type=ListBox, Control ID={0}, List Event={1}, List Index={2}", responseString[1], responseString[2], responseString[3]));
+                    TriggerEventLog(EventLogArgs.Level.Verbose, string.Format(CultureInfo.InvariantCulture, "Control Type=ListBox, Control ID={0}, List Event={1}, List Index={2}", responseString[1], responseString[2], responseString.ElementAtOrDefault(3)));
                     returnValue = PINPadEvent.ListResponse;
                     break;
                 default:

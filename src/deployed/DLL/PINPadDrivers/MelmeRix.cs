@@ -386,7 +386,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                 ParseTrack1(data2[1]);
 
 
-                TriggerEventLog(Level.Detail, "Track3 Data: " + data2[2]);
+                TriggerEventLog(Level.Detail, "Track3 Data: " + PciDss.MaskTrack2(data2[2]));
 
                 return true;
             }
@@ -593,6 +593,8 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                     if ((y < 65535) && (y > maxY))
                         maxY = y;
                 }
+                if (maxX < minX || maxY < minY)
+                    return PINPadEvent.Success;
                 using (Bitmap targetBitmap = new Bitmap((maxX - minX + 1), (maxY - minY + 1)))
                 {
                     using (Graphics targetGraphics = Graphics.FromImage(targetBitmap))

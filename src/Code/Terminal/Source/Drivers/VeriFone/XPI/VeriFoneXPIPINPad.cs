@@ -30,7 +30,6 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
 
         private bool ParseC31Response(byte[] responseBuffer)
         {
-            int keyoffset = 0;
             TriggerEventLog(Level.Information, "C31 Response = " + _xpiResponseCode.ToString("00", CultureInfo.InvariantCulture));
             switch (_xpiResponseCode)
             {
@@ -223,7 +222,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                     TriggerEventLog(Level.Information, "Response Code: 99 - Error", true);
 
                     // Aux Code Parameter OPTIONAL
-                    if (keyoffset > 6)
+                    if (responseBuffer.Length > 7)
                     {
                         if (responseBuffer.Length < 7)
                             return false;
