@@ -9,7 +9,7 @@ using System.Xml.Serialization;
 
 namespace TELNOVO.PaymentTransactionEngine
 {
-    /// <summary>Hex conversions.</summary>
+    /// <summary>Hex conversions and XML serialisation.</summary>
     public static class B2Utilities
     {
         /// <summary>"0A1B" to { 0x0A, 0x1B }.</summary>
@@ -36,14 +36,6 @@ namespace TELNOVO.PaymentTransactionEngine
                 text.Append(data[i].ToString("X2", CultureInfo.InvariantCulture));
             }
             return text.ToString();
-        }
-    }
-
-    public static class BelneRex
-    {
-        public static byte[] StringToHexArray(string hex)
-        {
-            return B2Utilities.StringToHexArray(hex);
         }
 
         /// <summary>The object as an XML string, without declaration or namespaces.</summary>

@@ -80,11 +80,11 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
             TriggerEventLog(EventLogArgs.Level.DEBUG, "Terminal Record: 1");            
             
             String tempDate = String.Format(CultureInfo.InvariantCulture, "{0:yyMMdd}", DateTime.Now);
-            index = AddTagLengthValue(0xC1, 3, BelneRex.StringToHexArray(tempDate), commandBuffer, index);
+            index = AddTagLengthValue(0xC1, 3, B2Utilities.StringToHexArray(tempDate), commandBuffer, index);
             TriggerEventLog(EventLogArgs.Level.DEBUG, "Terminal Date: " + tempDate);
 
             tempDate = String.Format(CultureInfo.InvariantCulture, "{0:HHmmss}", DateTime.Now);
-            index = AddTagLengthValue(0xC1, 3, BelneRex.StringToHexArray(tempDate), commandBuffer, index);
+            index = AddTagLengthValue(0xC1, 3, B2Utilities.StringToHexArray(tempDate), commandBuffer, index);
             TriggerEventLog(EventLogArgs.Level.DEBUG, "Terminal Time: " + tempDate);
             
             index = AddTagLengthValue(0xC1, 1, (Byte)Convert.ToInt32(_tagsObj.GetIntValue(TrxnCode)), commandBuffer, index);
@@ -106,7 +106,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                     break;
             }
                                 
-            index = AddTagLengthValue(0xC1, 2, BelneRex.StringToHexArray(String.Format("{0:0000}", (int)_configObj.Merchant.CurrencyCode)), commandBuffer, index);
+            index = AddTagLengthValue(0xC1, 2, B2Utilities.StringToHexArray(String.Format("{0:0000}", (int)_configObj.Merchant.CurrencyCode)), commandBuffer, index);
             TriggerEventLog(EventLogArgs.Level.DEBUG, "Currency Code: " + (int)_configObj.Merchant.CurrencyCode);
 
             // Below Tags only included for Contactless support
@@ -371,7 +371,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
 
                 var t01Data = new Byte[20];
                 var offset = 0;
-                var t01Hex = BelneRex.StringToHexArray(tag.ApplicationIdentifier);
+                var t01Hex = B2Utilities.StringToHexArray(tag.ApplicationIdentifier);
                 offset = AddTagLengthValue(0x4F, t01Hex.Length, t01Hex, t01Data, offset);
                 TriggerEventLog(EventLogArgs.Level.DEBUG, TagsObject.Element.AppPAN.TagLabel() + tag.ApplicationIdentifier);
 

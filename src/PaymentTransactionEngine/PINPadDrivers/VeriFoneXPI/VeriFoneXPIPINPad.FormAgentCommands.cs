@@ -305,7 +305,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                             TriggerEventLog(EventLogArgs.Level.Verbose, "KeyEvent: " + returnValue.ToString());
                             VeriFoneXPIPINPad.CustomFormResponseData customFormResponseData = new CustomFormResponseData();
                             customFormResponseData.EditFieldData = responseString.ElementAtOrDefault(3);
-                            _tagsObj.SetStringValue(TagsObject.Element.ResponseData, BelneRex.SerializeData<CustomFormResponseData>(customFormResponseData));
+                            _tagsObj.SetStringValue(TagsObject.Element.ResponseData, B2Utilities.SerializeData<CustomFormResponseData>(customFormResponseData));
                             break;
                         case "3": //ev_Cancel - Pressing the Cancel button on the keypad; ALL Cancel operations go to the status screen.
                             returnValue = PINPadEvent.UserCancel;
