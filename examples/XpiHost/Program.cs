@@ -46,8 +46,7 @@ namespace XpiHost
                 config = (PTxCoreConfig)new XmlSerializer(typeof(PTxCoreConfig)).Deserialize(stream);
             }
             var tags = new TagsObject();
-            var driver = new VeriFoneXPIPINPad(config, tags);
-            IPINPad pinPad = driver;
+            IPINPad pinPad = new VeriFoneXPIPINPad(config, tags);
             pinPad.PINPadEventLog += (sender, e) => Console.WriteLine("  log " + e);
 
             bool opened = false;

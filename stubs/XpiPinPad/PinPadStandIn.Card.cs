@@ -190,14 +190,14 @@ namespace XpiPinPad
         {
             var track2 = Script.Track2 + (Script.Track2.Length % 2 == 1 ? "F" : "");
             var pan = track2.Split('=')[0];
-            var name = Script.Track1.Split('^');
+            var fields = Script.Track1.Split('^');
             var card = new SortedDictionary<int, byte[]>
             {
                 [0x4F] = Bytes("A0000000031010"),
                 [0x50] = Latin1.GetBytes("VISA CREDIT"),
                 [0x57] = Bytes(track2.Replace('=', 'D')),
                 [0x5A] = Bytes(pan + (pan.Length % 2 == 1 ? "F" : "")),
-                [0x5F20] = Latin1.GetBytes(name.Length > 1 ? name[1] : ""),
+                [0x5F20] = Latin1.GetBytes(fields.Length > 1 ? fields[1] : ""),
                 [0x5F24] = Bytes(track2.Split('=').Last().Substring(0, 4) + "31"),
                 [0x5F34] = Bytes("01"),
                 [0x9F34] = Bytes("1E0300"),

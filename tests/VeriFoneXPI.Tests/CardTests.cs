@@ -41,7 +41,7 @@ namespace VeriFoneXPI.Tests
             }
         }
 
-        // MRX checks E2EE modes VeriShield and VeriFone, MAIN (and Initialize) VSP and EMV_DUKPT_VSD: one mode each
+        // GetSwipeOrInsert checks E2EE modes VeriShield and VeriFone, GetSwipe (and Initialize) VSP and EMV_DUKPT_VSD: one mode each
         [Theory]
         [InlineData(false, PTxCore.E2EEMode.VSP, "E02")]
         [InlineData(false, PTxCore.E2EEMode.EMV_DUKPT_VSD, "E06")]

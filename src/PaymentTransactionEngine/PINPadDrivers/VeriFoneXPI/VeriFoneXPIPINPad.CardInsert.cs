@@ -39,7 +39,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
             // Send C25 Command, Receive Response
             if (!XpiSendMessage(commandBuffer, comNdx, "C25 Command"))
                 return false;
-            Byte[] C25Response = XpiRecvMessage(5000.0, "C25", "C25 Response");
+            Byte[] C25Response = XpiRecvMessage(CommandResponseTimeOutValue, "C25", "C25 Response");
             if (C25Response == null)
                 return false;
 
@@ -72,41 +72,41 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
 
             // Below Tags are MANDATORY and must be sent even if clear contents
             tempInt = _configObj.Terminal.CardEntryTimeout;
-            index = AddTagLengthValue(0xC1, 1, (Byte)tempInt, commandBuffer, index);
+            index = AddTagLengthValue(XpiParamTag, 1, (Byte)tempInt, commandBuffer, index);
             TriggerEventLog(EventLogArgs.Level.DEBUG, "PP Timeout: " + tempInt);
 
 
-            index = AddTagLengthValue(0xC1, 1, (Byte)1, commandBuffer, index);
+            index = AddTagLengthValue(XpiParamTag, 1, (Byte)1, commandBuffer, index);
             TriggerEventLog(EventLogArgs.Level.DEBUG, "Terminal Record: 1");            
             
             String tempDate = String.Format(CultureInfo.InvariantCulture, "{0:yyMMdd}", DateTime.Now);
-            index = AddTagLengthValue(0xC1, 3, B2Utilities.StringToHexArray(tempDate), commandBuffer, index);
+            index = AddTagLengthValue(XpiParamTag, 3, B2Utilities.StringToHexArray(tempDate), commandBuffer, index);
             TriggerEventLog(EventLogArgs.Level.DEBUG, "Terminal Date: " + tempDate);
 
             tempDate = String.Format(CultureInfo.InvariantCulture, "{0:HHmmss}", DateTime.Now);
-            index = AddTagLengthValue(0xC1, 3, B2Utilities.StringToHexArray(tempDate), commandBuffer, index);
+            index = AddTagLengthValue(XpiParamTag, 3, B2Utilities.StringToHexArray(tempDate), commandBuffer, index);
             TriggerEventLog(EventLogArgs.Level.DEBUG, "Terminal Time: " + tempDate);
             
-            index = AddTagLengthValue(0xC1, 1, (Byte)Convert.ToInt32(_tagsObj.GetIntValue(TrxnCode)), commandBuffer, index);
+            index = AddTagLengthValue(XpiParamTag, 1, (Byte)Convert.ToInt32(_tagsObj.GetIntValue(TrxnCode)), commandBuffer, index);
             TriggerEventLog(EventLogArgs.Level.DEBUG, String.Format("EMV Transaction Type: {0:XX}", _tagsObj.GetStringValue(TrxnCode)));
 
-            switch ((Language)_configObj.Merchant.Language)
+            switch (_configObj.Merchant.Language)
             {
                 case Language.French:
-                    index = AddTagLengthValue(0xC1, 1, (Byte)0x32, commandBuffer, index);
+                    index = AddTagLengthValue(XpiParamTag, 1, (Byte)0x32, commandBuffer, index);
                     TriggerEventLog(EventLogArgs.Level.DEBUG, "Language: 2 - French");
                     break;
                 case Language.Hebrew:
-                    index = AddTagLengthValue(0xC1, 1, (Byte)0x34, commandBuffer, index);
+                    index = AddTagLengthValue(XpiParamTag, 1, (Byte)0x34, commandBuffer, index);
                     TriggerEventLog(EventLogArgs.Level.DEBUG, "Language: 4 - Hebrew");
                     break;
                 default:
-                    index = AddTagLengthValue(0xC1, 1, (Byte)0x31, commandBuffer, index);
+                    index = AddTagLengthValue(XpiParamTag, 1, (Byte)0x31, commandBuffer, index);
                     TriggerEventLog(EventLogArgs.Level.DEBUG, "Language: 1 - English");
                     break;
             }
                                 
-            index = AddTagLengthValue(0xC1, 2, B2Utilities.StringToHexArray(String.Format("{0:0000}", (int)_configObj.Merchant.CurrencyCode)), commandBuffer, index);
+            index = AddTagLengthValue(XpiParamTag, 2, B2Utilities.StringToHexArray(String.Format("{0:0000}", (int)_configObj.Merchant.CurrencyCode)), commandBuffer, index);
             TriggerEventLog(EventLogArgs.Level.DEBUG, "Currency Code: " + (int)_configObj.Merchant.CurrencyCode);
 
             // Below Tags only included for Contactless support
@@ -114,11 +114,11 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
             {
                 tempInt = _tagsObj.GetIntValue(Amount);
                 tempTagValue[0] = (Byte)(tempInt / 0x1000000); tempTagValue[1] = (Byte)(tempInt / 0x10000); tempTagValue[2] = (Byte)(tempInt / 0x100); tempTagValue[3] = (Byte)(tempInt % 0x100);
-                index = AddTagLengthValue(0xC1, 4, tempTagValue, commandBuffer, index);
+                index = AddTagLengthValue(XpiParamTag, 4, tempTagValue, commandBuffer, index);
                 TriggerEventLog(EventLogArgs.Level.DEBUG, "tag9F02 Amount: " + tempInt);
                 tempInt = _tagsObj.GetIntValue(AmountOthr);
                 tempTagValue[0] = (Byte)(tempInt / 0x1000000); tempTagValue[1] = (Byte)(tempInt / 0x10000); tempTagValue[2] = (Byte)(tempInt / 0x100); tempTagValue[3] = (Byte)(tempInt % 0x100);
-                index = AddTagLengthValue(0xC1, 4, tempTagValue, commandBuffer, index);
+                index = AddTagLengthValue(XpiParamTag, 4, tempTagValue, commandBuffer, index);
                 TriggerEventLog(EventLogArgs.Level.DEBUG, "tag9F03 Other Amount: " + tempInt);            
 
                 switch ((TxnType)_tagsObj.GetIntValue(TrxnType))
@@ -128,11 +128,11 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                     case TxnType.Purchase:
                     case TxnType.EMVLoad:
                     case TxnType.Balance:
-                        index = AddTagLengthValue(0xC1, 1, new Byte[] { 0x20 }, commandBuffer, index);  // Purchase
+                        index = AddTagLengthValue(XpiParamTag, 1, new Byte[] { 0x20 }, commandBuffer, index);  // Purchase
                         TriggerEventLog(EventLogArgs.Level.DEBUG, "Transaction Type: 0x20");
                         break;
                     default:
-                        index = AddTagLengthValue(0xC1, 1, new Byte[1], commandBuffer, index);  // None
+                        index = AddTagLengthValue(XpiParamTag, 1, new Byte[1], commandBuffer, index);  // None
                         TriggerEventLog(EventLogArgs.Level.DEBUG, "Transaction Type: 0x00");
                         break;
                 }
@@ -164,7 +164,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                         TriggerEventLog(EventLogArgs.Level.INFO, "VeriFoneXPI: C31 Response");
                         _deviceComms.RemoveFromReceiveBuffer(commandResponse.Length + 3, "C31 Response");
                         // ACK last response before returning
-                        XpiSendChar(0x06);                                                          // ACK
+                        XpiSendChar(AsciiChars.Ack);                                                          // ACK
                         return ParseC31Response(commandResponse);
 
                     case "U00":
@@ -172,7 +172,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                         TriggerEventLog(EventLogArgs.Level.INFO, "VeriFoneXPI: U00 Request");
                         _deviceComms.RemoveFromReceiveBuffer(commandResponse.Length + 3, "U00 Request");
                         // ACK last response
-                        XpiSendChar(0x06);                                                          // ACK
+                        XpiSendChar(AsciiChars.Ack);                                                          // ACK
                         if (!ParseU00Request(commandResponse))
                             return false;
                         break;
@@ -182,7 +182,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                         TriggerEventLog(EventLogArgs.Level.INFO, "VeriFoneXPI: U01 Request");
                         _deviceComms.RemoveFromReceiveBuffer(commandResponse.Length + 3, "U01 Request");
                         // ACK last response
-                        XpiSendChar(0x06);                                                          // ACK
+                        XpiSendChar(AsciiChars.Ack);                                                          // ACK
                         if (!ParseU01Request(commandResponse))
                             return false;
                         break;
@@ -202,14 +202,14 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
             List<TLV> tlvList = ParseTLVBuffer(commandBuffer, 5, commandLength);             // List of TLVs in command
             ParseTagList(tlvList);				                                                // Place each Tag Length Value into a tag object
 
-            List<TLV> tlv = tlvList.FindAll(x => x.tag == 0xC2);                                // Pull out language code
+            List<TLV> tlv = tlvList.FindAll(x => x.tag == XpiCardDataTag);                                // Pull out language code
             if (tlv.Count >= 1)
             {
                 //first check English/French settings
-                String fileResponse = Encoding.ASCII.GetString(tlv[0].value);
+                String languageCode = Encoding.ASCII.GetString(tlv[0].value);
                 if (!_driverProperties.EnableFormAgent) 
                 {
-                    switch (fileResponse)
+                    switch (languageCode)
                     {
                         case "1":
                             _tagsObj.SetIntValue(VfiLang, 0); _cardHolderLanguage = Language.English;
@@ -230,7 +230,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                 }
                 else //form agent enabled.
                 {
-                    switch (fileResponse)
+                    switch (languageCode)
                     {
                         case "0":
                             _tagsObj.SetIntValue(VfiLang, 0); _cardHolderLanguage = Language.English;
@@ -257,21 +257,21 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
             }
 
             // Send Tag00 Response Message
-            Byte[] UOReplyData = new Byte[200];
+            Byte[] u00ReplyData = new Byte[200];
             Byte[] tempTagValue = new Byte[4];
             Int32 index = 0;
 
             TriggerEventLog(EventLogArgs.Level.INFO, "VeriFoneXPI: U00 Response");
-            Array.Copy(Encoding.ASCII.GetBytes("U00##"), 0, UOReplyData, index, 5);
+            Array.Copy(Encoding.ASCII.GetBytes("U00##"), 0, u00ReplyData, index, 5);
             index = index + 5;
 
-            index = AddTagLengthValue(0xC1, 1, (Byte)Convert.ToInt32(_tagsObj.GetIntValue(TrxnCode)), UOReplyData, index);
+            index = AddTagLengthValue(XpiParamTag, 1, (Byte)Convert.ToInt32(_tagsObj.GetIntValue(TrxnCode)), u00ReplyData, index);
             TriggerEventLog(EventLogArgs.Level.DEBUG, "Transaction Type: " + _tagsObj.GetStringValue(TrxnCode));
 
             // --> AMOUNT
             Int32 tempInt = _tagsObj.GetIntValue(Amount);
             tempTagValue[0] = (Byte)(tempInt / 0x1000000); tempTagValue[1] = (Byte)(tempInt / 0x10000); tempTagValue[2] = (Byte)(tempInt / 0x100); tempTagValue[3] = (Byte)(tempInt % 0x100);
-            index = AddTagLengthValue(0xC1, 4, tempTagValue, UOReplyData, index);
+            index = AddTagLengthValue(XpiParamTag, 4, tempTagValue, u00ReplyData, index);
             TriggerEventLog(EventLogArgs.Level.DEBUG, "tag9F02 Amount: " + tempInt);
             // <-- AMOUNT
 
@@ -284,14 +284,14 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
             }
 
             tempTagValue[0] = (Byte)(tempInt / 0x1000000); tempTagValue[1] = (Byte)(tempInt / 0x10000); tempTagValue[2] = (Byte)(tempInt / 0x100); tempTagValue[3] = (Byte)(tempInt % 0x100);
-            index = AddTagLengthValue(0xC1, 4, tempTagValue, UOReplyData, index);
+            index = AddTagLengthValue(XpiParamTag, 4, tempTagValue, u00ReplyData, index);
             TriggerEventLog(EventLogArgs.Level.DEBUG, "tag9F03 Other Amount: " + tempInt);
             // <-- OTHER AMOUNT
 
-            UOReplyData[3] = (Byte)((index - 5) / 256);     // Command length high order byte
-            UOReplyData[4] = (Byte)((index - 5) % 256);     // Command length low order byte
+            u00ReplyData[3] = (Byte)((index - 5) / 256);     // Command length high order byte
+            u00ReplyData[4] = (Byte)((index - 5) % 256);     // Command length low order byte
 
-            if (!XpiSendMessage(UOReplyData, index, "U00 Response"))
+            if (!XpiSendMessage(u00ReplyData, index, "U00 Response"))
                 return false;
 
             return true;
@@ -312,9 +312,9 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
             {
                 foreach (var tag in tlv)
                 {
-                    var xpi1 = new U01AidTagDetail(this.ParseTLVBuffer(tag.value, 0, tag.value.Length));
-                    aidTagList.Add(xpi1);
-                    TriggerEventLog(EventLogArgs.Level.DEBUG, xpi1.ToString());
+                    var aidTagDetail = new U01AidTagDetail(this.ParseTLVBuffer(tag.value, 0, tag.value.Length));
+                    aidTagList.Add(aidTagDetail);
+                    TriggerEventLog(EventLogArgs.Level.DEBUG, aidTagDetail.ToString());
                 }
             }
 
@@ -332,27 +332,27 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                     }
                 }
 
-                var aidVisaElectron = aidTagList.FindIndex(x => x.ApplicationIdentifier.Length >= 14 && x.ApplicationIdentifier.Substring(0, 14) == "A0000000041010");
-                var aidVisa = aidTagList.FindIndex(x => x.ApplicationIdentifier.Length >= 14 && x.ApplicationIdentifier.Substring(0, 14) == "A0000000042203");
+                var aidMasterCard = aidTagList.FindIndex(x => x.ApplicationIdentifier.Length >= 14 && x.ApplicationIdentifier.Substring(0, 14) == "A0000000041010");
+                var aidMasterCardCommonDebit = aidTagList.FindIndex(x => x.ApplicationIdentifier.Length >= 14 && x.ApplicationIdentifier.Substring(0, 14) == "A0000000042203");
 
-                if (aidVisaElectron >= 0 && aidVisa >= 0)
+                if (aidMasterCard >= 0 && aidMasterCardCommonDebit >= 0)
                 {
-                    if (aidTagList[aidVisaElectron].IssuerIdentificationNumber.Length > 0 && aidTagList[aidVisa].IssuerIdentificationNumber.Length > 0 &&
-                        aidTagList[aidVisaElectron].IssuerIdentificationNumber == aidTagList[aidVisa].IssuerIdentificationNumber)
+                    if (aidTagList[aidMasterCard].IssuerIdentificationNumber.Length > 0 && aidTagList[aidMasterCardCommonDebit].IssuerIdentificationNumber.Length > 0 &&
+                        aidTagList[aidMasterCard].IssuerIdentificationNumber == aidTagList[aidMasterCardCommonDebit].IssuerIdentificationNumber)
                     {
-                        aidTagList.RemoveAt(aidVisaElectron);
+                        aidTagList.RemoveAt(aidMasterCard);
                     }
                 }
 
-                var aidMastercard = aidTagList.FindIndex(x => x.ApplicationIdentifier.Length >= 14 && x.ApplicationIdentifier.Substring(0, 14) == "A0000001523010");
-                var aidMaestro = aidTagList.FindIndex(x => x.ApplicationIdentifier.Length >= 14 && x.ApplicationIdentifier.Substring(0, 14) == "A0000001524010");
+                var aidDiscover = aidTagList.FindIndex(x => x.ApplicationIdentifier.Length >= 14 && x.ApplicationIdentifier.Substring(0, 14) == "A0000001523010");
+                var aidDiscoverCommonDebit = aidTagList.FindIndex(x => x.ApplicationIdentifier.Length >= 14 && x.ApplicationIdentifier.Substring(0, 14) == "A0000001524010");
 
-                if (aidMastercard >= 0 && aidMaestro >= 0)
+                if (aidDiscover >= 0 && aidDiscoverCommonDebit >= 0)
                 {
-                    if (aidTagList[aidMastercard].IssuerIdentificationNumber.Length > 0 && aidTagList[aidMaestro].IssuerIdentificationNumber.Length > 0 &&
-                        aidTagList[aidMastercard].IssuerIdentificationNumber == aidTagList[aidMaestro].IssuerIdentificationNumber)
+                    if (aidTagList[aidDiscover].IssuerIdentificationNumber.Length > 0 && aidTagList[aidDiscoverCommonDebit].IssuerIdentificationNumber.Length > 0 &&
+                        aidTagList[aidDiscover].IssuerIdentificationNumber == aidTagList[aidDiscoverCommonDebit].IssuerIdentificationNumber)
                     {
-                        aidTagList.RemoveAt(aidMastercard);
+                        aidTagList.RemoveAt(aidDiscover);
                     }
                 }
             }
@@ -369,13 +369,13 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                 if (String.IsNullOrEmpty(tag.ApplicationIdentifier))
                     continue;
 
-                var t01Data = new Byte[20];
+                var aidTlvData = new Byte[20];
                 var offset = 0;
-                var t01Hex = B2Utilities.StringToHexArray(tag.ApplicationIdentifier);
-                offset = AddTagLengthValue(0x4F, t01Hex.Length, t01Hex, t01Data, offset);
+                var aidHex = B2Utilities.StringToHexArray(tag.ApplicationIdentifier);
+                offset = AddTagLengthValue(0x4F, aidHex.Length, aidHex, aidTlvData, offset);
                 TriggerEventLog(EventLogArgs.Level.DEBUG, TagsObject.Element.AppPAN.TagLabel() + tag.ApplicationIdentifier);
 
-                index = AddTagLengthValue(0xC1, offset, t01Data, u01ReplyData, index);
+                index = AddTagLengthValue(XpiParamTag, offset, aidTlvData, u01ReplyData, index);
             }  
 
             u01ReplyData[3] = (Byte)(index - 4);    // Command length

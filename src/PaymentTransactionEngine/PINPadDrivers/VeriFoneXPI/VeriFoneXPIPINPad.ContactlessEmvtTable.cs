@@ -6,7 +6,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
 {
     public partial class VeriFoneXPIPINPad : PINPadBase, IPINPad
     {
-        private bool XpiD19UpdateEmvtTable(int emvtRecordIndex, int estTableIndex, PTxCoreConfigContactlessAid contactlessAid)
+        private bool XpiD19UpdateEmvtTable(int emvtRecordIndex, int mvtRecordIndex, PTxCoreConfigContactlessAid contactlessAid)
         {
             byte[] cmdBuf = new byte[200];
             int pos = 0;
@@ -378,9 +378,9 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
             } // switch (contactlessAid.AID)
 
             // MVT Table Index
-            Array.Copy(Encoding.ASCII.GetBytes(string.Format(CultureInfo.InvariantCulture, "{0:00}", estTableIndex)), 0, cmdBuf, pos, 2);
+            Array.Copy(Encoding.ASCII.GetBytes(string.Format(CultureInfo.InvariantCulture, "{0:00}", mvtRecordIndex)), 0, cmdBuf, pos, 2);
             pos += 2;
-            TriggerEventLog(EventLogArgs.Level.Detail, "MVT Table index: " + estTableIndex);
+            TriggerEventLog(EventLogArgs.Level.Detail, "MVT Table index: " + mvtRecordIndex);
 
             // Terminal Capabilities - VISA CL 2.5 DataElement: 9F33, Len:3 = E0 B0 A8 || Visa 2.6 Capabilities 08,20,08
             // --contains Online PIN capability, offline PIN capability
@@ -427,7 +427,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                 return false;
 
             // Receive Response
-            byte[] respMsg = XpiRecvMessage(5000, "D19", "D19 Response");
+            byte[] respMsg = XpiRecvMessage(CommandResponseTimeOutValue, "D19", "D19 Response");
             if (respMsg == null)
                 return false;
 
@@ -435,7 +435,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
             if (_xpiResponseCode != 0)
             {
                 TriggerEventLog(EventLogArgs.Level.Detail, "Response Code: Error", true);
-                _tagsObj.SetIntValue(TagsObject.Element.PINPadResponse, (int)PINPadBase.Response.Error);
+                _tagsObj.SetIntValue(TagsObject.Element.PINPadResponse, PINPadBase.Response.Error);
                 return false;
             }
             return true;

@@ -202,9 +202,9 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
             d14Command[3] = (byte)((offset - 5) / 256);
             d14Command[4] = (byte)((offset - 5) % 256);
 
-            if (!XpiSendMessage(d14Command, (int)offset, "D14 Command"))
+            if (!XpiSendMessage(d14Command, offset, "D14 Command"))
                 return false;
-            var resp1 = XpiRecvMessage(5000.0, "D14", "D14 Response");
+            var resp1 = XpiRecvMessage(CommandResponseTimeOutValue, "D14", "D14 Response");
             if (resp1 == null)
                 return false;
             TriggerEventLog(EventLogArgs.Level.Debug, "D14 Response = " + string.Format(CultureInfo.InvariantCulture, "{0:00}", _xpiResponseCode));
@@ -257,7 +257,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
             if (!XpiSendMessage(d15Command, offset, "D15 Command"))
                 return false;
 
-            var resp1 = XpiRecvMessage(5000.0, "D15", "D15 Response");
+            var resp1 = XpiRecvMessage(CommandResponseTimeOutValue, "D15", "D15 Response");
             if (resp1 == null)
                 return false;
 
@@ -474,7 +474,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
             if (!XpiSendMessage(d17Command, offset, "D17 Command"))
                 return false;
 
-            var resp1 = XpiRecvMessage(5000.0, "D17", "D17 Response");
+            var resp1 = XpiRecvMessage(CommandResponseTimeOutValue, "D17", "D17 Response");
             if (resp1 == null)
                 return false;
 

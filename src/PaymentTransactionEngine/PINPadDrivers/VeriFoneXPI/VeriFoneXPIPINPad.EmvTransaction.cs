@@ -101,17 +101,17 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                         List<TLV> taglst1 = taglst.FindAll(x => x.tag == XpiCardDataTag);
                         if (taglst1.Count >= 1)
                         {
-                            string tag = Encoding.ASCII.GetString(taglst1[0].value).TrimEnd('.');
-                            _tagsObj.SetStringValue(TagsObject.Element.EMV_EQUIV_TRACK2, tag);
+                            string track2 = Encoding.ASCII.GetString(taglst1[0].value).TrimEnd('.');
+                            _tagsObj.SetStringValue(TagsObject.Element.EMV_EQUIV_TRACK2, track2);
 
-                            TriggerEventLog(Level.Information, "tagC1 Track2 Data: " + PciDss.MaskTrack2(tag));
+                            TriggerEventLog(Level.Information, "tagC1 Track2 Data: " + PciDss.MaskTrack2(track2));
                         }
                         if (taglst1.Count >= 2)
                         {
-                            string tag = Encoding.ASCII.GetString(taglst1[1].value);
-                            _tagsObj.SetStringValue(TagsObject.Element.EMV_EQUIV_TRACK1, tag);
+                            string track1 = Encoding.ASCII.GetString(taglst1[1].value);
+                            _tagsObj.SetStringValue(TagsObject.Element.EMV_EQUIV_TRACK1, track1);
 
-                            TriggerEventLog(Level.Information, "tagC1 Track1 Data: " + PciDss.MaskTrack1(tag));
+                            TriggerEventLog(Level.Information, "tagC1 Track1 Data: " + PciDss.MaskTrack1(track1));
                         }
 
                         taglst.RemoveAll(x => x.tag == XpiCardDataTag);
@@ -198,7 +198,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                         TLV ttlv = taglst.Find(x => x.tag == XpiTrackDataTag);
                         if (ttlv != null)
                         {
-                            string[] tvalue = Encoding.ASCII.GetString(ttlv.value).Split('\x1C');
+                            string[] tvalue = Encoding.ASCII.GetString(ttlv.value).Split(Fs);
                             if (tvalue.Length == 2)
                             {
                                 _tagsObj.SetStringValue(TagsObject.Element.ISO_TRACK2_DATA, tvalue[0]);
@@ -235,8 +235,8 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                             _tagsObj.SetIntValue(TagsObject.Element.INTERNAL_BLACKBOARD_STATUS, (int)B2TransactionError.SystemError);
                             return false;
                         }
-                        long testauxcode = long.Parse(Encoding.ASCII.GetString(responseBuffer, 7, auxlen), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture);
-                        TriggerEventLog(Level.Information, string.Format(CultureInfo.InvariantCulture, "Aux Code: {0} ({0:X})", testauxcode), true);
+                        long auxcode = long.Parse(Encoding.ASCII.GetString(responseBuffer, 7, auxlen), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture);
+                        TriggerEventLog(Level.Information, string.Format(CultureInfo.InvariantCulture, "Aux Code: {0} ({0:X})", auxcode), true);
 
                         if (_tagsObj.GetStringValue(TagsObject.Element.EMV_AID).Length == 0)
                             XpiC20GetEmvTag(TagsObject.Element.EMV_AID);
@@ -409,7 +409,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                     TLV ttlv = tlvlst.Find(x => x.tag == XpiTrackDataTag);
                     if (ttlv != null)
                     {
-                        string[] tvalue = Encoding.ASCII.GetString(ttlv.value).Split('\x1C');
+                        string[] tvalue = Encoding.ASCII.GetString(ttlv.value).Split(Fs);
                         if (tvalue.Length == 2)
                         {
                             _tagsObj.SetStringValue(TagsObject.Element.ISO_TRACK2_DATA, tvalue[0]);
@@ -462,8 +462,8 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                             return false;
                         }
 
-                        long testauxcode = long.Parse(Encoding.ASCII.GetString(buffer, 7, auxlen), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture);
-                        TriggerEventLog(Level.Information, string.Format(CultureInfo.InvariantCulture, "Aux Code: {0:X}", testauxcode), true);
+                        long auxcode = long.Parse(Encoding.ASCII.GetString(buffer, 7, auxlen), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture);
+                        TriggerEventLog(Level.Information, string.Format(CultureInfo.InvariantCulture, "Aux Code: {0:X}", auxcode), true);
                         _tagsObj.SetIntValue(TagsObject.Element.INTERNAL_BLACKBOARD_STATUS, (int)B2TransactionError.SystemError);
                         if (PTxCore.IsTechnicalFallbackAllowed(_tagsObj, _configObj))
                             _tagsObj.SetIntValue(TagsObject.Element.FALLBACK_FRAUD_FLG, (int)FraudCode.TechnicalFallback);
@@ -486,7 +486,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
         private bool XpiC34EmvTxnCompleteOnline()
         {
             byte[] emvcmd = new byte[100];
-            string strbig;
+            string tagvalue;
 
             int dataoffset = 0;
             int totallengthoffset = 0;
@@ -540,13 +540,13 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
             emvcmd[dataoffset++] = XpiTlvListTag;
             totallengthoffset = dataoffset++;
 
-            strbig = authcode;
-            dataoffset = AddTagLengthValue(EmvAuthResponseCodeTag, strbig.Length, Encoding.ASCII.GetBytes(strbig), emvcmd, dataoffset);
-            TriggerEventLog(Level.Information, TagsObject.Element.AUTH_RESPONSE_CODE.TagLabel() + strbig);
+            tagvalue = authcode;
+            dataoffset = AddTagLengthValue(EmvAuthResponseCodeTag, tagvalue.Length, Encoding.ASCII.GetBytes(tagvalue), emvcmd, dataoffset);
+            TriggerEventLog(Level.Information, TagsObject.Element.AUTH_RESPONSE_CODE.TagLabel() + tagvalue);
 
-            strbig = iaddata;
-            dataoffset = AddTagLengthValue(EmvIssuerAuthDataTag, strbig.Length / 2, TELNOVO.PaymentTransactionEngine.B2Utilities.StringToHexArray(strbig), emvcmd, dataoffset);
-            TriggerEventLog(Level.Information, TagsObject.Element.AUTH_IAD_DATA.TagLabel() + strbig);
+            tagvalue = iaddata;
+            dataoffset = AddTagLengthValue(EmvIssuerAuthDataTag, tagvalue.Length / 2, TELNOVO.PaymentTransactionEngine.B2Utilities.StringToHexArray(tagvalue), emvcmd, dataoffset);
+            TriggerEventLog(Level.Information, TagsObject.Element.AUTH_IAD_DATA.TagLabel() + tagvalue);
 
             // Patch Data Sizes
             emvcmd[3] = (byte)((dataoffset - 5) / 256);
@@ -558,10 +558,10 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
             if (!XpiSendMessage(emvcmd, dataoffset, "C34 Command"))
                 return false;
 
-            byte[] buffer = XpiRecvMessage(5000, "C34", "C34 Response");
+            byte[] buffer = XpiRecvMessage(CommandResponseTimeOutValue, "C34", "C34 Response");
             if (buffer == null)
             {
-                buffer = XpiRecvMessage(5000, "C34", "C34 Response");
+                buffer = XpiRecvMessage(CommandResponseTimeOutValue, "C34", "C34 Response");
                 if (buffer == null)
                     return false;
             }
@@ -621,8 +621,8 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                             _tagsObj.SetIntValue(TagsObject.Element.INTERNAL_BLACKBOARD_STATUS, (int)B2TransactionError.SystemError);
                             return false;
                         }
-                        long testauxcode = long.Parse(Encoding.ASCII.GetString(buffer, 7, 4), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture);
-                        TriggerEventLog(Level.Information, string.Format(CultureInfo.InvariantCulture, "Aux Code: {0}", testauxcode), true);
+                        long auxcode = long.Parse(Encoding.ASCII.GetString(buffer, 7, 4), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture);
+                        TriggerEventLog(Level.Information, string.Format(CultureInfo.InvariantCulture, "Aux Code: {0}", auxcode), true);
                         XpiC36GetEmvTags(RequiredTags);
 
                         _tagsObj.SetIntValue(TagsObject.Element.INTERNAL_BLACKBOARD_STATUS, (int)B2TransactionError.SystemError);

@@ -66,7 +66,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
             byte[] recvData = XpiRecvMessage(_configObj.Terminal.PinEntryTimeout * 1000 + 5000, "", "Z62 Response");
             if (recvData == null)
                 return PINPadEvent.Error;
-            else if ((recvData.Length == 1) && (recvData[0] == 0x04)) // End-of-transmission
+            else if ((recvData.Length == 1) && (recvData[0] == AsciiChars.Eot)) // End-of-transmission
             {
                 _tagsObj.SetIntValue(TagsObject.Element.ResponseCode_2, 3);
                 TriggerEventLog(Level.Detail, "EOT - User Cancel", true);
@@ -79,7 +79,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                 case 73:
                     if (recvData.Length < 35)
                     {
-                        if ((recvData.Length == 4) && (recvData[3] == 0x04)) // EOT
+                        if ((recvData.Length == 4) && (recvData[3] == AsciiChars.Eot)) // EOT
                         {
                             TriggerEventLog(Level.Detail, "Key Entered: Cancel", true);
                             _tagsObj.SetIntValue(TagsObject.Element.ResponseCode_2, 3);
@@ -129,7 +129,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
             if (!XpiSendMessage(data, dataLength, "E00 Command"))
                 return string.Empty;
 
-            byte[] recvData = XpiRecvMessage(5000, "E01", "E01 Response");
+            byte[] recvData = XpiRecvMessage(CommandResponseTimeOutValue, "E01", "E01 Response");
             if (recvData == null)
                 return string.Empty;
             else if (recvData.Length < 3 + 3)
@@ -154,7 +154,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
             if (!XpiSendMessage(data, dataLength, "E02 Command"))
                 return false;
 
-            byte[] recvData = XpiRecvMessage(5000, "", "E02 Response");
+            byte[] recvData = XpiRecvMessage(CommandResponseTimeOutValue, "", "E02 Response");
             if (recvData == null)
                 return false;
             TriggerEventLog(Level.Detail, "E02 Response = " + string.Format(CultureInfo.InvariantCulture, "{0:00}", _xpiResponseCode));
@@ -209,7 +209,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
             if (!XpiSendMessage(data, dataLength, "E04 Command"))
                 return string.Empty;
 
-            byte[] recvData = XpiRecvMessage(5000, "E04", "E04 Response");
+            byte[] recvData = XpiRecvMessage(CommandResponseTimeOutValue, "E04", "E04 Response");
             if (recvData == null)
                 return string.Empty;
             TriggerEventLog(Level.Detail, "E04 Response = " + _xpiResponseCode);
@@ -236,16 +236,16 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                     index++;
 
                     // Length
-                    int tgKlength = Convert.ToInt32(Encoding.ASCII.GetString(recvData, index, 3));
+                    int tgkLength = Convert.ToInt32(Encoding.ASCII.GetString(recvData, index, 3));
                     index += 3;
-                    if (recvData.Length < index + tgKlength)
+                    if (recvData.Length < index + tgkLength)
                     {
                         _tagsObj.SetIntValue(TagsObject.Element.ResponseCode_2, 9);
                         return string.Empty;
                     }
 
                     // TGK
-                    string tgk = Encoding.ASCII.GetString(recvData, index, tgKlength);
+                    string tgk = Encoding.ASCII.GetString(recvData, index, tgkLength);
                     TriggerEventLog(Level.Detail, "TGK: " + tgk);
                     return tgk;
             }
@@ -264,7 +264,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
             if (!XpiSendMessage(data, dataLength, "E06 Command"))
                 return false;
 
-            byte[] recvData = XpiRecvMessage(5000, "E07", "E07 Response");
+            byte[] recvData = XpiRecvMessage(CommandResponseTimeOutValue, "E07", "E07 Response");
             if (recvData == null)
                 return false;
             TriggerEventLog(Level.Detail, "E07 Response = " + string.Format(CultureInfo.InvariantCulture, "{0:00}", _xpiResponseCode));
@@ -289,15 +289,15 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                         return false;
                     }
 
-                    string[] data2 = Encoding.ASCII.GetString(recvData, 5, recvData.Length - 5).Split(new char[] { '\x1C' });
-                    if (data2.Length < 3)
+                    string[] fields = Encoding.ASCII.GetString(recvData, 5, recvData.Length - 5).Split(new char[] { Fs });
+                    if (fields.Length < 3)
                     {
                         _tagsObj.SetIntValue(TagsObject.Element.ResponseCode_2, 9);
                         return false;
                     }
-                    TriggerEventLog(Level.Detail, "Encryption Type: " + data2[0]);
-                    TriggerEventLog(Level.Detail, "Key ID: " + data2[1]);
-                    Dictionary<int, string> tags = ParseE07Tags(Convert.FromBase64String(data2[2]));
+                    TriggerEventLog(Level.Detail, "Encryption Type: " + fields[0]);
+                    TriggerEventLog(Level.Detail, "Key ID: " + fields[1]);
+                    Dictionary<int, string> tags = ParseE07Tags(Convert.FromBase64String(fields[2]));
                     if ((!tags.ContainsKey(0xDF9020)) || (!tags.ContainsKey(0xDF9021)))
                     {
                         _tagsObj.SetIntValue(TagsObject.Element.ResponseCode_2, 9);
@@ -328,7 +328,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
             if (!XpiSendMessage(data, dataLength, "E10 Command"))
                 return false;
 
-            byte[] recvData = XpiRecvMessage(5000, "E11", "E11 Response");
+            byte[] recvData = XpiRecvMessage(CommandResponseTimeOutValue, "E11", "E11 Response");
             if (recvData == null)
                 return false;
             else if (recvData.Length < 6)
@@ -362,7 +362,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
             if (!XpiSendMessage(data, dataLength, "E20 Command"))
                 return false;
 
-            byte[] recvData = XpiRecvMessage(5000, "E21", "E21 Response");
+            byte[] recvData = XpiRecvMessage(CommandResponseTimeOutValue, "E21", "E21 Response");
             if (recvData == null)
                 return false;
             TriggerEventLog(Level.Detail, "E21 Response = " + string.Format(CultureInfo.InvariantCulture, "{0:00}", _xpiResponseCode));
@@ -370,23 +370,23 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
             {
                 int index = 6;
 
-                string[] data2 = Encoding.ASCII.GetString(recvData, index, recvData.Length - index).Split(new char[] { '\x1C' });
-                if (data2.Length < 3)
+                string[] tracks = Encoding.ASCII.GetString(recvData, index, recvData.Length - index).Split(new char[] { Fs });
+                if (tracks.Length < 3)
                 {
                     _tagsObj.SetIntValue(TagsObject.Element.ResponseCode_2, 9);
                     TriggerEventLog(Level.Detail, "Response Code: Error", true);
                     return false;
                 }
-                _tagsObj.SetStringValue(TagsObject.Element.TRACK2_87, data2[0]);
-                TriggerEventLog(Level.Detail, "Track2 Data: " + PciDss.MaskTrack2(data2[0]));
+                _tagsObj.SetStringValue(TagsObject.Element.TRACK2_87, tracks[0]);
+                TriggerEventLog(Level.Detail, "Track2 Data: " + PciDss.MaskTrack2(tracks[0]));
 
 
-                _tagsObj.SetStringValue(TagsObject.Element.TRACK1_49, data2[1]);
-                TriggerEventLog(Level.Detail, "Track1 Data: " + PciDss.MaskTrack1(data2[1]));
-                ParseTrack1(data2[1]);
+                _tagsObj.SetStringValue(TagsObject.Element.TRACK1_49, tracks[1]);
+                TriggerEventLog(Level.Detail, "Track1 Data: " + PciDss.MaskTrack1(tracks[1]));
+                ParseTrack1(tracks[1]);
 
 
-                TriggerEventLog(Level.Detail, "Track3 Data: " + PciDss.MaskTrack2(data2[2]));
+                TriggerEventLog(Level.Detail, "Track3 Data: " + PciDss.MaskTrack2(tracks[2]));
 
                 return true;
             }
@@ -406,7 +406,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
             if (!XpiSendMessage(data, dataLength, "E22 Command"))
                 return string.Empty;
 
-            byte[] recvData = XpiRecvMessage(5000, "E22", "E22 Response");
+            byte[] recvData = XpiRecvMessage(CommandResponseTimeOutValue, "E22", "E22 Response");
             if (recvData == null)
                 return string.Empty;
             TriggerEventLog(Level.Detail, "E22 Response = " + _xpiResponseCode);
@@ -485,7 +485,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                 if ((recvData != null) && (recvData.Length > 0))
                 {
                     _deviceComms.RemoveFromReceiveBuffer(recvData.Length, "S00 Response");
-                    XpiSendChar(0x06);
+                    XpiSendChar(AsciiChars.Ack);
                 }
             }
             catch
@@ -544,7 +544,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                 bool isLastPacket = false;
                 while (!isLastPacket)
                 {
-                    byte[] recvData2 = FormAgentRecvMessage(5000, "S02", "S02 Request Signature (FormAgent) Packet");
+                    byte[] recvData2 = FormAgentRecvMessage(CommandResponseTimeOutValue, "S02", "S02 Request Signature (FormAgent) Packet");
                     if(recvData2 == null)
                         return PINPadEvent.Error;
                     if (recvData2[3] == 0x4E) // = 'N'

@@ -64,7 +64,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                 if (!XpiSendMessage(requestBuffer, requestBufferSize, "SFL Command")) return false;
             }
 
-            responseBuffer = FormAgentRecvMessage(5000, "SFL", "SFL Response");
+            responseBuffer = FormAgentRecvMessage(CommandResponseTimeOutValue, "SFL", "SFL Response");
             if (responseBuffer == null) return false;
 
             TriggerEventLog(EventLogArgs.Level.Verbose, "Return Value = " + string.Format(CultureInfo.InvariantCulture, "{0}", _xpiResponseCode), (_xpiResponseCode == 1) ? false : true);
@@ -91,8 +91,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
             requestBuffer[requestBufferSize++] = 0x1C;
             foreach (byte[] subCommand in subCommands)
             {
-                string tempLogString = Encoding.Default.GetString(subCommand).Replace(new string((char)0x1C, 1), "<FS>");
-                TriggerEventLog(EventLogArgs.Level.Verbose, tempLogString);
+                TriggerEventLog(EventLogArgs.Level.Verbose, Encoding.Default.GetString(subCommand).Replace(new string(Fs, 1), "<FS>"));
                 Array.Copy(subCommand, 0, requestBuffer, requestBufferSize, subCommand.Length);
                 requestBufferSize += subCommand.Length;
                 requestBuffer[requestBufferSize++] = 0x1E;
@@ -100,7 +99,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
             requestBufferSize--;
             if (!XpiSendMessage(requestBuffer, requestBufferSize, "XBATCH Command")) return false;
 
-            byte[] responseBuffer = FormAgentRecvMessage(5000, "XBATCH", "XBATCH Response");
+            byte[] responseBuffer = FormAgentRecvMessage(CommandResponseTimeOutValue, "XBATCH", "XBATCH Response");
             if (responseBuffer == null) return false;
             if (responseBuffer.Length < 8)
             {
@@ -114,7 +113,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
 
                 foreach (string resp in responses)
                 {
-                    string[] values = resp.Split(new char[] { (char)0x1C });
+                    string[] values = resp.Split(new char[] { Fs });
                     if (values.Length > 1)
                     {
                         _xpiResponseCode = Convert.ToInt16(values[1]);
@@ -149,7 +148,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
 
             if (!XpiSendMessage(requestBuffer, requestBufferSize, "XCLOCK Command")) return false;
 
-            byte[] responseBuffer = FormAgentRecvMessage(5000, "XCLOCK", "XCLOCK Response");
+            byte[] responseBuffer = FormAgentRecvMessage(CommandResponseTimeOutValue, "XCLOCK", "XCLOCK Response");
             if (responseBuffer == null) return false;
 
             TriggerEventLog(EventLogArgs.Level.Verbose, "Return Value = " + string.Format(CultureInfo.InvariantCulture, "{0}", _xpiResponseCode), (_xpiResponseCode == 1) ? false : true);
@@ -170,7 +169,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
 
             if (!XpiSendMessage(requestBuffer, requestBufferSize, "XCLS Command")) return false;
 
-            byte[] responseBuffer = FormAgentRecvMessage(5000, "XCLS", "XCLS Response");
+            byte[] responseBuffer = FormAgentRecvMessage(CommandResponseTimeOutValue, "XCLS", "XCLS Response");
             if (responseBuffer == null) return false;
 
             TriggerEventLog(EventLogArgs.Level.Verbose, "Return Value = " + string.Format(CultureInfo.InvariantCulture, "{0}", _xpiResponseCode), (_xpiResponseCode == 1) ? false : true);
@@ -221,7 +220,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                 packetNumber++;
 
                 if (!XpiSendMessage(requestBuffer, requestBufferSize, "XDAT Command")) return false;
-                byte[] responseBuffer = FormAgentRecvMessage(5000, "XDAT", "XDAT Response");
+                byte[] responseBuffer = FormAgentRecvMessage(CommandResponseTimeOutValue, "XDAT", "XDAT Response");
                 if (responseBuffer == null) return false;
 
                 TriggerEventLog(EventLogArgs.Level.Verbose, "Return Value = " + string.Format(CultureInfo.InvariantCulture, "{0}", _xpiResponseCode), (_xpiResponseCode == 1) ? false : true);
@@ -272,7 +271,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                 _tagsObj.SetIntValue(TagsObject.Element.ResultCode, (int)Response.Code.ErrorPINPad);
                 return false;
             }
-            string[] values = Encoding.ASCII.GetString(responseBuffer, 5, responseBuffer.Length - 5).Split(new char[] { (char)0x1C });
+            string[] values = Encoding.ASCII.GetString(responseBuffer, 5, responseBuffer.Length - 5).Split(new char[] { Fs });
             if (values.Length < 2) return false;
             if (values[1].Length > 0) TriggerEventLog(EventLogArgs.Level.Verbose, "Response String = " + values[1]);
             if (_xpiResponseCode == 1) return true;
@@ -290,7 +289,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                 return PINPadEvent.Cancel;
             }
 
-            string[] responseString = Encoding.ASCII.GetString(responseBuffer, 5, responseBuffer.Length - 5).Split(new char[] { (char)0x1C });
+            string[] responseString = Encoding.ASCII.GetString(responseBuffer, 5, responseBuffer.Length - 5).Split(new char[] { Fs });
             if (responseString.Count() < 3) return PINPadEvent.Cancel;
 
             TriggerEventLog(EventLogArgs.Level.Verbose, "Return Value = " + string.Format(CultureInfo.InvariantCulture, "{0}", _xpiResponseCode));
@@ -375,22 +374,22 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
             Array.Copy(Encoding.ASCII.GetBytes(pszValue), 0, requestBuffer, requestBufferSize, pszValue.Length);
             requestBufferSize += pszValue.Length;
 
-            pszValue = string.Format(CultureInfo.InvariantCulture, "{0}{1}{0}{2}", (char)0x1C, ManualEntryMinDigits, ManualEntryMaxDigits);
+            pszValue = string.Format(CultureInfo.InvariantCulture, "{0}{1}{0}{2}", Fs, ManualEntryMinDigits, ManualEntryMaxDigits);
             Array.Copy(Encoding.ASCII.GetBytes(pszValue), 0, requestBuffer, requestBufferSize, pszValue.Length);
             requestBufferSize += pszValue.Length;
 
-            pszValue = string.Format(CultureInfo.InvariantCulture, "{0}1", (char)0x1C);
+            pszValue = string.Format(CultureInfo.InvariantCulture, "{0}1", Fs);
             Array.Copy(Encoding.ASCII.GetBytes(pszValue), 0, requestBuffer, requestBufferSize, pszValue.Length);
             requestBufferSize += pszValue.Length;
 
-            pszValue = string.Format(CultureInfo.InvariantCulture, "{0}{1}{0}2", (char)0x1C, GetPINPadText(PINPadMessageID.FSSwiped, _cardHolderLanguage));
+            pszValue = string.Format(CultureInfo.InvariantCulture, "{0}{1}{0}2", Fs, GetPINPadText(PINPadMessageID.FSSwiped, _cardHolderLanguage));
             Array.Copy(Encoding.ASCII.GetBytes(pszValue), 0, requestBuffer, requestBufferSize, pszValue.Length);
             requestBufferSize += pszValue.Length;
 
             if (_configObj.Terminal.EnableCVVCheck)
-                pszValue = string.Format(CultureInfo.InvariantCulture, "{0}{1}{0}2", (char)0x1C, GetPINPadText(PINPadMessageID.SECCODE, _cardHolderLanguage));
+                pszValue = string.Format(CultureInfo.InvariantCulture, "{0}{1}{0}2", Fs, GetPINPadText(PINPadMessageID.SECCODE, _cardHolderLanguage));
             else
-                pszValue = string.Format(CultureInfo.InvariantCulture, "{0}{1}{0}6", (char)0x1C, GetPINPadText(PINPadMessageID.SECCODE, _cardHolderLanguage));
+                pszValue = string.Format(CultureInfo.InvariantCulture, "{0}{1}{0}6", Fs, GetPINPadText(PINPadMessageID.SECCODE, _cardHolderLanguage));
             Array.Copy(Encoding.ASCII.GetBytes(pszValue), 0, requestBuffer, requestBufferSize, pszValue.Length);
             requestBufferSize += pszValue.Length;
 
@@ -464,7 +463,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
 
             if (!XpiSendMessage(requestBuffer, requestBufferSize, "XGPV Command")) return false;
 
-            byte[] responseBuffer = FormAgentRecvMessage(5000, "XGPV", "XGPV Response");
+            byte[] responseBuffer = FormAgentRecvMessage(CommandResponseTimeOutValue, "XGPV", "XGPV Response");
             if (responseBuffer == null) return false;
 
             TriggerEventLog(EventLogArgs.Level.Verbose, "Return Value = " + string.Format(CultureInfo.InvariantCulture, "{0}", _xpiResponseCode), (_xpiResponseCode == 1) ? false : true);
@@ -491,14 +490,14 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
             TriggerEventLog(EventLogArgs.Level.Verbose, parameter + " = " + value);
             if (!XpiSendMessage(requestBuffer, requestBufferSize, "XSETVAR Command")) return false;
 
-            byte[] responseBuffer = FormAgentRecvMessage(5000, "XSETVAR", "XSETVAR Response");
+            byte[] responseBuffer = FormAgentRecvMessage(CommandResponseTimeOutValue, "XSETVAR", "XSETVAR Response");
             if (responseBuffer == null) return false;
             if (responseBuffer.Length < 9)
             {
                 _tagsObj.SetIntValue(TagsObject.Element.ResultCode, (int)Response.Code.ErrorPINPad);
                 return false;
             }
-            string[] returnvalues = Encoding.Default.GetString(responseBuffer, 8, responseBuffer.Length - 8).Split(new char[] { (char)0x1C });
+            string[] returnvalues = Encoding.Default.GetString(responseBuffer, 8, responseBuffer.Length - 8).Split(new char[] { Fs });
             if (returnvalues.Length > 0)
             {
                 bool validResponse = true;

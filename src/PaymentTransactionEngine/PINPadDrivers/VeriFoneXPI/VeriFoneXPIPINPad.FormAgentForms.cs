@@ -26,8 +26,8 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
 
             Array.Copy(Encoding.ASCII.GetBytes("XVCL"), 0, xvclCommand, index, 4); index += 4;
             xvclCommand[index++] = 0x1C;
-            string fs = function.ToString();
-            Array.Copy(Encoding.ASCII.GetBytes(fs), 0, xvclCommand, index, fs.Length); index += fs.Length;
+            string functionName = function.ToString();
+            Array.Copy(Encoding.ASCII.GetBytes(functionName), 0, xvclCommand, index, functionName.Length); index += functionName.Length;
             TriggerEventLog(Level.Trace, "Admin Function: " + function);
 
             if (!XpiSendMessage(xvclCommand, index, "XVCL Command")) return false;
@@ -40,7 +40,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                 _tagsObj.SetIntValue(TagsObject.Element.PinPadResponseCode, (int)PinPadResponseCode.SW1SW2Error);
                 return false;
             }
-            string[] function_response = Encoding.ASCII.GetString(response, 5, response.Length - 5).Split(new char[] { '\x1C' });
+            string[] function_response = Encoding.ASCII.GetString(response, 5, response.Length - 5).Split(new char[] { Fs });
 
             if (function_response.Length < 3) return false;
             TriggerEventLog(Level.Trace, "Admin Function: " + function_response[0]);
@@ -86,7 +86,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                 _tagsObj.SetIntValue(TagsObject.Element.PinPadResponseCode, (int)PinPadResponseCode.SW1SW2Error);
                 return "";
             }
-            string[] device_status = Encoding.ASCII.GetString(response, 5, response.Length - 5).Split(new char[] { '\x1C' });
+            string[] device_status = Encoding.ASCII.GetString(response, 5, response.Length - 5).Split(new char[] { Fs });
 
             foreach (string status in device_status)
             {
@@ -111,20 +111,20 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
             if (idleFormName.Length > 4 && idleFormName.ToUpper(CultureInfo.InvariantCulture).Substring(idleFormName.Length - 4) == ".FRM")
                 idleFormName = idleFormName.Substring(0, idleFormName.Length - 4);
 
-            byte[] xvclCommand = new byte[40];
+            byte[] xzzzCommand = new byte[40];
             int index = 0;
             TriggerEventLog(Level.Test, "VeriFoneXPI: XZZZ Go To Idle Form (FormAgent)");
-            Array.Copy(Encoding.ASCII.GetBytes("XZZZ"), 0, xvclCommand, index, 4); index += 4;
-            xvclCommand[index++] = 0x1C;
+            Array.Copy(Encoding.ASCII.GetBytes("XZZZ"), 0, xzzzCommand, index, 4); index += 4;
+            xzzzCommand[index++] = 0x1C;
 
-            Array.Copy(Encoding.ASCII.GetBytes(idleFormName), 0, xvclCommand, index, idleFormName.Length); index += idleFormName.Length;
-            xvclCommand[index++] = 0x1C;
+            Array.Copy(Encoding.ASCII.GetBytes(idleFormName), 0, xzzzCommand, index, idleFormName.Length); index += idleFormName.Length;
+            xzzzCommand[index++] = 0x1C;
 
-            Array.Copy(Encoding.ASCII.GetBytes(String.Format(CultureInfo.InvariantCulture, "{0:00}", 1)), 0, xvclCommand, index, 2); index += 2;
+            Array.Copy(Encoding.ASCII.GetBytes(String.Format(CultureInfo.InvariantCulture, "{0:00}", 1)), 0, xzzzCommand, index, 2); index += 2;
 
-            if (!XpiSendMessage(xvclCommand, index, "XZZZ Command")) return false;
+            if (!XpiSendMessage(xzzzCommand, index, "XZZZ Command")) return false;
 
-            byte[] response = FormAgentRecvMessage(5000, "XZZZ", "XZZZ Response");
+            byte[] response = FormAgentRecvMessage(CommandResponseTimeOutValue, "XZZZ", "XZZZ Response");
             if (response == null) return false;
 
             TriggerEventLog(Level.Trace, "Return Value = " + String.Format(CultureInfo.InvariantCulture, "{0}", _xpiResponseCode), _xpiResponseCode != (int)FormAgentReturnValue.Success);
@@ -253,16 +253,16 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                 formName = formName.Substring(0, formName.Length - 4);
 
             // Reset Form
-            formData.Add(Encoding.ASCII.GetBytes(String.Format("XIFM{0}{1}", '\x1C', formName)));
+            formData.Add(Encoding.ASCII.GetBytes(String.Format("XIFM{0}{1}", Fs, formName)));
 
             if (textLines != null)
             {
                 for (int i = 0; i < textLines.Length; i++)
-                    formData.Add(Encoding.ASCII.GetBytes(String.Format("XSPV{0}{1}{0}CAPTION{0}STRING{0}{2}", '\x1C', 1 + i, textLines[i])));
+                    formData.Add(Encoding.ASCII.GetBytes(String.Format("XSPV{0}{1}{0}CAPTION{0}STRING{0}{2}", Fs, 1 + i, textLines[i])));
             }
 
             // Set Form
-            formData.Add(Encoding.ASCII.GetBytes(String.Format("XSFM{0}1", '\x1C')));
+            formData.Add(Encoding.ASCII.GetBytes(String.Format("XSFM{0}1", Fs)));
 
             if (FormAgentXbatchCommand(formData) == false)
                 return PINPadEvent.Cancelled;
@@ -295,7 +295,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                 formName = formName.Substring(0, formName.Length - 4);
 
             // Reset Form
-            formData.Add(Encoding.ASCII.GetBytes(String.Format("XIFM{0}{1}", '\x1C', formName)));
+            formData.Add(Encoding.ASCII.GetBytes(String.Format("XIFM{0}{1}", Fs, formName)));
 
             if (controlFields != null)
             {
@@ -304,7 +304,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                     switch (s.Control)
                     {
                         case FormAgentControl.ControlType.Label:
-                            formData.Add(Encoding.ASCII.GetBytes(String.Format("XSPV{0}{1}{0}CAPTION{0}STRING{0}{2}", '\x1C', s.ControlId, s.Text)));
+                            formData.Add(Encoding.ASCII.GetBytes(String.Format("XSPV{0}{1}{0}CAPTION{0}STRING{0}{2}", Fs, s.ControlId, s.Text)));
                             break;
                         case FormAgentControl.ControlType.Textbox:
                             {
@@ -314,7 +314,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                                 {
                                     int size = 0;
                                     if (s.Text.Length - offset > 1024) size = 1024; else size = s.Text.Length - offset;
-                                    formData.Add(Encoding.ASCII.GetBytes(String.Format("XATT{0}{1}{0}{2}", '\x1C', s.ControlId, s.Text.Substring(offset, size))));
+                                    formData.Add(Encoding.ASCII.GetBytes(String.Format("XATT{0}{1}{0}{2}", Fs, s.ControlId, s.Text.Substring(offset, size))));
                                     offset += size;
                                 }                                
                             }
@@ -324,7 +324,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
             }
 
             // Set Form
-            formData.Add(Encoding.ASCII.GetBytes(String.Format("XSFM{0}1", '\x1C')));
+            formData.Add(Encoding.ASCII.GetBytes(String.Format("XSFM{0}1", Fs)));
 
             if (FormAgentXbatchCommand(formData) == false)
                 return PINPadEvent.Cancelled;
@@ -357,16 +357,16 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                 formName = formName.Substring(0, formName.Length - 4);
 
             // Reset Form
-            formData.Add(Encoding.ASCII.GetBytes(String.Format("XIFM{0}{1}", '\x1C', formName)));
+            formData.Add(Encoding.ASCII.GetBytes(String.Format("XIFM{0}{1}", Fs, formName)));
 
             if (textLines != null)
             {
                 for (int i = 0; i < textLines.Length; i++)
-                    formData.Add(Encoding.ASCII.GetBytes(String.Format("XSPV{0}{1}{0}CAPTION{0}STRING{0}{2}", '\x1C', 1 + i, textLines[i])));
+                    formData.Add(Encoding.ASCII.GetBytes(String.Format("XSPV{0}{1}{0}CAPTION{0}STRING{0}{2}", Fs, 1 + i, textLines[i])));
             }
 
             // Set Form
-            formData.Add(Encoding.ASCII.GetBytes(String.Format("XSFM{0}1", '\x1C')));
+            formData.Add(Encoding.ASCII.GetBytes(String.Format("XSFM{0}1", Fs)));
 
             if (FormAgentXbatchCommand(formData) == false)
                 return PINPadEvent.Cancelled;
@@ -401,8 +401,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                 using (FileStream fs = new FileStream(localFileName, FileMode.Open, FileAccess.Read))
                 {
                     BinaryReader reader = new BinaryReader(fs);
-                    int file_length = (int)new FileInfo(localFileName).Length;
-                    filecontents = reader.ReadBytes(file_length);
+                    filecontents = reader.ReadBytes((int)new FileInfo(localFileName).Length);
                 }
             }
             catch (Exception ex)
@@ -411,9 +410,9 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                 return false;
             }
 
-            int fileSize = 480;
-            if (!FormAgentSflStoreFile(filename, filecontents.Length, fileSize, true)) return false;
-            if (!FormAgentXdatTransmitData(fileSize, filecontents.Length, filecontents)) return false;
+            int blockSize = 480;
+            if (!FormAgentSflStoreFile(filename, filecontents.Length, blockSize, true)) return false;
+            if (!FormAgentXdatTransmitData(blockSize, filecontents.Length, filecontents)) return false;
             return FormAgentSflStoreFile("", 0, 0, false);
         }
 

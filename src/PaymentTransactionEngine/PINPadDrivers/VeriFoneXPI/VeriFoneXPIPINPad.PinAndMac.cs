@@ -35,7 +35,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
             if (XpiSendMessage(s66Data, index, "S66 Command") == false)
                 return "";
 
-            byte[] s66Response = XpiRecvMessage(5000, "", "S66 Response");
+            byte[] s66Response = XpiRecvMessage(CommandResponseTimeOutValue, "", "S66 Response");
             if (s66Response == null)
                 return "";
 
@@ -349,7 +349,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
             if (XpiSendMessage(s72Data, index, "S72 Command") == false)
                 return false;
 
-            byte[] s72Response = XpiRecvMessage(5000, "", "S72 Response");
+            byte[] s72Response = XpiRecvMessage(CommandResponseTimeOutValue, "", "S72 Response");
             if (s72Response == null)
                 return false;
 
@@ -387,7 +387,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                 Buffer.BlockCopy(Encoding.ASCII.GetBytes("S73"), 0, s73Data, index, 3);
                 index = 3;
 
-                if ((macText.Length - macCount) > 960)
+                if ((macText.Length - macCount) > S73PacketSize)
                 {
                     if (first)
                         s73Data[index++] = 0x30;    // '0' - First Block
@@ -406,10 +406,10 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                     s73Data[index++] = 0x1C;
 
                     // MAC Data
-                    Buffer.BlockCopy(Encoding.ASCII.GetBytes(macText.Substring(macCount, 960)), 0, s73Data, index, 960);
-                    index += 960;
+                    Buffer.BlockCopy(Encoding.ASCII.GetBytes(macText.Substring(macCount, S73PacketSize)), 0, s73Data, index, S73PacketSize);
+                    index += S73PacketSize;
                     TriggerEventLog(EventLogArgs.Level.Verbose, "MAC Data: " + macText.Substring(macCount, 10) + "...");
-                    macCount += 960;
+                    macCount += S73PacketSize;
 
                     first = false;
                 }
@@ -441,7 +441,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                 if (XpiSendMessage(s73Data, index, "S73 Command") == false)
                     return false;
 
-                byte[] s73Response = XpiRecvMessage(5000, "", "S73 Response");
+                byte[] s73Response = XpiRecvMessage(CommandResponseTimeOutValue, "", "S73 Response");
                 if (s73Response == null)
                     return false;
 
@@ -534,7 +534,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
             if (XpiSendMessage(s84Data, index, "S84 Command") == false)
                 return false;
 
-            byte[] s84Response = XpiRecvMessage(5000, "", "S84 Response");
+            byte[] s84Response = XpiRecvMessage(CommandResponseTimeOutValue, "", "S84 Response");
             if (s84Response == null)
                 return false;
 
@@ -592,7 +592,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
             if (XpiSendMessage(s95Data, index, "S95 Command") == false)
                 return "";
 
-            byte[] s95Response = XpiRecvMessage(5000, "", "S95 Response");
+            byte[] s95Response = XpiRecvMessage(CommandResponseTimeOutValue, "", "S95 Response");
             if (s95Response == null)
                 return "";
 
@@ -609,7 +609,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
 
                     string serialNumber = "";
                     var deviceInfo = Encoding.ASCII.GetString(s95Response, 2, s95Response.Length - 2);
-                    var infoData = deviceInfo.Split('\x1c');
+                    var infoData = deviceInfo.Split(Fs);
 
                     if (infoData.Length > 0)
                     {
@@ -679,7 +679,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
             if (XpiSendMessage(c20Data, index, "C20 Command") == false)
                 return false;
 
-            byte[] c20Response = XpiRecvMessage(5000, "C20", "C20 Response");
+            byte[] c20Response = XpiRecvMessage(CommandResponseTimeOutValue, "C20", "C20 Response");
             if (c20Response == null)
                 return false;
 

@@ -38,7 +38,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
 				tagStr += tag.ToString("X");
 
 			byte[] taglist = B2Utilities.StringToHexArray(tagStr);
-			xpiLen = AddTagLengthValue(0xE1, taglist.Length, taglist, xpiCmd, xpiLen);
+			xpiLen = AddTagLengthValue(XpiTlvListTag, taglist.Length, taglist, xpiCmd, xpiLen);
 
 			xpiCmd[3] = (byte)((xpiLen - 5) / 256);
 			xpiCmd[4] = (byte)((xpiLen - 5) % 256);
@@ -48,7 +48,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
 				return false;
 
 			// Receive response
-			byte[] xpiResp = XpiRecvMessage(5000, "C36", "C36 Response");
+			byte[] xpiResp = XpiRecvMessage(CommandResponseTimeOutValue, "C36", "C36 Response");
 			if (xpiResp == null)
 				return false;
 
@@ -61,7 +61,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
 					List<TLV> tlvList = ParseTLVBuffer(xpiResp, 7, dataLength);
 					ParseTagList(tlvList);
 
-					TLV tlvTags = tlvList.Find(x => x.tag == 0xE2);
+					TLV tlvTags = tlvList.Find(x => x.tag == XpiTlvContainerTag);
 					if (tlvTags != null)
 					{
 						tlvList = ParseTLVBuffer(tlvTags.value, 0, tlvTags.value.Length);
@@ -97,7 +97,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
 			amount[1] = (byte)(amt / 0x000010000);
 			amount[2] = (byte)(amt / 0x000000100);
 			amount[3] = (byte)(amt % 0x000000100);
-			xpiLen = AddTagLengthValue(0xC1, 4, amount, xpiCmd, xpiLen);		// Tag9F02 Amount, Authorised (Numeric)
+			xpiLen = AddTagLengthValue(XpiParamTag, 4, amount, xpiCmd, xpiLen);		// Tag9F02 Amount, Authorised (Numeric)
 
 			TriggerEventLog(EventLogArgs.Level.Warning, "tag9F02 Amount: " + amt);
 
@@ -106,13 +106,13 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
 			amount[1] = (byte)(amt / 0x000010000);
 			amount[2] = (byte)(amt / 0x000000100);
 			amount[3] = (byte)(amt % 0x000000100);
-			xpiLen = AddTagLengthValue(0xC1, 4, amount, xpiCmd, xpiLen);		// Tag9F03 Amount, Other (Numeric)
+			xpiLen = AddTagLengthValue(XpiParamTag, 4, amount, xpiCmd, xpiLen);		// Tag9F03 Amount, Other (Numeric)
 
 			TriggerEventLog(EventLogArgs.Level.Warning, "tag9F03 Other Amount: " + amt);
 
-			xpiLen = AddTagLengthValue(0xC1, 1, (byte)0x00, xpiCmd, xpiLen);	// TagFFDE Merchant ID (ASCII)
-			xpiLen = AddTagLengthValue(0xC1, 1, (byte)0x00, xpiCmd, xpiLen);	// TagFFDF Terminal ID (ASCII)
-			xpiLen = AddTagLengthValue(0xC1, 1, (byte)0x00, xpiCmd, xpiLen);	// Tag8A Authorisation Response Code (ASCII)
+			xpiLen = AddTagLengthValue(XpiParamTag, 1, (byte)0x00, xpiCmd, xpiLen);	// TagFFDE Merchant ID (ASCII)
+			xpiLen = AddTagLengthValue(XpiParamTag, 1, (byte)0x00, xpiCmd, xpiLen);	// TagFFDF Terminal ID (ASCII)
+			xpiLen = AddTagLengthValue(XpiParamTag, 1, (byte)0x00, xpiCmd, xpiLen);	// Tag8A Authorisation Response Code (ASCII)
 
 			TriggerEventLog(EventLogArgs.Level.Warning, "Merchant Decision: 00");
 
@@ -122,7 +122,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
 				tagStr += tag.ToString("X");
 
 			byte[] taglist = B2Utilities.StringToHexArray(tagStr);
-			xpiLen = AddTagLengthValue(0xE1, taglist.Length, taglist, xpiCmd, xpiLen);
+			xpiLen = AddTagLengthValue(XpiTlvListTag, taglist.Length, taglist, xpiCmd, xpiLen);
 
 			xpiCmd[3] = (byte)((xpiLen - 5) / 256);
 			xpiCmd[4] = (byte)((xpiLen - 5) % 256);
@@ -132,7 +132,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
 				return false;
 
 			// Receive response
-			byte[] xpiResp = XpiRecvMessage(5000, "C53", "C53 Response");
+			byte[] xpiResp = XpiRecvMessage(CommandResponseTimeOutValue, "C53", "C53 Response");
 			if (xpiResp == null)
 				return false;
 
@@ -161,7 +161,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
 					List<TLV> tlvList = ParseTLVBuffer(xpiResp, 7, dataLength);
 					ParseTagList(tlvList);
 
-					List<TLV> tlvTags = tlvList.FindAll(x => x.tag == 0xC2);
+					List<TLV> tlvTags = tlvList.FindAll(x => x.tag == XpiCardDataTag);
 					if (tlvTags.Count >= 1)
 					{
 						switch (Encoding.ASCII.GetString(tlvTags[0].value))
@@ -196,7 +196,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
 					TLV tlvMerchTerm = tlvList.Find(x => x.tag == 0x9FA005);
 					if (tlvMerchTerm != null)
 					{
-						string[] MerchIDTermID = Encoding.ASCII.GetString(tlvMerchTerm.value).Split((char)0x1C);
+						string[] MerchIDTermID = Encoding.ASCII.GetString(tlvMerchTerm.value).Split(Fs);
 						if (MerchIDTermID.Length == 2)
 						{
 							_tagsObj.SetStringValue(TagsObject.Element.TID, MerchIDTermID[0]);
@@ -250,22 +250,22 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
 					break;
 			}
 
-			xpiLen = AddTagLengthValue(0xC1, 1, HostResp, xpiCmd, xpiLen);		// Tag FFE2 Host Response
+			xpiLen = AddTagLengthValue(XpiParamTag, 1, HostResp, xpiCmd, xpiLen);		// Tag FFE2 Host Response
 			TriggerEventLog(EventLogArgs.Level.Warning, "Host Response: " + String.Format(CultureInfo.InvariantCulture, "{0:X}", HostResp));
 
-            xpiLen = AddTagLengthValue(0xC1, 1, (byte)0x30, xpiCmd, xpiLen);		// Display Host Result 0x30 Yes              
+            xpiLen = AddTagLengthValue(XpiParamTag, 1, (byte)0x30, xpiCmd, xpiLen);		// Display Host Result 0x30 Yes              
             TriggerEventLog(EventLogArgs.Level.Warning, "Display Host Result: 0");
 
 
-			xpiCmd[xpiLen++] = 0xE1;		// EMV Tags Tag, FFE1
+			xpiCmd[xpiLen++] = XpiTlvListTag;		// EMV Tags Tag, FFE1
             int EMVDataLenIndex = xpiLen++;
 
 			nStr = _tagsObj.GetStringValue(TagsObject.Element.AuthorisationResponseCode);
-			xpiLen = AddTagLengthValue(0x8A, nStr.Length, Encoding.ASCII.GetBytes(nStr), xpiCmd, xpiLen);		// Tag8A Authorisation Response Code
+			xpiLen = AddTagLengthValue(EmvAuthResponseCodeTag, nStr.Length, Encoding.ASCII.GetBytes(nStr), xpiCmd, xpiLen);		// Tag8A Authorisation Response Code
 			TriggerEventLog(EventLogArgs.Level.Warning, "tag8A Auth Response Code: " + nStr);
 
 			nStr = _tagsObj.GetStringValue(TagsObject.Element.IssuerAuthenticationData);
-			xpiLen = AddTagLengthValue(0x91, nStr.Length/2, B2Utilities.StringToHexArray(nStr), xpiCmd, xpiLen);			// Tag91 Issuer Authentication Data
+			xpiLen = AddTagLengthValue(EmvIssuerAuthDataTag, nStr.Length/2, B2Utilities.StringToHexArray(nStr), xpiCmd, xpiLen);			// Tag91 Issuer Authentication Data
 			TriggerEventLog(EventLogArgs.Level.Warning, "tag91 Issuer Authentication Data: " + nStr);
 
 
@@ -279,7 +279,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
 				return false;
 
 			// Receive response
-			byte[] xpiResp = XpiRecvMessage(5000, "C54", "C54 Response");
+			byte[] xpiResp = XpiRecvMessage(CommandResponseTimeOutValue, "C54", "C54 Response");
 			if (xpiResp == null)
 				return false;
 
@@ -424,7 +424,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
 				return false;
 
 			// Receive response
-			byte[] xpiResp = XpiRecvMessage(5000, "", "M02 Response");
+			byte[] xpiResp = XpiRecvMessage(CommandResponseTimeOutValue, "", "M02 Response");
 			if (xpiResp == null)
 				return false;
 
@@ -468,7 +468,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
 				return false;
 
 			// Receive response
-			byte[] xpiResp = XpiRecvMessage(5000, "D01", "D01 Response");
+			byte[] xpiResp = XpiRecvMessage(CommandResponseTimeOutValue, "D01", "D01 Response");
 			if (xpiResp == null)
 				return false;
 
@@ -563,7 +563,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
 				return false;
 
 			// Receive response
-			byte[] xpiResp = XpiRecvMessage(5000, "D11", "D11 Response");
+			byte[] xpiResp = XpiRecvMessage(CommandResponseTimeOutValue, "D11", "D11 Response");
 			if (xpiResp == null)
 				return false;
 
@@ -612,7 +612,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
 				return false;
 
 			// Receive response
-			byte[] xpiResp = XpiRecvMessage(5000, "D12", "D12 Response");
+			byte[] xpiResp = XpiRecvMessage(CommandResponseTimeOutValue, "D12", "D12 Response");
 			if (xpiResp == null)
 				return false;
 
@@ -721,7 +721,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
 				return false;
 
 			// Receive response
-			byte[] xpiResp = XpiRecvMessage(5000, "D13", "D13 Response");
+			byte[] xpiResp = XpiRecvMessage(CommandResponseTimeOutValue, "D13", "D13 Response");
 			if (xpiResp == null)
 				return false;
 

@@ -59,7 +59,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
       btXpi[4] = (byte)((iMsgSize - 5) % 256);
 
       if (!XpiSendMessage(btXpi, iMsgSize, "D20 Command")) return false;
-      var arrayResult = XpiRecvMessage(5000, "D20", "D20 Response");
+      var arrayResult = XpiRecvMessage(CommandResponseTimeOutValue, "D20", "D20 Response");
       if (arrayResult == null) return false;
 
       // print result
@@ -95,45 +95,45 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
       TriggerEventLog(EventLogArgs.Level.Debug,"EEST Record: " + eestTableIndex);
 
       // Get Card reader capabilities
-      var arrayTermCavs = B2Utilities.StringToHexArray(_configObj.Contactless.TerminalCapabilities);
+      var arrayTermCaps = B2Utilities.StringToHexArray(_configObj.Contactless.TerminalCapabilities);
 
       // Card Input Capability
-      var szCavp = string.Format(CultureInfo.InvariantCulture, "{0:X2}", arrayTermCavs[0]);
-      Array.Copy(Encoding.ASCII.GetBytes(szCavp), 0, btXpi, iMsgSize, szCavp.Length);
-      iMsgSize += szCavp.Length;
-      TriggerEventLog(EventLogArgs.Level.Debug, "Card Input Capability: " + szCavp);
+      var szTermCap = string.Format(CultureInfo.InvariantCulture, "{0:X2}", arrayTermCaps[0]);
+      Array.Copy(Encoding.ASCII.GetBytes(szTermCap), 0, btXpi, iMsgSize, szTermCap.Length);
+      iMsgSize += szTermCap.Length;
+      TriggerEventLog(EventLogArgs.Level.Debug, "Card Input Capability: " + szTermCap);
 
       // Security Capability
       if (_configObj.EMV.TerminalType == "13" ||
           _configObj.EMV.TerminalType == "23" ||
           _configObj.EMV.TerminalType == "16" ||
           _configObj.EMV.TerminalType == "26")
-        szCavp = "00";
+        szTermCap = "00";
       else
-        szCavp = "08";
-      Array.Copy(Encoding.ASCII.GetBytes(szCavp), 0, btXpi, iMsgSize, szCavp.Length);
-      iMsgSize += szCavp.Length;
-      TriggerEventLog(EventLogArgs.Level.Debug, "Security Capability: " + szCavp);
+        szTermCap = "08";
+      Array.Copy(Encoding.ASCII.GetBytes(szTermCap), 0, btXpi, iMsgSize, szTermCap.Length);
+      iMsgSize += szTermCap.Length;
+      TriggerEventLog(EventLogArgs.Level.Debug, "Security Capability: " + szTermCap);
 
       // CVM Required Capability
       if (masterCardAid.AID == "A0000000043060" ||
           masterCardAid.AID == "A0000000042203")
       {
-        szCavp = string.Format(CultureInfo.InvariantCulture, "{0:X2}", arrayTermCavs[1] & 0xD0);
+        szTermCap = string.Format(CultureInfo.InvariantCulture, "{0:X2}", arrayTermCaps[1] & 0xD0);
       }
       else
       {
-        szCavp = string.Format(CultureInfo.InvariantCulture, "{0:X2}", arrayTermCavs[1] & 0xF0);
+        szTermCap = string.Format(CultureInfo.InvariantCulture, "{0:X2}", arrayTermCaps[1] & 0xF0);
       }
-      Array.Copy(Encoding.ASCII.GetBytes(szCavp), 0, btXpi, iMsgSize, szCavp.Length);
-      iMsgSize += szCavp.Length;
-      TriggerEventLog(EventLogArgs.Level.Debug, "EMV CVM Required Capability: " + szCavp);
+      Array.Copy(Encoding.ASCII.GetBytes(szTermCap), 0, btXpi, iMsgSize, szTermCap.Length);
+      iMsgSize += szTermCap.Length;
+      TriggerEventLog(EventLogArgs.Level.Debug, "EMV CVM Required Capability: " + szTermCap);
 
       // No CVM Required Capability 
-      szCavp = string.Format(CultureInfo.InvariantCulture, "{0:X2}", arrayTermCavs[1] & 0x08);
-      Array.Copy(Encoding.ASCII.GetBytes(szCavp), 0, btXpi, iMsgSize, szCavp.Length);
-      iMsgSize += szCavp.Length;
-      TriggerEventLog(EventLogArgs.Level.Debug, "EMV No CVM Required Capability: " + szCavp);
+      szTermCap = string.Format(CultureInfo.InvariantCulture, "{0:X2}", arrayTermCaps[1] & 0x08);
+      Array.Copy(Encoding.ASCII.GetBytes(szTermCap), 0, btXpi, iMsgSize, szTermCap.Length);
+      iMsgSize += szTermCap.Length;
+      TriggerEventLog(EventLogArgs.Level.Debug, "EMV No CVM Required Capability: " + szTermCap);
 
       // CVM Required Capability, Mag Stripe
       Array.Copy(Encoding.ASCII.GetBytes("10"), 0, btXpi, iMsgSize, 2);
@@ -185,7 +185,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
       btXpi[4] = (byte)((iMsgSize - 5) % 256);
 
       if (!XpiSendMessage(btXpi, iMsgSize, "D21 Command")) return false;
-      var arrayResult = XpiRecvMessage(5000, "D21", "D21 Response");
+      var arrayResult = XpiRecvMessage(CommandResponseTimeOutValue, "D21", "D21 Response");
       if (arrayResult == null) return false;
 
       // print result
@@ -251,7 +251,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
       TriggerEventLog(EventLogArgs.Level.Debug,"Contactless TAC Default: 0000000000");
 
       // Security Capability
-      var arrayTermCavs = B2Utilities.StringToHexArray(_configObj.Contactless.TerminalCapabilities);
+      var arrayTermCaps = B2Utilities.StringToHexArray(_configObj.Contactless.TerminalCapabilities);
       if (_configObj.EMV.TerminalType == "13" ||
           _configObj.EMV.TerminalType == "23" ||
           _configObj.EMV.TerminalType == "16" ||
@@ -268,18 +268,18 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
       if (masterCardAid.AID == "A0000000043060" ||
           masterCardAid.AID == "A0000000042203")
       {
-        szAmount = string.Format(CultureInfo.InvariantCulture, "{0:X2}", arrayTermCavs[1] & 0xD0);
+        szAmount = string.Format(CultureInfo.InvariantCulture, "{0:X2}", arrayTermCaps[1] & 0xD0);
       }
       else
       {
-        szAmount = string.Format(CultureInfo.InvariantCulture, "{0:X2}", arrayTermCavs[1] & 0xF0);
+        szAmount = string.Format(CultureInfo.InvariantCulture, "{0:X2}", arrayTermCaps[1] & 0xF0);
       }
       Array.Copy(Encoding.ASCII.GetBytes(szAmount), 0, btXpi, iMsgSize, szAmount.Length);
       iMsgSize += szAmount.Length;
       TriggerEventLog(EventLogArgs.Level.Debug, "EMV CVM Required Capability: " + szAmount);
 
       // No CVM Required Capability 
-      szAmount = string.Format(CultureInfo.InvariantCulture, "{0:X2}", arrayTermCavs[1] & 0x08);
+      szAmount = string.Format(CultureInfo.InvariantCulture, "{0:X2}", arrayTermCaps[1] & 0x08);
       Array.Copy(Encoding.ASCII.GetBytes(szAmount), 0, btXpi, iMsgSize, szAmount.Length);
       iMsgSize += szAmount.Length;
       TriggerEventLog(EventLogArgs.Level.Debug, "EMV No CVM Required Capability: " + szAmount);
@@ -312,7 +312,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
       btXpi[4] = (byte)((iMsgSize - 5) % 256);
 
       if (!XpiSendMessage(btXpi, iMsgSize, "D23 Command")) return false;
-      var arrayResult = XpiRecvMessage(5000, "D23", "D23 Response");
+      var arrayResult = XpiRecvMessage(CommandResponseTimeOutValue, "D23", "D23 Response");
       if (arrayResult == null) return false;
 
       // print result
@@ -485,7 +485,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
       TriggerEventLog(EventLogArgs.Level.Debug, "Line 4: " + line4);
 
       if (!XpiSendMessage(btXpi, iMsgSize, "D30 Command")) return false;
-      var arrayResult = XpiRecvMessage(5000, "D30", "D30 Response");
+      var arrayResult = XpiRecvMessage(CommandResponseTimeOutValue, "D30", "D30 Response");
       if (arrayResult == null) return false;
 
       // print result
@@ -528,7 +528,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
       var arrayResult = XpiRecvMessage((_configObj.Terminal.StandardEntryTimeout * 1000) + 5000, "", "Z52 Response");
       if (arrayResult == null) return PINPadEvent.TransactionError;
       // EOT (user cancel)
-      if ((arrayResult.Length == 1) && (arrayResult[0] == 0x04))
+      if ((arrayResult.Length == 1) && (arrayResult[0] == AsciiChars.Eot))
       {
         _tagsObj.SetIntValue(TagsObject.Element.Status, (int)TransactionError.Cancel);
         TriggerEventLog(EventLogArgs.Level.Debug, "EOT - User Cancel", true);

@@ -258,7 +258,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
 
         private bool XpiRecvAck()
         {
-            var buffer = _deviceComms.Receive(5000);
+            var buffer = _deviceComms.Receive(AckTimeOutValue);
 
             switch (buffer[0])
             {
@@ -544,7 +544,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
         {
             public string IssuerIdentificationNumber = "";
             public string ApplicationIdentifier = "";
-            public string t87Api = "";
+            public string t87ApplicationPriorityIndicator = "";
             public string t5F53InternationalBankAccountNumber = "";
             public string t5F54BankIdentifierCode = "";
             public string t5F55IssuerCountryCode = "";
@@ -562,7 +562,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                             ApplicationIdentifier = B2Utilities.HexArrayToString(tlv.value);
                             break;
                         case 0x87:
-                            t87Api = B2Utilities.HexArrayToString(tlv.value);
+                            t87ApplicationPriorityIndicator = B2Utilities.HexArrayToString(tlv.value);
                             break;
                         case 0x5F53:
                             t5F53InternationalBankAccountNumber = B2Utilities.HexArrayToString(tlv.value);
@@ -580,7 +580,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
             public override string ToString()
             {
                 return string.Format("{0}/{1}/{2}/{3}/{4}/{5}", t5F53InternationalBankAccountNumber, 
-                    t5F54BankIdentifierCode, t5F55IssuerCountryCode, ApplicationIdentifier, t87Api, IssuerIdentificationNumber);
+                    t5F54BankIdentifierCode, t5F55IssuerCountryCode, ApplicationIdentifier, t87ApplicationPriorityIndicator, IssuerIdentificationNumber);
             }
         }
 

@@ -236,8 +236,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                 List<int> tagList = new List<int>();
                 foreach (TagsObject.Element e in PTxCoreProperties.ProprietaryEmvTags)
                 {
-                    int xpiTag = (int)e;
-                    tagList.Add(xpiTag);
+                    tagList.Add((int)e);
                 }
                 if (XpiC36GetEmvTags(tagList.ToArray()) == false)
                     return false;
@@ -635,7 +634,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
             foreach (string variable in variables)
             {
                 // Add the FS to the message
-                txBuffer[length++] = (byte)28;
+                txBuffer[length++] = (byte)Fs;
 
                 // Add the Variable Name
                 Array.Copy(System.Text.Encoding.ASCII.GetBytes(variable), 0, txBuffer, length, variable.Length);
@@ -648,12 +647,12 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                 return null;
 
             // Set the vairables from the response into the dictionary.
-            byte[] rxBuffer = XpiRecvMessage(5000, "", "M40 Response");
+            byte[] rxBuffer = XpiRecvMessage(CommandResponseTimeOutValue, "", "M40 Response");
             if (rxBuffer == null || rxBuffer.Length < 4)
                 return null;
 
             List<string> response = new List<string>();
-            var vars = System.Text.Encoding.Default.GetString(rxBuffer, 3, rxBuffer.Length - 3).Split('\x001C');
+            var vars = System.Text.Encoding.Default.GetString(rxBuffer, 3, rxBuffer.Length - 3).Split(Fs);
 
             foreach (string v in vars)
             {
@@ -689,7 +688,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
             foreach (KeyValuePair<string, string> variable in variables)
             {
                 // Add the FS to the message
-                txBuffer[length++] = (byte)28;
+                txBuffer[length++] = (byte)Fs;
 
                 // Add the Variable Name
                 string s = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}={1}", variable.Key, variable.Value);
@@ -703,11 +702,11 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
                 return false;
 
             // Set the vairables from the response into the dictionary.
-            byte[] rxBuffer = XpiRecvMessage(5000, "", "M41 Response");
+            byte[] rxBuffer = XpiRecvMessage(CommandResponseTimeOutValue, "", "M41 Response");
             if (rxBuffer == null || rxBuffer.Length < 4)
                 return false;
 
-            List<string> response = new List<string>(System.Text.Encoding.Default.GetString(rxBuffer, 4, rxBuffer.Length - 4).Split('\x001C'));
+            List<string> response = new List<string>(System.Text.Encoding.Default.GetString(rxBuffer, 4, rxBuffer.Length - 4).Split(Fs));
             foreach (string result in response)
                 TriggerEventLog(Level.High, "result=" + result);
 
@@ -837,7 +836,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI
             length += encodedString.Length;
 
             // Seperator
-            txBuffer[length++] = (byte)'\x001C';
+            txBuffer[length++] = (byte)Fs;
 
             if (line2.Length > 0)
             {

@@ -207,13 +207,13 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI {
         // Set output device as NONE
         FormAgentXSetVarCommand("SFLXDAT", "1");
 
-        // Use local Qtg file
+        // Use local tgz file
         if (!FormAgentLoadFileFromLocalFile(_driverProperties.FormsTgzFile)) {
           return false;
         }
         _driverProperties.LoadFiles = false;
 
-        // Notify device will reboot to load new qtg images
+        // Notify device will reboot to load new tgz images
         TriggerEventLog(TELNOVO.PaymentTransactionEngine.EventLogArgs.Level.INFORMATIONAL, "VeriFoneXPI: Waiting 10 seconds for PINPad to reboot");
         Sleep(10000);
         while (FormAgentXverGetVersion() == "") {
@@ -369,24 +369,24 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI {
 
           // Update the EEst file list
           for (int aidIndex = 0; aidIndex < dualInterfaceAidList.Count; aidIndex++) {
-            int emvCfgAidIndex = leadingDualInterfaceAidList.FindIndex(x => x == dualInterfaceAidList[aidIndex]);
-            if (emvCfgAidIndex < 0) {
+            int emvtRecordIndex = leadingDualInterfaceAidList.FindIndex(x => x == dualInterfaceAidList[aidIndex]);
+            if (emvtRecordIndex < 0) {
 
               // Match by first 10 chars of AID
-              emvCfgAidIndex = leadingDualInterfaceAidList.FindIndex(x => x.Substring(0, 10) == dualInterfaceAidList[aidIndex].Substring(0, 10));
+              emvtRecordIndex = leadingDualInterfaceAidList.FindIndex(x => x.Substring(0, 10) == dualInterfaceAidList[aidIndex].Substring(0, 10));
             }
 
             // AID A0000003241010 is matched to the A000000152 entry
-            if (emvCfgAidIndex < 0 && dualInterfaceAidList[aidIndex] == "A0000003241010") {
-              emvCfgAidIndex = leadingDualInterfaceAidList.FindIndex(x => x.Substring(0, 10) == "A000000152");
+            if (emvtRecordIndex < 0 && dualInterfaceAidList[aidIndex] == "A0000003241010") {
+              emvtRecordIndex = leadingDualInterfaceAidList.FindIndex(x => x.Substring(0, 10) == "A000000152");
             }
-            if (emvCfgAidIndex < 0) {
+            if (emvtRecordIndex < 0) {
               continue;
             }
 
             int cfgAidIndex = _configObj.Contactless.SupportedAIDs.FindIndex(x => x.AID == dualInterfaceAidList[aidIndex]);
             if (cfgAidIndex >= 0) {
-              if (!XpiD17UpdateEestTable(aidIndex, emvCfgAidIndex, _configObj.Contactless.SupportedAIDs[cfgAidIndex])) {
+              if (!XpiD17UpdateEestTable(aidIndex, emvtRecordIndex, _configObj.Contactless.SupportedAIDs[cfgAidIndex])) {
                 return false;
               }
 
@@ -454,7 +454,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI {
       // Additional EMV setting that require EMV files are configured
       if (XpiD25AdditionalEmvInfo()) {
 
-        // Notify device will reboot to load new qtg images
+        // Notify device will reboot to load new tgz images
         TriggerEventLog(TELNOVO.PaymentTransactionEngine.EventLogArgs.Level.INFORMATIONAL, "VeriFoneXPI: Waiting 10 seconds for PINPad to reboot");
         Sleep(10000);
         while (XpiS95RequestSerialNumber() == string.Empty) {
@@ -745,9 +745,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.VeriFoneXPI {
       }
 
       // Message to show to cardholder as password
-      bool rtnValue = XpiS72DecryptBalance(encryptedBalance, GetPINPadText(Message.PINPadMessageID.ExpiryDate, _cardHolderLanguage), msgSessionKey);
-
-      return rtnValue;
+      return XpiS72DecryptBalance(encryptedBalance, GetPINPadText(Message.PINPadMessageID.ExpiryDate, _cardHolderLanguage), msgSessionKey);
     }
 
     #endregion
